@@ -105,11 +105,12 @@ namespace Quanera.Launcher.Contas
                 // default.
                 p.Idioma = Idiomas.DaCultura(culturaWindows ?? CultureInfo.CurrentUICulture);
             }
+            bool outraVersao = p.Versao != PreferenciasLauncher.VersaoAtual;
             Corrigir(p);
             Atual = p;
             // Writes the file on first launch or when the stored version differed, so the
             // corrected form reaches disk.
-            if (texto == null || p.Versao != PreferenciasLauncher.VersaoAtual)
+            if (texto == null || outraVersao)
                 Salvar();
             return p;
         }

@@ -136,6 +136,9 @@ namespace Quanera.Launcher.Nucleo
                 {
                     _captura = args[i + 1];
                     _arquivoCaptura = args[i + 2];
+                    // As in MontarParaTeste, a scene may end in "@language".
+                    int arroba = _captura.IndexOf('@');
+                    if (arroba > 0) { L.Definir(_captura.Substring(arroba + 1)); _captura = _captura.Substring(0, arroba); }
                 }
                 // The language is set while arguments are read, before the data source and the
                 // canvas exist, so both use it from the start.
@@ -230,7 +233,7 @@ namespace Quanera.Launcher.Nucleo
         {
             var m = _c.M;
             // carrossel da vitrine
-            if (m.Tela == Tela.App && m.Pagina == Pagina.Vitrine && string.IsNullOrEmpty(m.Modal) && _captura == null)
+            if (m.Tela == Tela.App && m.Pagina == Pagina.Inicio && string.IsNullOrEmpty(m.Modal) && _captura == null)
             {
                 // The carousel advances every 7 seconds on the storefront with no modal open; any
                 // other state pushes the next turn back, so it restarts a full 7 seconds after
@@ -270,13 +273,13 @@ namespace Quanera.Launcher.Nucleo
                     if (m.SplashProgresso >= 110) _c.SplashTerminado();
                     else m.Notificar();
                 }
-                if (m.EstadoJogo == EstadoJogo.Baixando || m.EstadoJogo == EstadoJogo.VerificandoArquivos)
+                if (m.EstadoJogo == EstadoJogo.Baixando || m.EstadoJogo == EstadoJogo.Verificando)
                 {
                     if (_captura == null) // captura fica parada para ser fiel
                     {
                         // Checking files advances at 25 per second (4 s to 100); downloading
                         // advances at 10 per second (10 s).
-                        m.Progresso += Time.unscaledDeltaTime * (m.EstadoJogo == EstadoJogo.VerificandoArquivos ? 25 : 10);
+                        m.Progresso += Time.unscaledDeltaTime * (m.EstadoJogo == EstadoJogo.Verificando ? 25 : 10);
                         if (m.Progresso >= 100)
                         {
                             // The value is clamped because the last frame's step can carry it past

@@ -1,8 +1,89 @@
 using System;
 using System.Collections.Generic;
+using Quanera.Launcher.Contas;
 
 namespace Quanera.Launcher.Nucleo
 {
+    /// <summary>O estado que as telas mostram; a fonte de dados e o controlador o mudam e chamam Notificar.</summary>
+    public class Modelo
+    {
+        public event Action Mudou;
+        public void Notificar() { Mudou?.Invoke(); }
+
+        // ---- telas
+        public Tela Tela = Tela.Splash;
+        public VistaLogin Vista = VistaLogin.Contas;
+        public Pagina Pagina = Pagina.Inicio;
+        public AbaLoja AbaLoja = AbaLoja.Cristais;
+        public string Modal = "", AbaConfig = "geral";
+        public string Toast = "";
+        public float ToastAte;
+        public string Idioma = L.Padrao;
+        /// <summary>A mensagem de erro da vista ou da página aberta; vazia quando não há.</summary>
+        public string Erro = "";
+        public bool Ocupado, MenuConta, Servidores;
+
+        // ---- splash
+        public float SplashProgresso;
+        public string SplashTexto = "";
+
+        // ---- entrada
+        public List<ContaSalva> Contas = new List<ContaSalva>();
+        public ContaSalva ContaAtiva, ContaEscolhida;
+        public string EmailLogin = "";
+        public bool Lembrar = true;
+        public int EtapaEsqueci;
+        public string CodigoEsqueci = "";
+        public DateTime ReenvioAte;
+        public int SegundosReenvio { get { return Math.Max(0, (int)Math.Ceiling((ReenvioAte - DateTime.UtcNow).TotalSeconds)); } }
+
+        // ---- início e jogo
+        public List<Destaque> Destaques = new List<Destaque>();
+        public int DestaqueAtual;
+        public List<Cartao> Cartoes = new List<Cartao>();
+        public List<NotaVersao> Notas = new List<NotaVersao>();
+        public List<Servidor> ListaServidores = new List<Servidor>();
+        public string ServidorId = "";
+        public EstadoJogo EstadoJogo = EstadoJogo.Instalar;
+        public float Progresso;
+        public string DetalheProgresso = "";
+        public bool JogoAberto = true, ComprasAbertas = true;
+
+        // ---- loja
+        public List<Personagem> Personagens = new List<Personagem>();
+        public long PersonagemId;
+        public List<Pacote> Pacotes = new List<Pacote>();
+        public string PacoteEscolhido = "";
+        public bool ConsentEntrega, ConsentRegras, ConsentItemEntrega, ConsentItemRegras, UsarPontos;
+        /// <summary>Os cristais saem do saldo da carteira em vez do cartão.</summary>
+        public bool PagarComCarteira;
+        public long PontosQuanera;
+        public List<ItemLoja> Itens = new List<ItemLoja>();
+        public string ItemEscolhido = "";
+        public int LoteEscolhido;
+        public string Moeda = "BRL";
+        public long CarteiraCents;
+        public List<int> Recargas = new List<int>();
+        public int RecargaEscolhida;
+        public List<Transacao> Historico = new List<Transacao>();
+        public string SucessoTitulo = "", SucessoTexto = "";
+
+        // ---- comunidade
+        public List<Categoria> Categorias = new List<Categoria>();
+        public string CategoriaId = "";
+        public List<Topico> Topicos = new List<Topico>();
+        public TopicoAberto Topico;
+        public bool NovoTopico;
+
+        // ---- suporte
+        public List<Pedido> Pedidos = new List<Pedido>();
+        public PedidoAberto Pedido;
+        public bool NovoPedido;
+
+        // ---- conta e preferências
+        public PreferenciasLauncher Preferencias = new PreferenciasLauncher();
+    }
+
     public class ContaSalva
     {
         public string Email = "";

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using Debug = UnityEngine.Debug;
 using System.IO;
 using System.Text;
 using UnityEngine;

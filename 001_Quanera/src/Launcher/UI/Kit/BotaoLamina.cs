@@ -33,7 +33,7 @@ namespace Quanera.Launcher.UI.Kit
         void Pintar()
         {
             if (_img == null) return;
-            _img.sprite = Sprites.Lamina(_altura, !_ativo ? Sprites.Lame.Off : _survol ? Sprites.Lame.Hover : Sprites.Lame.Ok);
+            _img.sprite = Sprites.Lamina(_altura, !_ativo ? Sprites.Lame.BotaoDesativado : _survol ? Sprites.Lame.BotaoSurvol : Sprites.Lame.Botao);
             if (Rotulo) Rotulo.color = _ativo ? Paleta.Texto : Paleta.Texto3;
         }
 
