@@ -34,6 +34,19 @@ namespace ServidorQuanera
         /// <summary>Codes by "dispositivo:email" or "esqueci:email".</summary>
         private readonly Dictionary<string, Codigo> _codigos = new Dictionary<string, Codigo>();
 
+        /// <summary>The refresh token issued with each access token, so a session can be told from the others.</summary>
+        private readonly Dictionary<string, string> _parDoToken = new Dictionary<string, string>();
+
+        /// <summary>Revokes the account's live refresh tokens except the one issued with <paramref name="token"/>; how many.</summary>
+        public int EncerrarOutrasSessoes(ContaServidor conta, string token)
+        {
+            _parDoToken.TryGetValue(token ?? "", out var manter);
+            int n = 0;
+            foreach (var kv in _refresh)
+                if (kv.Value.Conta == conta.Id && !kv.Value.Revogado && !kv.Value.Girado && kv.Key != manter) { kv.Value.Revogado = true; n++; }
+            return n;
+        }
+
         private sealed class Refresh
         {
             public long Conta;
@@ -104,6 +117,11 @@ namespace ServidorQuanera
             return conta != null;
         }
 
+        public ContaServidor ContaDoToken(string token) => ContaDoToken(token, out _);
+
+        /// <summary>True for a valid token of the PBE session.</summary>
+        public bool TokenPbe(string token) => ContaDoToken(token, out var env) != null && env == "pbe";
+
         /// <summary>The account of a token this server signed and that has not expired, or null.</summary>
         public ContaServidor ContaDoToken(string token, out string env)
         {
@@ -132,9 +150,11 @@ namespace ServidorQuanera
             var refresh = B64(RandomNumberGenerator.GetBytes(32));
             var r = new Refresh { Conta = conta.Id, Env = env, Expira = agora + DuracaoRefresh };
             _refresh[refresh] = r;
+            var token = parte + "." + Assinar(parte);
+            _parDoToken[token] = refresh;
             return new RespostaLogin
             {
-                Ok = true, Token = parte + "." + Assinar(parte), AccountId = conta.Id.ToString(), Role = conta.Papel,
+                Ok = true, Token = token, AccountId = conta.Id.ToString(), Role = conta.Papel,
                 RefreshToken = refresh, RefreshExpiraUnix = r.Expira.ToUnixTimeSeconds(), AcessoPbe = conta.AcessoPbe,
             };
         }
@@ -273,10 +293,7 @@ namespace ServidorQuanera
             if (string.IsNullOrEmpty(senha) || senha.Length < 8) return Recusar(c, 400, "weak_password", "Password too short");
             conta.Senha = senha;
             _codigos.Remove("esqueci:" + conta.Email);
-            int revogados = 0;
-            foreach (var x in _refresh.Values)
-                if (x.Conta == conta.Id && !x.Revogado && !x.Girado) { x.Revogado = true; revogados++; }
-            return new RespostaTrocarSenha { Ok = true, SessoesEncerradas = revogados };
+            return new RespostaTrocarSenha { Ok = true, SessoesEncerradas = EncerrarOutrasSessoes(conta, null) };
         }
     }
 }

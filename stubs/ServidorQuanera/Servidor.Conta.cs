@@ -72,6 +72,7 @@ namespace ServidorQuanera
                 string atual = c.Texto("current_password") ?? "", nova = c.Texto("new_password") ?? "";
                 if (nova.Length == 0) return Recusa(c, 400, null, CodigosApi.CamposAusentes);
                 if (atual != conta.Senha) return Recusa(c, 403, CodigosApi.SenhaAtualIncorreta);
+                if (nova.Length < 8) return Recusa(c, 400, "weak_password", "Password too short");
                 conta.Senha = nova;
                 return new RespostaTrocarSenha { Ok = true, SessoesEncerradas = EncerrarOutrasSessoes(conta, c.Texto("token")) };
             });

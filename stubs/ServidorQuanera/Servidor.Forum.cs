@@ -45,7 +45,7 @@ namespace ServidorQuanera
             return t;
         }
 
-        private void Responder(TopicoForum t, long conta, string autor, string cargo, string corpo)
+        private void ResponderForum(TopicoForum t, long conta, string autor, string cargo, string corpo)
         {
             var agora = Agora();
             t.Respostas.Add(new MensagemForum
@@ -56,13 +56,16 @@ namespace ServidorQuanera
             t.Detalhe.AtualizadoEm = agora;
         }
 
+        /// <summary>Threads 1–3 are the ones the home page's news link to (Servidor.Site.cs).</summary>
         private void SemearForum()
         {
             NovoTopicoForum("news", 0, "Equipe Quanera", "admin", "Bem-vindos ao fórum de Quanera",
                 "[b]Bem-vindos![/b] Leiam as regras antes de publicar.", true, true);
-            var g = NovoTopicoForum("questions", 0, "Lume", "staff", "Guia rápido: primeiros passos",
+            var v = NovoTopicoForum("news", 0, "Lume", "staff", "Notas da versão 1.0.1",
+                "[list][*]Masmorra do Recife Afogado.[*]Pesca em grupo rende mais.[/list]");
+            ResponderForum(v, 0, "Bruma", "player", "Obrigada pelas correções!");
+            NovoTopicoForum("guides", 0, "Lume", "staff", "Guia rápido: primeiros passos",
                 "[list][*]Escolha um servidor perto de você.[*]Complete as missões da vila inicial.[/list]", true);
-            Responder(g, 0, "Bruma", "player", "A dica da vila me salvou.");
             NovoTopicoForum("questions", 0, "Bruma", "player", "Qual classe escolher?", "Estou entre [b]arqueira[/b] e [b]mago[/b].");
             NovoTopicoForum("events", 0, "Lume", "staff", "Caça ao tesouro no sábado", "Começa às 20h no servidor Brasil.");
             NovoTopicoForum("staff", 0, "Lume", "staff", "Escala dos eventos", "Sábado: caça ao tesouro. Domingo: arena.");
@@ -118,7 +121,7 @@ namespace ServidorQuanera
                 if (t.Detalhe.Fechado) return Recusa(c, 403, "thread_locked");
                 string corpo = (c.Texto("body") ?? "").Trim();
                 if (corpo.Length == 0) return Recusa(c, 400, null, CodigosApi.CamposAusentes);
-                Responder(t, id, nome, papel, corpo);
+                ResponderForum(t, id, nome, papel, corpo);
                 return new RespostaResponderForum { Ok = true, Publicado = true };
             }));
             Rota("/forum/create.php", c => ComAutor(c, (id, papel, nome) =>

@@ -1,12 +1,10 @@
 // Stand-in for the game's site API (AdressesQuanera.SiteApi "/site-api/": news, servers), the
 // release notes of each channel (AdressesQuanera.NotasJeu "/jeu/notas_CANAL.json"), the launcher's
-// manifest (AdressesQuanera.ManifesteLauncher "/launcher/CANAL.json") and the analytics endpoint
-// ("/marketing/track.php"). The content is in-memory state that tests may change.
+// manifest (AdressesQuanera.ManifesteLauncher "/launcher/CANAL.json"). The content is in-memory state that tests may change.
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
-using Newtonsoft.Json.Linq;
 using Quanera.Launcher.Atualizacao;
 using Quanera.Launcher.Rede.Contratos;
 using Quanera.Shared;
@@ -18,11 +16,10 @@ namespace ServidorQuanera
         public List<Novidade> Novidades = new List<Novidade>();
         public Dictionary<string, RespostaNotas> Notas = new Dictionary<string, RespostaNotas>();
         public List<EstadoServidor> Servidores = new List<EstadoServidor>();
-        public bool JogoAberto = true, ComprasAbertas = true;
+        /// <summary>jogo_aberto; compras_abertas is ComprasAbertas (Servidor.Loja.cs).</summary>
+        public bool JogoAberto = true;
         /// <summary>The launcher version the manifest offers, and the oldest one still accepted.</summary>
         public string VersaoLauncher = "1.0.0", VersaoMinimaLauncher = "1.0.0";
-        /// <summary>Every analytics event received, in order.</summary>
-        public readonly List<JObject> Eventos = new List<JObject>();
 
         partial void RotasSite()
         {
@@ -73,12 +70,6 @@ namespace ServidorQuanera
                 Rota("/jeu/notas_" + k + ".json", c => Notas.TryGetValue(k, out var n) ? (object)n : Recusar(c, 404, "not_found"));
                 Rota("/launcher/" + k + ".json", c => ManifesteLauncher(k));
             }
-            Rota("/marketing/track.php", c =>
-            {
-                if (string.IsNullOrEmpty(c.Texto("event"))) return Recusar(c, 400, null, "Missing fields");
-                Eventos.Add(c.Corpo);
-                return new RespostaSimples { Ok = true };
-            });
         }
 
         private static Novidade Noticia(string id, long topico, string data, string titulo, string resumo,

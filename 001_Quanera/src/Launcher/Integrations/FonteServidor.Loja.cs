@@ -21,6 +21,8 @@ namespace Quanera.Launcher.Integrations
         public static readonly int[] ValoresRecarga = { 10, 25, 50, 100, 200 };
         /// <summary>A versão dos consentimentos que o último status.php pediu.</summary>
         private string _versaoConsentimento = "";
+        /// <summary>Os ids das compras de m.Historico, na mesma ordem.</summary>
+        private List<long> _idsHistorico = new List<long>();
 
         public async void CarregarPacotes(Modelo m, Action pronto)
         {
@@ -83,8 +85,11 @@ namespace Quanera.Launcher.Integrations
             var historico = await loja.Historico();
             if (historico.Ok)
             {
-                m.Historico = historico.Dados.Itens.ConvertAll(TransacaoDe);
-                m.Historico.Sort((x, y) => y.Data.CompareTo(x.Data));
+                var itens = new List<ItemHistorico>(historico.Dados.Itens);
+                itens.Sort((x, y) => DataServidor(y.Data).CompareTo(DataServidor(x.Data)));
+                m.Historico = itens.ConvertAll(TransacaoDe);
+                // O pedido de suporte escolhe a compra pela posição em m.Historico; o servidor, pelo id.
+                _idsHistorico = itens.ConvertAll(h => h.Id ?? 0);
             }
             string falha = !carteira.Ok ? carteira.Codigo : !historico.Ok ? historico.Codigo : null;
             return await Personagens(m) ?? await Pontos(m) ?? falha;
@@ -116,16 +121,22 @@ namespace Quanera.Launcher.Integrations
         internal static Transacao TransacaoDe(ItemHistorico h)
         {
             LerRotuloPreco(h.RotuloPreco, out long cents, out string moeda);
-            DateTime.TryParse(h.Data, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var data);
             return new Transacao
             {
-                Data = data, Cents = cents, Moeda = moeda, Rotulo = h.Tipo ?? "",
+                Data = DataServidor(h.Data), Cents = cents, Moeda = moeda, Rotulo = h.Tipo ?? "",
                 Item = h.Tipo == EstadosCompra.TipoRecarga ? "Recarga da carteira"
                     : h.Tipo == EstadosCompra.TipoItens ? "Itens" : string.Format("{0} cristais", Formato.N(h.Cristais)),
                 Metodo = h.Origem == "wallet" ? "Carteira" : h.Origem == "points" ? "Pontos Quanera" : "Cartão",
                 Estado = h.Estado == EstadosCompra.Pago ? "entregue" : h.Estado == EstadosCompra.Pendente ? "pendente"
                     : h.Estado == EstadosCompra.Falhou ? "falhou" : h.Estado == EstadosCompra.Contestado ? "contestado" : h.Estado ?? "",
             };
+        }
+
+        /// <summary>As datas do servidor ("2025-01-31 18:00:00") são UTC; a ilegível vira DateTime.MinValue.</summary>
+        internal static DateTime DataServidor(string texto)
+        {
+            DateTime.TryParse(texto, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var d);
+            return d;
         }
 
         /// <summary>"R$ 1.234,56" → 123456 BRL; "€ -22,01" → -2201 EUR (o inverso de RotuloPrecoPhp).</summary>
