@@ -145,7 +145,11 @@ namespace ServidorQuanera
         private RespostaLogin Sessao(ContaServidor conta, string env)
         {
             var agora = DateTimeOffset.UtcNow;
-            var carga = JsonConvert.SerializeObject(new { account_id = conta.Id.ToString(), env, role = conta.Papel, exp = (agora + DuracaoToken).ToUnixTimeSeconds() });
+            var carga = JsonConvert.SerializeObject(new
+            {
+                account_id = conta.Id.ToString(), env, role = conta.Papel, exp = (agora + DuracaoToken).ToUnixTimeSeconds(),
+                jti = B64(RandomNumberGenerator.GetBytes(9)),
+            });
             var parte = B64(Encoding.UTF8.GetBytes(carga));
             var refresh = B64(RandomNumberGenerator.GetBytes(32));
             var r = new Refresh { Conta = conta.Id, Env = env, Expira = agora + DuracaoRefresh };

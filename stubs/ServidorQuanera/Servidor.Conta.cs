@@ -23,15 +23,15 @@ namespace ServidorQuanera
         private object ComAutor(Chamada c, Func<long, string, string, object> tratar)
         {
             var a = Autor(c);
-            return a == null ? Recusa(c, 401, CodigosApi.AuthRequerida) : tratar(a.Value.Id, a.Value.Papel, a.Value.Nome);
+            return a == null ? Recusar(c, 401, CodigosApi.AuthRequerida) : tratar(a.Value.Id, a.Value.Papel, a.Value.Nome);
         }
 
         /// <summary>The shop is Live only: a PBE token is refused with 403, unless the call also serves PBE (redeem).</summary>
         private object ComConta(Chamada c, Func<long, ContaLoja, object> tratar, bool pbe = false)
         {
             var conta = ContaDoToken(c.Texto("token"));
-            if (conta == null) return Recusa(c, 401, CodigosApi.AuthRequerida);
-            if (!pbe && TokenPbe(c.Texto("token"))) return Recusa(c, 403, CodigosApi.LojaSoLive);
+            if (conta == null) return Recusar(c, 401, CodigosApi.AuthRequerida);
+            if (!pbe && TokenPbe(c.Texto("token"))) return Recusar(c, 403, CodigosApi.LojaSoLive);
             return tratar(conta.Id, Loja(conta.Id));
         }
 
@@ -68,11 +68,11 @@ namespace ServidorQuanera
             Rota("/auth/change_password.php", c =>
             {
                 var conta = ContaDoToken(c.Texto("token"));
-                if (conta == null) return Recusa(c, 401, CodigosApi.AuthRequerida);
+                if (conta == null) return Recusar(c, 401, CodigosApi.AuthRequerida);
                 string atual = c.Texto("current_password") ?? "", nova = c.Texto("new_password") ?? "";
-                if (nova.Length == 0) return Recusa(c, 400, null, CodigosApi.CamposAusentes);
-                if (atual != conta.Senha) return Recusa(c, 403, CodigosApi.SenhaAtualIncorreta);
-                if (nova.Length < 8) return Recusa(c, 400, "weak_password", "Password too short");
+                if (nova.Length == 0) return Recusar(c, 400, null, CodigosApi.CamposAusentes);
+                if (atual != conta.Senha) return Recusar(c, 403, CodigosApi.SenhaAtualIncorreta);
+                if (nova.Length < 8) return Recusar(c, 400, "weak_password", "Password too short");
                 conta.Senha = nova;
                 return new RespostaTrocarSenha { Ok = true, SessoesEncerradas = EncerrarOutrasSessoes(conta, c.Texto("token")) };
             });

@@ -92,7 +92,7 @@ namespace ServidorQuanera
             Rota("/forum/threads.php", c => ComAutor(c, (id, papel, nome) =>
             {
                 string cat = c.Texto("category");
-                if (!Visivel(cat, papel)) return Recusa(c, 404, "category_not_found");
+                if (!Visivel(cat, papel)) return Recusar(c, 404, "category_not_found");
                 // Pinned first, then the latest activity.
                 var lista = _topicos.Where(t => t.Categoria == cat).OrderByDescending(t => t.Fixado)
                     .ThenByDescending(t => t.Detalhe.AtualizadoEm).ThenByDescending(t => t.Detalhe.Id).ToList();
@@ -110,25 +110,25 @@ namespace ServidorQuanera
             Rota("/forum/thread.php", c => ComAutor(c, (id, papel, nome) =>
             {
                 var t = _topicos.Find(x => x.Detalhe.Id == ((long?)c.Corpo["id"] ?? 0) && Visivel(x.Categoria, papel));
-                if (t == null) return Recusa(c, 404, "thread_not_found");
+                if (t == null) return Recusar(c, 404, "thread_not_found");
                 t.Detalhe.Visualizacoes++;
                 return new RespostaTopico { Ok = true, Topico = t.Detalhe, Mensagens = t.Respostas, TraducaoPedida = c.Texto("tr") };
             }));
             Rota("/forum/reply.php", c => ComAutor(c, (id, papel, nome) =>
             {
                 var t = _topicos.Find(x => x.Detalhe.Id == ((long?)c.Corpo["thread_id"] ?? 0) && Visivel(x.Categoria, papel));
-                if (t == null) return Recusa(c, 404, "thread_not_found");
-                if (t.Detalhe.Fechado) return Recusa(c, 403, "thread_locked");
+                if (t == null) return Recusar(c, 404, "thread_not_found");
+                if (t.Detalhe.Fechado) return Recusar(c, 403, "thread_locked");
                 string corpo = (c.Texto("body") ?? "").Trim();
-                if (corpo.Length == 0) return Recusa(c, 400, null, CodigosApi.CamposAusentes);
+                if (corpo.Length == 0) return Recusar(c, 400, null, CodigosApi.CamposAusentes);
                 ResponderForum(t, id, nome, papel, corpo);
                 return new RespostaResponderForum { Ok = true, Publicado = true };
             }));
             Rota("/forum/create.php", c => ComAutor(c, (id, papel, nome) =>
             {
                 string cat = c.Texto("category"), titulo = (c.Texto("title") ?? "").Trim(), corpo = (c.Texto("body") ?? "").Trim();
-                if (!Visivel(cat, papel)) return Recusa(c, 404, "category_not_found");
-                if (titulo.Length == 0 || corpo.Length == 0) return Recusa(c, 400, null, CodigosApi.CamposAusentes);
+                if (!Visivel(cat, papel)) return Recusar(c, 404, "category_not_found");
+                if (titulo.Length == 0 || corpo.Length == 0) return Recusar(c, 400, null, CodigosApi.CamposAusentes);
                 return new RespostaCriarTopico { Ok = true, TopicoId = NovoTopicoForum(cat, id, nome, papel, titulo, corpo).Detalhe.Id };
             }));
         }

@@ -88,12 +88,6 @@ namespace ServidorQuanera
         private static string Agora() => Data(DateTime.UtcNow);
         private static string Data(DateTime d) => d.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
-        private static object Recusa(Chamada c, int status, string codigo, string mensagem = null)
-        {
-            c.Status = status;
-            return new RespostaSimples { Ok = false, Codigo = codigo, Mensagem = mensagem };
-        }
-
         private static long Preco(long brl, long eur, string moeda) => moeda == "EUR" ? eur : brl;
         private static long Imposto(long total, string moeda) => moeda == "EUR" ? total - total * 100 / 120 : 0;
         private static bool MoedaValida(string moeda) => moeda == "BRL" || moeda == "EUR";
@@ -120,8 +114,8 @@ namespace ServidorQuanera
         {
             var k = c.Corpo["consent"] as JObject;
             if (k == null || !(bool)(k["terms"] ?? false) || !(bool)(k["waiver"] ?? false))
-                return Recusa(c, 400, CodigosApi.ConsentimentoExigido);
-            if ((string)k["version"] != VersaoConsentimento) return Recusa(c, 409, CodigosApi.ConsentimentoDesatualizado);
+                return Recusar(c, 400, CodigosApi.ConsentimentoExigido);
+            if ((string)k["version"] != VersaoConsentimento) return Recusar(c, 409, CodigosApi.ConsentimentoDesatualizado);
             return null;
         }
 
@@ -149,7 +143,7 @@ namespace ServidorQuanera
             Rota("/shop/packs.php", c =>
             {
                 string moeda = (c.Texto("currency") ?? "").ToUpperInvariant();
-                if (!MoedaValida(moeda)) return Recusa(c, 400, CodigosApi.PaisDesconhecido);
+                if (!MoedaValida(moeda)) return Recusar(c, 400, CodigosApi.PaisDesconhecido);
                 return new RespostaPacotes
                 {
                     Ok = true, Moeda = moeda, Pais = Pais(moeda), TaxaIva = moeda == "EUR" ? 0.2 : 0,
@@ -159,7 +153,7 @@ namespace ServidorQuanera
             Rota("/shop/items.php", c =>
             {
                 string moeda = (c.Texto("currency") ?? "").ToUpperInvariant();
-                if (!MoedaValida(moeda)) return Recusa(c, 400, CodigosApi.PaisDesconhecido);
+                if (!MoedaValida(moeda)) return Recusar(c, 400, CodigosApi.PaisDesconhecido);
                 return new RespostaItensLoja
                 {
                     Ok = true, Aberta = ComprasAbertas, Moeda = moeda, Pais = Pais(moeda),
@@ -203,7 +197,7 @@ namespace ServidorQuanera
             {
                 string codigo = (c.Texto("code") ?? "").Trim().ToUpperInvariant();
                 if (!CodigosPromo.TryGetValue(codigo, out long pontos) || !l.Resgatados.Add(codigo))
-                    return Recusa(c, 400, null, CodigosApi.CodigoInvalido);
+                    return Recusar(c, 400, null, CodigosApi.CodigoInvalido);
                 l.Pontos += pontos;
                 return new RespostaResgate { Ok = true, Tipo = "points", Criador = "quanera", Reino = c.Texto("realm_id") };
             }, true));
@@ -217,25 +211,25 @@ namespace ServidorQuanera
 
         private object Checkout(Chamada c, long id, ContaLoja l)
         {
-            if (!ComprasAbertas) return Recusa(c, 403, CodigosApi.ServicoIndisponivel);
+            if (!ComprasAbertas) return Recusar(c, 403, CodigosApi.ServicoIndisponivel);
             string tipo = c.Texto("kind"), moeda = (c.Texto("currency") ?? "").ToUpperInvariant();
-            if (!MoedaValida(moeda)) return Recusa(c, 400, CodigosApi.PaisDesconhecido);
+            if (!MoedaValida(moeda)) return Recusar(c, 400, CodigosApi.PaisDesconhecido);
             long total, cristais = 0, bonus = 0, personagem = (long?)c.Corpo["character_id"] ?? 0;
             string codigo = "";
             if (tipo == EstadosCompra.TipoRecarga)
             {
                 total = ((long?)c.Corpo["amount"] ?? 0) * 100;
-                if (total <= 0) return Recusa(c, 400, null, CodigosApi.CamposAusentes);
+                if (total <= 0) return Recusar(c, 400, null, CodigosApi.CamposAusentes);
                 personagem = 0;
             }
             else
             {
                 if (Consentimento(c) is object recusa) return recusa;
-                if (!l.Personagens.Exists(p => p.Id == personagem)) return Recusa(c, 403, CodigosApi.PersonagemDeOutraConta);
+                if (!l.Personagens.Exists(p => p.Id == personagem)) return Recusar(c, 403, CodigosApi.PersonagemDeOutraConta);
                 if (tipo == EstadosCompra.TipoCristais)
                 {
                     int i = Array.FindIndex(Pacotes, t => t.Code == c.Texto("pack_code"));
-                    if (i < 0) return Recusa(c, 400, null, CodigosApi.CamposAusentes);
+                    if (i < 0) return Recusar(c, 400, null, CodigosApi.CamposAusentes);
                     var p = Pacote(i, moeda);
                     (total, cristais, bonus, codigo) = (p.TotalCentavos, p.Cristais, p.Bonus, p.Codigo);
                 }
@@ -243,10 +237,10 @@ namespace ServidorQuanera
                 {
                     long precoId = (long?)c.Corpo["preco_id"] ?? 0;
                     var lote = Itens.SelectMany(t => t.Lotes.Select(x => (t.Id, x))).FirstOrDefault(t => t.x.PrecoId == precoId);
-                    if (lote.Id == null) return Recusa(c, 400, null, CodigosApi.CamposAusentes);
+                    if (lote.Id == null) return Recusar(c, 400, null, CodigosApi.CamposAusentes);
                     (total, codigo) = (Preco(lote.x.Brl, lote.x.Eur, moeda), lote.Id);
                 }
-                else return Recusa(c, 400, null, CodigosApi.CamposAusentes);
+                else return Recusar(c, 400, null, CodigosApi.CamposAusentes);
             }
             long desconto = tipo == EstadosCompra.TipoRecarga ? 0 : Desconto(c, l, total);
             l.Pontos -= desconto;
@@ -265,17 +259,17 @@ namespace ServidorQuanera
         /// <summary>Pays a crystal pack from the wallet: points first (if asked), the rest from the balance or refused.</summary>
         private object Gastar(Chamada c, long id, ContaLoja l)
         {
-            if (!ComprasAbertas) return Recusa(c, 403, CodigosApi.ServicoIndisponivel);
+            if (!ComprasAbertas) return Recusar(c, 403, CodigosApi.ServicoIndisponivel);
             if (Consentimento(c) is object recusa) return recusa;
             string moeda = (c.Texto("currency") ?? "").ToUpperInvariant();
             int i = Array.FindIndex(Pacotes, t => t.Code == c.Texto("pack_code"));
-            if (i < 0 || !MoedaValida(moeda)) return Recusa(c, 400, null, CodigosApi.CamposAusentes);
+            if (i < 0 || !MoedaValida(moeda)) return Recusar(c, 400, null, CodigosApi.CamposAusentes);
             long personagem = (long?)c.Corpo["character_id"] ?? 0;
-            if (!l.Personagens.Exists(p => p.Id == personagem)) return Recusa(c, 403, CodigosApi.PersonagemDeOutraConta);
+            if (!l.Personagens.Exists(p => p.Id == personagem)) return Recusar(c, 403, CodigosApi.PersonagemDeOutraConta);
             var p = Pacote(i, moeda);
             long desconto = Desconto(c, l, p.TotalCentavos), resto = p.TotalCentavos - desconto;
             // Only the wallet of the account's own currency pays.
-            if (resto > 0 && (moeda != l.Moeda || l.CarteiraCents < resto)) return Recusa(c, 402, CodigosApi.SaldoInsuficiente);
+            if (resto > 0 && (moeda != l.Moeda || l.CarteiraCents < resto)) return Recusar(c, 402, CodigosApi.SaldoInsuficiente);
             l.Pontos -= desconto;
             var compra = NovaCompra(id, EstadosCompra.TipoCristais, resto == 0 ? "points" : "wallet", moeda, resto, personagem);
             (compra.Cristais, compra.Bonus, compra.CodigoPacote) = (p.Cristais, p.Bonus, p.Codigo);

@@ -63,7 +63,7 @@ namespace ServidorQuanera
             Rota("/support/ticket.php", c => ComAutor(c, (id, papel, nome) =>
             {
                 var p = PedidoDa(c, id);
-                if (p == null) return Recusa(c, 404, "ticket_not_found");
+                if (p == null) return Recusar(c, 404, "ticket_not_found");
                 return new RespostaPedido { Ok = true, Pedido = p.Detalhe, Mensagens = p.Mensagens };
             }));
             Rota("/support/create.php", c => ComAutor(c, (id, papel, nome) =>
@@ -71,24 +71,24 @@ namespace ServidorQuanera
                 string categoria = c.Texto("category"), mensagem = (c.Texto("message") ?? "").Trim();
                 long personagem = (long?)c.Corpo["character_id"] ?? 0, compra = (long?)c.Corpo["purchase_id"] ?? 0;
                 if (Array.IndexOf(CategoriasSuporte.Todas, categoria) < 0 || !MensagemValida(mensagem))
-                    return Recusa(c, 400, null, CodigosApi.CamposAusentes);
+                    return Recusar(c, 400, null, CodigosApi.CamposAusentes);
                 if (personagem != 0 && !Loja(id).Personagens.Exists(x => x.Id == personagem))
-                    return Recusa(c, 403, CodigosApi.PersonagemDeOutraConta);
-                if (compra != 0 && !_compras.Exists(x => x.Id == compra && x.ContaId == id)) return Recusa(c, 404, "purchase_not_found");
+                    return Recusar(c, 403, CodigosApi.PersonagemDeOutraConta);
+                if (compra != 0 && !_compras.Exists(x => x.Id == compra && x.ContaId == id)) return Recusar(c, 404, "purchase_not_found");
                 var meus = _pedidos.Where(p => p.Detalhe.ContaId == id).ToList();
                 if (meus.Count(p => p.Detalhe.Estado != CategoriasSuporte.EstadoFechado) >= MaximoAbertos)
-                    return Recusa(c, 429, CodigosApi.MuitosPedidosAbertos);
+                    return Recusar(c, 429, CodigosApi.MuitosPedidosAbertos);
                 if (meus.Count(p => p.Detalhe.CriadoEm.StartsWith(Agora().Substring(0, 10))) >= MaximoPorDia)
-                    return Recusa(c, 429, CodigosApi.MuitosPedidosHoje);
+                    return Recusar(c, 429, CodigosApi.MuitosPedidosHoje);
                 return new RespostaCriarPedido { Ok = true, PedidoId = NovoPedido(id, categoria, personagem, compra, mensagem, DateTime.UtcNow).Detalhe.Id };
             }));
             Rota("/support/reply.php", c => ComAutor(c, (id, papel, nome) =>
             {
                 var p = PedidoDa(c, id);
                 string mensagem = (c.Texto("message") ?? "").Trim();
-                if (p == null) return Recusa(c, 404, "ticket_not_found");
-                if (p.Detalhe.Estado == CategoriasSuporte.EstadoFechado) return Recusa(c, 409, CodigosApi.PedidoFechado);
-                if (!MensagemValida(mensagem)) return Recusa(c, 400, null, CodigosApi.CamposAusentes);
+                if (p == null) return Recusar(c, 404, "ticket_not_found");
+                if (p.Detalhe.Estado == CategoriasSuporte.EstadoFechado) return Recusar(c, 409, CodigosApi.PedidoFechado);
+                if (!MensagemValida(mensagem)) return Recusar(c, 400, null, CodigosApi.CamposAusentes);
                 p.Detalhe.AtualizadoEm = Agora();
                 p.Mensagens.Add(new MensagemSuporte { Corpo = mensagem, CriadoEm = p.Detalhe.AtualizadoEm, ContaId = id });
                 p.Detalhe.Estado = CategoriasSuporte.EstadoAguardandoEquipe;
@@ -97,8 +97,8 @@ namespace ServidorQuanera
             Rota("/support/close.php", c => ComAutor(c, (id, papel, nome) =>
             {
                 var p = PedidoDa(c, id);
-                if (p == null) return Recusa(c, 404, "ticket_not_found");
-                if (p.Detalhe.Estado == CategoriasSuporte.EstadoFechado) return Recusa(c, 409, CodigosApi.PedidoFechado);
+                if (p == null) return Recusar(c, 404, "ticket_not_found");
+                if (p.Detalhe.Estado == CategoriasSuporte.EstadoFechado) return Recusar(c, 409, CodigosApi.PedidoFechado);
                 p.Detalhe.Estado = CategoriasSuporte.EstadoFechado;
                 p.Detalhe.AtualizadoEm = p.Detalhe.FechadoEm = Agora();
                 return new RespostaEstadoPedido { Ok = true, Estado = p.Detalhe.Estado };

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using UnityEngine;
+using Quanera.Launcher.Atualizacao;
 using Quanera.Launcher.Nucleo;
 using Quanera.Launcher.Rede;
 
@@ -30,7 +31,7 @@ namespace Quanera.Launcher.Integrations
 
         public static FonteServidor Criar(Uri servidor, string pasta)
         {
-            return new FonteServidor(new TransporteHttp(servidor), pasta);
+            return new FonteServidor(new TransporteHttp(servidor), pasta) { Arquivos = new FonteArquivosHttp(null, servidor) };
         }
 
         /// <summary>O valor de --servidor, se for uma URL http(s) absoluta; senão null (as URLs seguem como escritas).</summary>

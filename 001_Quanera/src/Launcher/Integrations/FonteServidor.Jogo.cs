@@ -1,14 +1,268 @@
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Quanera.Launcher.Atualizacao;
+using Quanera.Launcher.Contas;
 using Quanera.Launcher.Nucleo;
+using Quanera.Launcher.Rede;
+using Quanera.Shared;
+using ContaSalva = Quanera.Launcher.Nucleo.ContaSalva;
+using Debug = UnityEngine.Debug;
 
 namespace Quanera.Launcher.Integrations
 {
+    /// <summary>
+    /// O jogo: instala, atualiza e verifica pelo AtualizadorCliente (o manifesto do canal da conta, na pasta e sob o
+    /// limite das preferências), pausa pelo PortaoPausa, joga pelo LancadorJogo, troca a pasta e desinstala pela
+    /// GestaoInstalacao. O andamento chega ao Modelo na thread da tela.
+    /// </summary>
     public partial class FonteServidor
     {
-        public void AtualizarJogo(Modelo m, bool verificarTudo) { }
-        public void PausarJogo(Modelo m, bool pausar) { }
-        public void Jogar(Modelo m, Action<string> fim) { fim?.Invoke(""); }
-        public void EscolherPastaJogo(Modelo m, Action<string> fim) { fim?.Invoke(""); }
-        public void DesinstalarJogo(Modelo m, Action<string> fim) { fim?.Invoke(""); }
+        /// <summary>De onde vêm o manifesto e os arquivos do jogo; o Bootstrap a aponta para --servidor.</summary>
+        public IFonteArquivos Arquivos = new FonteArquivosHttp();
+        public readonly LancadorJogo Lancador = new LancadorJogo();
+        private readonly LimitadorDebito _limitador = new LimitadorDebito();
+        private PortaoPausa _portao;
+        private CancellationTokenSource _cancelar;
+        /// <summary>A atualização em curso (também pausada); null quando nenhuma.</summary>
+        private Task _atualizacao;
+        private EstadoJogo _antesDaPausa = EstadoJogo.Baixando;
+        private bool _inicioVisto;
+        /// <summary>O valor de IniciarComWindows que a entrada do Windows já segue; null enquanto não se sabe.</summary>
+        private bool? _comWindows;
+
+        private static string Canal(Modelo m) =>
+            m.ContaAtiva != null && m.ContaAtiva.Pbe ? AdressesQuanera.CanalPbe : AdressesQuanera.CanalLive;
+
+        private static bool Instalado(Modelo m) =>
+            EstadoInstalacao.Ler(CaminhosInstalacao.RaizCompleta(m.Preferencias.PastaInstalacao)).Versao.Length > 0;
+
+        private bool JogoDaConta(ContaSalva c) =>
+            c != null && (Lancador.JogoAberto(GerenciadorContas.Chave(c.Email, false)) || Lancador.JogoAberto(GerenciadorContas.Chave(c.Email, true)));
+
+        /// <summary>Cada conta lembrada (e a ativa) diz se tem um jogo aberto.</summary>
+        private void MarcarJogos(Modelo m)
+        {
+            foreach (var c in m.Contas) c.JogoAberto = JogoDaConta(c);
+            if (m.ContaAtiva != null) m.ContaAtiva.JogoAberto = JogoDaConta(m.ContaAtiva);
+        }
+
+        /// <summary>Sem atualização nem jogo em curso, o botão mostra o que a pasta tem: Pronto ou Instalar.</summary>
+        private void EstadoDaPasta(Modelo m)
+        {
+            if (_atualizacao != null || m.EstadoJogo == EstadoJogo.Fechado || m.EstadoJogo == EstadoJogo.Jogando) return;
+            m.EstadoJogo = Instalado(m) ? EstadoJogo.Pronto : EstadoJogo.Instalar;
+            m.Progresso = 0;
+            m.DetalheProgresso = "";
+        }
+
+        /// <summary>
+        /// No fim de CarregarInicio: o jogo aberto da conta, ou o que a pasta tem; na primeira vez, com a preferência
+        /// ligada, o jogo instalado se atualiza sozinho.
+        /// </summary>
+        private void EstadoDoJogo(Modelo m)
+        {
+            MarcarJogos(m);
+            if (_comWindows == null) _comWindows = m.Preferencias.IniciarComWindows;
+            if (m.EstadoJogo == EstadoJogo.Fechado || _atualizacao != null) return;
+            bool primeira = !_inicioVisto;
+            _inicioVisto = true;
+            if (m.ContaAtiva != null && m.ContaAtiva.JogoAberto) m.EstadoJogo = EstadoJogo.Jogando;
+            else if (m.EstadoJogo == EstadoJogo.Jogando) m.EstadoJogo = EstadoJogo.Pronto;
+            if (m.EstadoJogo == EstadoJogo.Jogando || m.EstadoJogo == EstadoJogo.Erro) return;
+            if (primeira && m.Preferencias.AtualizarAutomaticamente && Instalado(m)) AtualizarJogo(m, false);
+            else EstadoDaPasta(m);
+        }
+
+        /// <summary>Depois de salvar: o limite vale já para o download em curso; a entrada do Windows segue a escolha.</summary>
+        private void PreferenciasDoJogo(PreferenciasLauncher p)
+        {
+            if (_limitador.BytesPorSegundo != p.LimiteBytesPorSegundo) _limitador.BytesPorSegundo = p.LimiteBytesPorSegundo;
+            if (_comWindows == p.IniciarComWindows) return;
+            _comWindows = p.IniciarComWindows;
+            string executavel = null;
+            try { executavel = Process.GetCurrentProcess().MainModule?.FileName; } catch (Exception) { }
+            if (!GestaoInstalacao.IniciarComWindows(p.IniciarComWindows, executavel))
+                Debug.LogWarning("[Launcher] iniciar com o Windows não está disponível neste sistema.");
+        }
+
+        // ---- instalar, atualizar, verificar e pausar
+
+        public void AtualizarJogo(Modelo m, bool verificarTudo)
+        {
+            if (_atualizacao != null || m.EstadoJogo == EstadoJogo.Fechado || m.EstadoJogo == EstadoJogo.Jogando) return;
+            var t = Atualizar(m, verificarTudo);
+            if (!t.IsCompleted) _atualizacao = t;
+        }
+
+        private async Task Atualizar(Modelo m, bool verificarTudo)
+        {
+            var tela = SynchronizationContext.Current;
+            _portao = new PortaoPausa();
+            _cancelar = new CancellationTokenSource();
+            _limitador.BytesPorSegundo = m.Preferencias.LimiteBytesPorSegundo;
+            m.EstadoJogo = verificarTudo ? EstadoJogo.Verificando : EstadoJogo.Baixando;
+            m.Progresso = 0;
+            m.DetalheProgresso = "";
+            ResultadoAtualizacao r;
+            try
+            {
+                var a = new AtualizadorCliente(Arquivos, m.Preferencias.PastaInstalacao, AdressesQuanera.ManifesteJeu(Canal(m)), _limitador, _portao);
+                r = await a.Executar(verificarTudo, p =>
+                {
+                    if (tela == null) Mostrar(m, p);
+                    else tela.Post(_ => Mostrar(m, p), null);
+                }, _cancelar.Token);
+            }
+            catch (Exception e) when (e is ArgumentException || e is IOException || e is NotSupportedException)
+            {
+                r = new ResultadoAtualizacao { Codigo = AtualizadorCliente.CodigoDisco, Mensagem = "Erro no disco: " + e.Message };
+            }
+            finally
+            {
+                _atualizacao = null;
+            }
+            if (r.Ok)
+            {
+                m.EstadoJogo = EstadoJogo.Pronto;
+                m.Progresso = 100;
+                m.DetalheProgresso = "";
+                Aviso(m, r.Mensagem);
+            }
+            else if (r.Codigo == AtualizadorCliente.CodigoCancelado) EstadoDaPasta(m);
+            else
+            {
+                m.EstadoJogo = EstadoJogo.Erro;
+                m.DetalheProgresso = r.Mensagem;
+            }
+            m.Notificar();
+        }
+
+        /// <summary>Uma cópia do andamento no Modelo; o fim chega com o resultado.</summary>
+        private void Mostrar(Modelo m, ProgressoAtualizacao p)
+        {
+            switch (p.Fase)
+            {
+                case FaseAtualizacao.LendoManifeste:
+                case FaseAtualizacao.Verificando:
+                    _antesDaPausa = EstadoJogo.Verificando;
+                    m.DetalheProgresso = L.F("{0} de {1} arquivos verificados", Formato.N(p.ArquivosVerificados), Formato.N(p.ArquivosTotal));
+                    break;
+                case FaseAtualizacao.Baixando:
+                case FaseAtualizacao.Aplicando:
+                    _antesDaPausa = EstadoJogo.Baixando;
+                    m.DetalheProgresso = L.F("Baixando Quanera {0} ({1} de {2} KB)", p.VersaoAlvo,
+                        Formato.N(p.BytesBaixados / 1024), Formato.N(p.BytesParaBaixar / 1024));
+                    break;
+                default:
+                    return;
+            }
+            m.EstadoJogo = _portao.Pausado ? EstadoJogo.Pausado : _antesDaPausa;
+            m.Progresso = (float)(p.Fracao * 100);
+            m.Notificar();
+        }
+
+        public void PausarJogo(Modelo m, bool pausar)
+        {
+            if (_atualizacao == null) return;
+            if (pausar && (m.EstadoJogo == EstadoJogo.Baixando || m.EstadoJogo == EstadoJogo.Verificando))
+            {
+                _antesDaPausa = m.EstadoJogo;
+                _portao.Pausar();
+                m.EstadoJogo = EstadoJogo.Pausado;
+            }
+            else if (!pausar && m.EstadoJogo == EstadoJogo.Pausado)
+            {
+                _portao.Retomar();
+                m.EstadoJogo = _antesDaPausa;
+            }
+        }
+
+        // ---- jogar
+
+        /// <summary>
+        /// O ticket e o processo do jogo pelo LancadorJogo, no servidor escolhido e com a sessão do canal da conta;
+        /// enquanto o processo roda, Jogando e a conta com JogoAberto.
+        /// </summary>
+        public async void Jogar(Modelo m, Action<string> fim)
+        {
+            var conta = m.ContaAtiva;
+            if (conta == null) { fim?.Invoke(CodigosApi.SemSessao); return; }
+            var escolhido = m.ListaServidores.Find(x => x.Id == m.ServidorId);
+            if (escolhido != null && escolhido.Fora) { fim?.Invoke(CodigosApi.ServicoIndisponivel); return; }
+            var s = await Sessao(m);
+            if (!s.Ok) { fim?.Invoke(s.Codigo); return; }
+            ManifesteFormat1 manifeste = null;
+            try
+            {
+                manifeste = JsonConvert.DeserializeObject<ManifesteFormat1>(await Arquivos.LerTexto(AdressesQuanera.ManifesteJeu(Canal(m)), default));
+            }
+            catch (Exception e) when (e is HttpRequestException || e is IOException || e is OperationCanceledException) { fim?.Invoke(CodigosApi.SemConexao); return; }
+            catch (JsonException) { }
+            if (!ValidadorManifeste.Validar(manifeste, "", AdressesQuanera.Telechargements, out var codigo, out _)) { fim?.Invoke(codigo); return; }
+            string executavel = CaminhosInstalacao.Resolver(CaminhosInstalacao.RaizCompleta(m.Preferencias.PastaInstalacao), manifeste.Executavel);
+            var r = Lancador.Lancar(s.Dados, ServidoresJogo.PorId(m.ServidorId), m.Idioma, executavel);
+            if (!r.Ok) { fim?.Invoke(r.Codigo); return; }
+            m.EstadoJogo = EstadoJogo.Jogando;
+            m.DetalheProgresso = "";
+            MarcarJogos(m);
+            fim?.Invoke("");
+            AoJogar(m.Preferencias.AcaoAoJogar);
+            while (Lancador.JogoAberto(r.Dados.ChaveConta)) await Task.Delay(500);
+            MarcarJogos(m);
+            if (m.EstadoJogo == EstadoJogo.Jogando && !(m.ContaAtiva != null && m.ContaAtiva.JogoAberto)) m.EstadoJogo = EstadoJogo.Pronto;
+            m.Notificar();
+        }
+
+        [DllImport("user32.dll")] private static extern IntPtr GetActiveWindow();
+        [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr janela, int modo);
+
+        /// <summary>O que as preferências pedem ao launcher quando o jogo abre.</summary>
+        private static void AoJogar(AcaoAoJogar acao)
+        {
+            if (acao == AcaoAoJogar.Fechar) UnityEngine.Application.Quit();
+            else if (acao != AcaoAoJogar.Minimizar) return;
+            else if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) ShowWindow(GetActiveWindow(), 6); // SW_MINIMIZE
+            else Debug.Log("[Launcher] minimizar não está disponível neste sistema.");
+        }
+
+        // ---- pasta e desinstalação
+
+        /// <summary>fim(null): nada escolhido (fora do Windows não há diálogo); "": a pasta mudou; senão a mensagem.</summary>
+        public async void EscolherPastaJogo(Modelo m, Action<string> fim)
+        {
+            if (_atualizacao != null || Lancador.JanelasAbertas > 0) { fim?.Invoke("Feche o jogo e espere a atualização antes de trocar a pasta."); return; }
+            string pasta = await GestaoInstalacao.EscolherPasta(m.Preferencias.PastaInstalacao);
+            if (pasta == null) { fim?.Invoke(null); return; }
+            string erro = GestaoInstalacao.ValidarPasta(pasta);
+            if (erro == null)
+            {
+                m.Preferencias.PastaInstalacao = pasta;
+                EstadoDaPasta(m);
+            }
+            fim?.Invoke(erro ?? "");
+        }
+
+        /// <summary>Só o que o manifesto instalou sai da pasta; uma atualização em curso para antes.</summary>
+        public async void DesinstalarJogo(Modelo m, Action<string> fim)
+        {
+            if (Lancador.JanelasAbertas > 0) { fim?.Invoke(CodigosApi.JogoJaAberto); return; }
+            var t = _atualizacao;
+            if (t != null)
+            {
+                _cancelar.Cancel();
+                await t;
+            }
+            string pasta = m.Preferencias.PastaInstalacao;
+            int falhas = 0;
+            await Task.Run(() => GestaoInstalacao.Desinstalar(pasta, out falhas));
+            EstadoDaPasta(m);
+            fim?.Invoke(falhas > 0 ? AtualizadorCliente.CodigoDisco : "");
+        }
     }
 }

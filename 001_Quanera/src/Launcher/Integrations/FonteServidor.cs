@@ -334,6 +334,7 @@ namespace Quanera.Launcher.Integrations
             if (string.IsNullOrEmpty(m.ServidorId)) m.ServidorId = m.Preferencias.Servidor;
             if (!m.JogoAberto) m.EstadoJogo = EstadoJogo.Fechado;
             else if (m.EstadoJogo == EstadoJogo.Fechado) m.EstadoJogo = EstadoJogo.Instalar;
+            EstadoDoJogo(m);
             pronto?.Invoke();
         }
 
@@ -389,6 +390,7 @@ namespace Quanera.Launcher.Integrations
                     _prefs.Atual, ApiQuanera.Configuracao);
             m.Preferencias = _prefs.Atual;
             if (!_prefs.Salvar()) Debug.LogWarning("[Launcher] preferências não salvas.");
+            PreferenciasDoJogo(_prefs.Atual);
         }
 
         public void Marcar(string evento, string ecran = null, string rede = null) { _servicos.Marcar(evento, ecran, rede); }
