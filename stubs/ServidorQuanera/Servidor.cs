@@ -95,6 +95,7 @@ namespace ServidorQuanera
             catch (Exception e) { c.Status = 500; resposta = new { ok = false, code = "server_error", message = e.Message }; }
             try
             {
+                Faixa(ctx.Request, ctx.Response, c);
                 byte[] dados = c.Bytes ?? Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(resposta));
                 ctx.Response.StatusCode = c.Status;
                 if (c.Bytes == null) ctx.Response.ContentType = "application/json; charset=utf-8";

@@ -20,6 +20,7 @@ namespace Quanera.Launcher.Integrations
 
         public async void CarregarConta(Modelo m, Action pronto)
         {
+            var conta = m.ContaAtiva;
             var s = await Sessao(m);
             string falha = s.Ok ? null : s.Codigo;
             if (s.Ok)
@@ -28,7 +29,8 @@ namespace Quanera.Launcher.Integrations
                 var loja = await SincronizarLoja(m);
                 falha = await PreencherPedidos(m) ?? (loja == CodigosApi.LojaSoLive ? null : loja);
             }
-            if (falha != null) m.Erro = Controlador.Mensagem(falha);
+            // A conta pode ter saído enquanto carregava: o erro não vai para outra tela.
+            if (falha != null && m.ContaAtiva == conta) m.Erro = Controlador.Mensagem(falha);
             pronto?.Invoke();
         }
 
@@ -36,13 +38,7 @@ namespace Quanera.Launcher.Integrations
         {
             var s = await Sessao(m);
             if (!s.Ok) { fim?.Invoke(s.Codigo); return; }
-            var corpo = new Dictionary<string, object>
-            {
-                ["token"] = s.Dados.Token, ["current_password"] = atual ?? "", ["new_password"] = nova ?? "",
-            };
-            // Trocar tem efeito: só se reenvia num 503.
-            var r = await _servicos.Api.Post<RespostaTrocarSenha>((s.Dados.Pbe ? AdressesQuanera.AuthPbe : AdressesQuanera.AuthLive)
-                + "change_password.php", corpo, Reessai.Somente503, default);
+            var r = await _servicos.Auth.TrocarSenha(s.Dados, atual, nova);
             fim?.Invoke(r.Ok ? "" : r.Codigo);
         }
 

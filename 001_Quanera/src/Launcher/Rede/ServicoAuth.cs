@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Quanera.Launcher.Contas;
 using Quanera.Launcher.Rede.Contratos;
 using Quanera.Shared;
 
@@ -77,6 +78,16 @@ namespace Quanera.Launcher.Rede
             var corpo = Credenciais(email, senha);
             corpo["code"] = (codigo ?? "").Trim();
             return _c.Api.Post<RespostaTrocarSenha>(AdressesQuanera.AuthLive + "reset.php", corpo, Reessai.Somente503, ct);
+        }
+
+        /// <summary>Troca a senha da conta da sessão; trocar tem efeito, por isso só se reenvia num 503.</summary>
+        public Task<Resultado<RespostaTrocarSenha>> TrocarSenha(SessaoAberta s, string atual, string nova, CancellationToken ct = default)
+        {
+            var corpo = new Dictionary<string, object>
+            {
+                ["token"] = s.Token, ["current_password"] = atual ?? "", ["new_password"] = nova ?? "",
+            };
+            return _c.Api.Post<RespostaTrocarSenha>(Base(s.Pbe) + "change_password.php", corpo, Reessai.Somente503, ct);
         }
     }
 
