@@ -78,8 +78,9 @@ namespace Quanera.Testes
             Esperar(() => c.M.EstadoJogo == EstadoJogo.Baixando && c.M.Progresso > 0);
             c.BotaoJogar();
             Assert.Equal(EstadoJogo.Pausado, c.M.EstadoJogo);
-            Player.Rodar(0.3);
-            float parado = c.M.Progresso;
+            // What was already on its way when the pause came still lands: wait until the bar stands still.
+            float parado;
+            do { parado = c.M.Progresso; Player.Rodar(0.3); } while (parado != c.M.Progresso);
             Player.Rodar(0.6);
             Assert.Equal((EstadoJogo.Pausado, parado), (c.M.EstadoJogo, c.M.Progresso));
             Assert.True(parado < 100);

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -212,23 +211,10 @@ namespace Quanera.Launcher.Integrations
             m.DetalheProgresso = "";
             MarcarJogos(m);
             fim?.Invoke("");
-            AoJogar(m.Preferencias.AcaoAoJogar);
             while (Lancador.JogoAberto(r.Dados.ChaveConta)) await Task.Delay(500);
             MarcarJogos(m);
             if (m.EstadoJogo == EstadoJogo.Jogando && !(m.ContaAtiva != null && m.ContaAtiva.JogoAberto)) m.EstadoJogo = EstadoJogo.Pronto;
             m.Notificar();
-        }
-
-        [DllImport("user32.dll")] private static extern IntPtr GetActiveWindow();
-        [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr janela, int modo);
-
-        /// <summary>O que as preferências pedem ao launcher quando o jogo abre.</summary>
-        private static void AoJogar(AcaoAoJogar acao)
-        {
-            if (acao == AcaoAoJogar.Fechar) UnityEngine.Application.Quit();
-            else if (acao != AcaoAoJogar.Minimizar) return;
-            else if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) ShowWindow(GetActiveWindow(), 6); // SW_MINIMIZE
-            else Debug.Log("[Launcher] minimizar não está disponível neste sistema.");
         }
 
         // ---- pasta e desinstalação

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Quanera.Launcher.Atualizacao;
+using Quanera.Launcher.Contas;
 using Quanera.Launcher.Rede;
 using Quanera.Shared;
 
@@ -107,8 +108,11 @@ namespace Quanera.Launcher.Nucleo
             Fonte.Jogar(M, erro =>
             {
                 M.Ocupado = false;
-                if (!string.IsNullOrEmpty(erro)) { M.Erro = MensagemInicio(erro); Toast(M.Erro); }
-                else M.Notificar();
+                if (!string.IsNullOrEmpty(erro)) { M.Erro = MensagemInicio(erro); Toast(M.Erro); return; }
+                M.Notificar();
+                // O que as preferências pedem ao launcher quando o jogo abre.
+                if (M.Preferencias.AcaoAoJogar == AcaoAoJogar.Fechar) Fechar();
+                else if (M.Preferencias.AcaoAoJogar == AcaoAoJogar.Minimizar) Minimizar();
             });
         }
 
