@@ -11,7 +11,6 @@ using System.Reflection;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.Networking;
 using Object = UnityEngine.Object;
 using Debug = UnityEngine.Debug;
 
@@ -41,22 +40,20 @@ namespace UnityStandIn
         /// <summary>The last URL given to Application.OpenURL.</summary>
         public static string UltimaUrl { get; internal set; }
         /// <summary>Frames run since the last Reiniciar.</summary>
-        public static long Quadros { get; private set; }
+        internal static long Quadros { get; private set; }
         /// <summary>Exceptions thrown by Awake, Start, Update, coroutines, posts and clicks (logged, as Unity does).</summary>
         public static int Excecoes { get; private set; }
-        public static string PastaDados { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "UnityStandIn");
-        public static string PastaStreaming { get; set; } = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+        internal static readonly string PastaDados = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "UnityStandIn");
+        internal static readonly string PastaStreaming = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
 
         internal static double Relogio { get; private set; }
         internal static double Delta { get; private set; }
         /// <summary>The clock now: real time, or the simulated time of the last frame.</summary>
         static double Agora => _tempoReal ? _base + _relogio.Elapsed.TotalSeconds : Relogio;
 
-        /// <summary>Calls every static [RuntimeInitializeOnLoadMethod] method of the assemblies, BeforeSceneLoad ones first.</summary>
+        /// <summary>Calls every static [RuntimeInitializeOnLoadMethod] method of the assemblies.</summary>
         public static void Iniciar(params Assembly[] assemblies)
         {
-            var antes = new List<MethodInfo>();
-            var depois = new List<MethodInfo>();
             foreach (var asm in assemblies)
             {
                 Type[] tipos;
@@ -64,13 +61,8 @@ namespace UnityStandIn
                 catch (ReflectionTypeLoadException e) { tipos = Array.FindAll(e.Types, t => t != null); }
                 foreach (var t in tipos)
                     foreach (var m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        var a = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
-                        if (a != null) (a.tipo == RuntimeInitializeLoadType.BeforeSceneLoad ? antes : depois).Add(m);
-                    }
+                        if (m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false)) NoContexto(() => m.Invoke(null, null));
             }
-            antes.AddRange(depois);
-            foreach (var m in antes) NoContexto(() => m.Invoke(null, null));
         }
 
         /// <summary>One frame: Start, Update, coroutines, posts, end-of-frame coroutines, deferred Destroy.</summary>
@@ -87,7 +79,7 @@ namespace UnityStandIn
                 if (!mb.iniciado && mb.acordado && Ativo(mb))
                 {
                     mb.iniciado = true;
-                    if (Chamar(mb, "Start") is IEnumerator e) IniciarRotina(mb, e);
+                    Chamar(mb, "Start");
                 }
             foreach (var mb in lista) if (mb.iniciado && Ativo(mb)) Chamar(mb, "Update");
             Rotinas(false);
@@ -166,7 +158,6 @@ namespace UnityStandIn
         static void Instalar()
         {
             if (SynchronizationContext.Current != _contexto) SynchronizationContext.SetSynchronizationContext(_contexto);
-            _contexto.Thread = Thread.CurrentThread;
         }
 
         internal static void Registrar(Exception e)
@@ -200,7 +191,7 @@ namespace UnityStandIn
             NoContexto(() => Chamar(mb, "Awake"));
         }
 
-        static object Chamar(MonoBehaviour mb, string nome)
+        static void Chamar(MonoBehaviour mb, string nome)
         {
             var tipo = mb.GetType();
             if (!_metodos.TryGetValue((tipo, nome), out var m))
@@ -209,17 +200,16 @@ namespace UnityStandIn
                     m = t.GetMethod(nome, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 _metodos[(tipo, nome)] = m;
             }
-            if (m == null) return null;
-            try { return m.Invoke(mb, null); }
-            catch (Exception e) { Registrar(e); return null; }
+            if (m == null) return;
+            try { m.Invoke(mb, null); }
+            catch (Exception e) { Registrar(e); }
         }
 
         // ---- coroutines --------------------------------------------------
 
         internal static Coroutine IniciarRotina(MonoBehaviour dono, IEnumerator rotina)
         {
-            var c = new Coroutine { dono = dono };
-            c.pilha.Push(rotina);
+            var c = new Coroutine { dono = dono, rotina = rotina };
             _rotinas.Add(c);
             Avancar(c);
             return c;
@@ -236,8 +226,6 @@ namespace UnityStandIn
                 {
                     null => Quadros > c.quadro,
                     WaitForSecondsRealtime _ => Relogio >= c.ate,
-                    Coroutine outra => outra.fim,
-                    UnityWebRequestAsyncOperation op => op.isDone,
                     WaitForEndOfFrame _ => true,
                     _ => Quadros > c.quadro,
                 };
@@ -249,24 +237,12 @@ namespace UnityStandIn
         static void Avancar(Coroutine c)
         {
             Instalar();
-            while (true)
-            {
-                var topo = c.pilha.Peek();
-                bool mais;
-                try { mais = topo.MoveNext(); }
-                catch (Exception e) { Registrar(e); c.fim = true; return; }
-                if (!mais)
-                {
-                    c.pilha.Pop();
-                    if (c.pilha.Count == 0) { c.fim = true; return; }
-                    continue;
-                }
-                if (topo.Current is IEnumerator sub) { c.pilha.Push(sub); continue; }
-                c.espera = topo.Current;
-                c.quadro = Quadros;
-                if (c.espera is WaitForSecondsRealtime w) c.ate = Relogio + w.segundos;
-                return;
-            }
+            try { c.fim = !c.rotina.MoveNext(); }
+            catch (Exception e) { Registrar(e); c.fim = true; }
+            if (c.fim) return;
+            c.espera = c.rotina.Current;
+            c.quadro = Quadros;
+            if (c.espera is WaitForSecondsRealtime w) c.ate = Relogio + w.segundos;
         }
 
         // ---- destruction -------------------------------------------------
@@ -287,13 +263,6 @@ namespace UnityStandIn
                     foreach (var c in go.comps) c.destruido = true;
                     go.destruido = true;
                     break;
-                case Transform _:
-                    Debug.LogError("Destroying the Transform component is not permitted; destroy the GameObject.");
-                    break;
-                case Component c:
-                    c.destruido = true;
-                    c.go.comps.Remove(c);
-                    break;
                 default:
                     o.destruido = true;
                     break;
@@ -304,19 +273,8 @@ namespace UnityStandIn
         sealed class Contexto : SynchronizationContext
         {
             readonly ConcurrentQueue<(SendOrPostCallback, object)> _fila = new ConcurrentQueue<(SendOrPostCallback, object)>();
-            internal Thread Thread;
 
             public override void Post(SendOrPostCallback d, object state) => _fila.Enqueue((d, state));
-
-            public override void Send(SendOrPostCallback d, object state)
-            {
-                if (Thread.CurrentThread == Thread) { d(state); return; }
-                using (var feito = new ManualResetEventSlim())
-                {
-                    Post(s => { try { d(s); } finally { feito.Set(); } }, state);
-                    feito.Wait();
-                }
-            }
 
             public override SynchronizationContext CreateCopy() => this;
 
