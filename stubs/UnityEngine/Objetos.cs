@@ -13,11 +13,10 @@ namespace UnityEngine
         internal bool destruido;
         internal string nome = "";
 
-        /// <summary>A component's name is its GameObject's name, as in Unity.</summary>
         public string name
         {
-            get => this is Component c && c.go is object ? c.go.nome : nome;
-            set { if (this is Component c && c.go is object) c.go.nome = value; else nome = value; }
+            get => nome;
+            set => nome = value;
         }
 
         public HideFlags hideFlags { get; set; }
@@ -101,18 +100,16 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             nome = name ?? "";
-            components = components ?? Type.EmptyTypes;
-            t = Array.Exists(components, c => typeof(RectTransform).IsAssignableFrom(c)) ? new RectTransform() : new Transform();
+            t = Array.IndexOf(components, typeof(RectTransform)) >= 0 ? new RectTransform() : new Transform();
             t.go = this;
             comps.Add(t);
             Player.Objetos.Add(this);
-            foreach (var c in components) if (!typeof(Transform).IsAssignableFrom(c)) AddComponent(c);
         }
 
         public int layer { get; set; }
         public Transform transform => t;
         public bool activeSelf => ativo;
-        public bool activeInHierarchy => !destruido && ativo && (t.pai is null || t.pai.go.activeInHierarchy);
+        internal bool activeInHierarchy => !destruido && ativo && (t.pai is null || t.pai.go.activeInHierarchy);
 
         public void SetActive(bool value)
         {
@@ -121,16 +118,9 @@ namespace UnityEngine
         }
 
         /// <summary>Creates T (its field initializers run), attaches it, and runs Awake if the object is active.</summary>
-        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-
-        internal Component AddComponent(Type tipo)
+        public T AddComponent<T>() where T : Component
         {
-            if (tipo.IsDefined(typeof(DisallowMultipleComponent), true) && comps.Exists(c => !c.destruido && c.GetType() == tipo))
-            {
-                Debug.LogError("[AddComponent] " + tipo.Name + " already on " + nome);
-                return null;
-            }
-            var comp = (Component)Activator.CreateInstance(tipo, true);
+            var comp = (T)Activator.CreateInstance(typeof(T), true);
             comp.go = this;
             comps.Add(comp);
             if (comp is MonoBehaviour mb) Player.Adicionado(mb);
@@ -167,7 +157,7 @@ namespace UnityEngine
     public sealed class Coroutine
     {
         internal MonoBehaviour dono;
-        internal readonly Stack<IEnumerator> pilha = new Stack<IEnumerator>();
+        internal IEnumerator rotina;
         internal object espera;
         internal double ate;
         internal long quadro;
@@ -204,12 +194,11 @@ namespace UnityEngine
         public AddComponentMenu(string menuName) { }
     }
 
-    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1 }
+    public enum RuntimeInitializeLoadType { BeforeSceneLoad = 1 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        internal readonly RuntimeInitializeLoadType tipo;
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { tipo = loadType; }
+        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { }
     }
 }

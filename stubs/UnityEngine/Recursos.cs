@@ -22,7 +22,6 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         internal readonly Color[] pixels;
-        internal bool legivel = true;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
@@ -46,27 +45,21 @@ namespace UnityEngine
             Array.Copy(colors, pixels, pixels.Length);
         }
 
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
-        {
-            if (makeNoLongerReadable) legivel = false;
-        }
-
-        internal Color Pixel(int x, int y) => pixels[y * width + x];
+        /// <summary>No GPU: the pixels are already where they are kept.</summary>
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public class Sprite : Object
     {
         internal Texture2D textura;
         internal Rect retangulo;
-        internal Vector2 pivo;
-        internal float pixelsPorUnidade;
         Vector4 _borda;
 
         public Vector4 border => _borda;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
             SpriteMeshType meshType, Vector4 border)
-            => new Sprite { textura = texture, retangulo = rect, pivo = pivot, pixelsPorUnidade = pixelsPerUnit, _borda = border };
+            => new Sprite { textura = texture, retangulo = rect, _borda = border };
     }
 
     public class Font : Object { }
@@ -167,12 +160,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        internal static int largura, altura;
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
-        {
-            largura = width;
-            altura = height;
-        }
+        /// <summary>The screen is text (UnityStandIn.Tela): no window to size.</summary>
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { }
     }
 
     public static class ScreenCapture

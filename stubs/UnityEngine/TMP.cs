@@ -108,7 +108,6 @@ namespace TMPro
     public class TMP_InputField : Selectable
     {
         public enum ContentType { Standard = 0, Password = 7 }
-        public class OnChangeEvent : UnityEvent<string> { }
 
         string _texto = "";
 
@@ -122,12 +121,11 @@ namespace TMPro
         public Color selectionColor { get; set; }
         public ContentType contentType { get; set; }
         public char asteriskChar { get; set; } = '*';
-        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
 
         /// <summary>True for the field last typed into or clicked (UnityStandIn.Tela).</summary>
         public bool isFocused => Tela.Focado == this;
 
-        /// <summary>Setting a different text shows it in textComponent and fires onValueChanged.</summary>
+        /// <summary>Setting a different text shows it in textComponent.</summary>
         public string text
         {
             get => _texto;
@@ -137,7 +135,6 @@ namespace TMPro
                 if (value == _texto) return;
                 _texto = value;
                 if (textComponent != null) textComponent.text = Mostrado;
-                onValueChanged.Invoke(value);
             }
         }
 
@@ -149,7 +146,7 @@ namespace TMPro
         public class OptionData
         {
             public OptionData(string text) { this.text = text; }
-            public string text { get; set; }
+            public string text { get; }
         }
 
         public class DropdownEvent : UnityEvent<int> { }

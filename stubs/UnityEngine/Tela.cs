@@ -51,7 +51,7 @@ namespace UnityStandIn
             return true;
         }
 
-        /// <summary>Field n gets texto (onValueChanged fires); dropdown n gets the option whose text is texto, else index texto.</summary>
+        /// <summary>Field n gets texto; dropdown n gets the option whose text is texto.</summary>
         public static bool Escrever(int n, string texto)
         {
             var go = Elemento(n);
@@ -64,9 +64,8 @@ namespace UnityStandIn
             }
             var dd = go.GetComponent<TMP_Dropdown>();
             if (dd is null) return false;
-            int i = dd.options.FindIndex(o => o.text == texto || SemTags(o.text) == texto);
-            if (i < 0 && !int.TryParse(texto, out i)) return false;
-            if (i < 0 || i >= dd.options.Count) return false;
+            int i = dd.options.FindIndex(o => SemTags(o.text) == texto);
+            if (i < 0) return false;
             Player.NoContexto(() => dd.value = i);
             return true;
         }
@@ -147,7 +146,7 @@ namespace UnityStandIn
         }
 
         /// <summary>Rich-text tags removed; what is inside &lt;noparse&gt; is kept as written; &lt;br&gt; is a new line.</summary>
-        public static string SemTags(string s)
+        internal static string SemTags(string s)
         {
             if (s.IndexOf('<') < 0) return s;
             var sb = new StringBuilder(s.Length);

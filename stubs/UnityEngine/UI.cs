@@ -35,8 +35,8 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left = 0 }
         internal PointerEventData() { }
         public InputButton button { get; internal set; }
-        public Vector2 position { get; internal set; }
-        public Camera pressEventCamera { get; internal set; }
+        public Vector2 position { get; }
+        public Camera pressEventCamera { get; }
     }
 
     public class EventSystem : MonoBehaviour
