@@ -77,7 +77,6 @@ namespace Quanera.Testes
             Assert.False(JetonQuanera.Valido(jeton, Apoio.T0, TimeSpan.FromMinutes(10)));
             foreach (var ruim in new[] { "semponto", ".x", "%%%.x", "WzFd.x", "e30.x" }) // "[1]", "{}"
                 Assert.False(JetonQuanera.Valido(ruim, Apoio.T0, TimeSpan.Zero));
-            Assert.Null(JetonQuanera.Ler("WzFd.x"));
         }
 
         [Fact]

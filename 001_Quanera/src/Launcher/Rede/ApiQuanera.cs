@@ -21,8 +21,7 @@ namespace Quanera.Launcher.Rede
         /// <summary>Pause before a resend, here and in the shop's spend loop.</summary>
         public static readonly TimeSpan EsperaEntreTentativas = TimeSpan.FromSeconds(2);
         /// <summary>Attempts in all, first one included, for a policy that retries.</summary>
-        public const int Tentativas = 3;
-        public static readonly TimeSpan TempoPadrao = TimeSpan.FromSeconds(20);
+        private const int Tentativas = 3;
 
         /// <summary>
         /// Dates stay as the text the server sent, and lists are replaced rather than appended to
@@ -32,14 +31,13 @@ namespace Quanera.Launcher.Rede
         {
             DateParseHandling = DateParseHandling.None,
             ObjectCreationHandling = ObjectCreationHandling.Replace,
-            MissingMemberHandling = MissingMemberHandling.Ignore,
         };
 
         private readonly ITransporteHttp _transporte;
         private readonly Func<TimeSpan, CancellationToken, Task> _esperar;
 
         /// <summary>Each attempt that takes longer than this ends as tempo_esgotado.</summary>
-        public TimeSpan Tempo { get; set; } = TempoPadrao;
+        public TimeSpan Tempo { get; set; } = TimeSpan.FromSeconds(20);
 
         public ApiQuanera(ITransporteHttp transporte, Func<TimeSpan, CancellationToken, Task> esperar = null)
         {
@@ -79,10 +77,9 @@ namespace Quanera.Launcher.Rede
 
         private async Task<Resultado<T>> Enviar<T>(PedidoHttp pedido, Reessai reessai, CancellationToken ct)
         {
-            Resultado<T> r = null;
             for (var tentativa = 1; ; tentativa++)
             {
-                r = await Tentar<T>(pedido, ct);
+                var r = await Tentar<T>(pedido, ct);
                 if (r.Ok || tentativa >= Tentativas || !Reenviar(r, reessai)) return r;
                 try { await _esperar(EsperaEntreTentativas, ct); }
                 catch (OperationCanceledException) { return Resultado<T>.Falha(CodigosApi.Cancelado); }
@@ -93,7 +90,7 @@ namespace Quanera.Launcher.Rede
         /// Completo resends after a dropped connection, a timeout or a 5xx; Somente503 only when the
         /// server says it is unavailable, since then nothing was done; Nenhum never.
         /// </summary>
-        internal static bool Reenviar<T>(Resultado<T> r, Reessai reessai)
+        private static bool Reenviar<T>(Resultado<T> r, Reessai reessai)
         {
             if (reessai == Reessai.Somente503) return r.StatusHttp == 503;
             if (reessai != Reessai.Completo) return false;
@@ -123,7 +120,7 @@ namespace Quanera.Launcher.Rede
         /// A 2xx whose body reads as T is a success, unless the body says ok=false; any other answer
         /// is a failure under the body's code (or message), with the status kept.
         /// </summary>
-        internal static Resultado<T> Interpretar<T>(RespostaHttp resposta)
+        private static Resultado<T> Interpretar<T>(RespostaHttp resposta)
         {
             var status = resposta.Status;
             T dados;

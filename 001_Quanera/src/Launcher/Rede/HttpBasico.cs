@@ -3,7 +3,7 @@ namespace Quanera.Launcher.Rede
     /// <summary>Um pedido HTTP: método, URL completa e corpo JSON (nulo num GET).</summary>
     public sealed class PedidoHttp
     {
-        public string Metodo { get; set; } = "GET";
+        public string Metodo { get; set; }
         public string Url { get; set; }
         public string Corpo { get; set; }
     }

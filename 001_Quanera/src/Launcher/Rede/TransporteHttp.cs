@@ -27,7 +27,7 @@ namespace Quanera.Launcher.Rede
 
         public async Task<RespostaHttp> Enviar(PedidoHttp pedido, CancellationToken ct)
         {
-            using (var msg = new HttpRequestMessage(new HttpMethod(pedido.Metodo ?? "GET"), Redirecionar(pedido.Url, _servidor)))
+            using (var msg = new HttpRequestMessage(new HttpMethod(pedido.Metodo), Redirecionar(pedido.Url, _servidor)))
             {
                 if (pedido.Corpo != null) msg.Content = new StringContent(pedido.Corpo, Encoding.UTF8, "application/json");
                 // The body is buffered within SendAsync, so the token covers the whole answer.
