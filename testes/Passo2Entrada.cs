@@ -51,7 +51,7 @@ namespace Quanera.Testes
         }
 
         [Fact]
-        public void SplashChegaAoLogin_EContaSalvaEntraNoApp()
+        public void SplashChegaAoLogin_ContaSalvaEntra_ETrocaPeloMenu()
         {
             Abrir();
             Player.Frame();
@@ -60,6 +60,12 @@ namespace Quanera.Testes
             Clicar("Continuar");
             Assert.Contains("Aurélia  ▾", Texto());
             Assert.Contains("[1] Início", Texto());
+            Clicar("Aurélia  ▾");
+            string t = Texto();
+            UnityStandIn.Tela.Clicar(int.Parse(Regex.Match(t.Substring(t.IndexOf("OUTRAS CONTAS")), @"\[(\d+)\] Trocar").Groups[1].Value));
+            Player.Frame();
+            // The home page shows the new account's character, not the previous one's.
+            Assert.Contains("Compre cristais para Selene", Texto());
         }
 
         [Fact]

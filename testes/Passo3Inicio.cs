@@ -81,6 +81,9 @@ namespace Quanera.Testes
             c.BotaoJogar();
             Assert.Equal(EstadoJogo.Jogando, m.EstadoJogo);
             Assert.Equal("s1", m.ServidorId);
+            // The open game belongs to the account: another account may play.
+            c.TrocarConta(m.Contas.Find(k => k.Email == "ana@mail.example"));
+            Assert.Equal(EstadoJogo.Pronto, m.EstadoJogo);
         }
 
         [Theory]

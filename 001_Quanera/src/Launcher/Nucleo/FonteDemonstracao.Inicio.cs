@@ -31,9 +31,11 @@ namespace Quanera.Launcher.Nucleo
                 new Destaque { Etiqueta = "Comunidade", Titulo = "Conte a sua aventura", Texto = "Guias, perguntas e histórias dos jogadores no fórum.", Acao = "Ir ao fórum", Arte = "forum", Destino = Pagina.Comunidade },
             };
             if (m.DestaqueAtual >= m.Destaques.Count) m.DestaqueAtual = 0;
+            string quem = Ativa(m)?.Conta.Principal?.Nome;
             m.Cartoes = new List<Cartao>
             {
-                new Cartao { Etiqueta = "Loja", Titulo = "Pacotes de cristais", Texto = "Compre cristais para Aurélia e os seus personagens.", Destino = Pagina.Loja },
+                new Cartao { Etiqueta = "Loja", Titulo = "Pacotes de cristais", Destino = Pagina.Loja,
+                    Texto = quem == null ? "Compre cristais para os seus personagens." : L.F("Compre cristais para {0} e os seus personagens.", quem) },
                 new Cartao { Etiqueta = "Suporte", Titulo = "Precisa de ajuda?", Texto = "Abra um pedido e a equipe responde.", Destino = Pagina.Suporte },
                 new Cartao { Etiqueta = "Fórum", Titulo = "Primeiros passos", Texto = "O guia rápido dos jogadores para começar bem.", Topico = 3 },
             };
@@ -45,17 +47,17 @@ namespace Quanera.Launcher.Nucleo
             m.ListaServidores = ServidoresDemo();
             if (string.IsNullOrEmpty(m.ServidorId)) m.ServidorId = m.Preferencias.Servidor;
             if (!m.JogoAberto) m.EstadoJogo = EstadoJogo.Fechado;
+            // O jogo aberto é o da conta: trocar de conta mostra o dela.
+            else if (m.ContaAtiva != null && m.ContaAtiva.JogoAberto) m.EstadoJogo = EstadoJogo.Jogando;
+            else if (m.EstadoJogo == EstadoJogo.Jogando) m.EstadoJogo = EstadoJogo.Pronto;
             pronto?.Invoke();
         }
 
         /// <summary>O PBE só abre para contas com acesso; a sessão passa a ser a do PBE.</summary>
         public void EntrarPbe(Modelo m, Action<string> fim)
         {
-            var a = Ativa(m);
             if (m.ContaAtiva == null) { fim?.Invoke(CodigosApi.SemSessao); return; }
-            // O acesso é o que a conta guardada diz; sem ela, o da conta aberta.
-            bool acesso = (a != null ? a.Conta.AcessoPbe : m.ContaAtiva.AcessoPbe) == true;
-            if (!acesso) { fim?.Invoke(CodigosApi.PbeReservado); return; }
+            if (m.ContaAtiva.AcessoPbe != true) { fim?.Invoke(CodigosApi.PbeReservado); return; }
             m.ContaAtiva.Pbe = true;
             fim?.Invoke("");
         }
@@ -64,11 +66,12 @@ namespace Quanera.Launcher.Nucleo
         public void Jogar(Modelo m, Action<string> fim)
         {
             if (m.ContaAtiva == null) { fim?.Invoke(CodigosApi.SemSessao); return; }
-            if (m.EstadoJogo == EstadoJogo.Jogando) { fim?.Invoke(CodigosApi.JogoJaAberto); return; }
+            if (m.ContaAtiva.JogoAberto) { fim?.Invoke(CodigosApi.JogoJaAberto); return; }
             var s = m.ListaServidores.Find(x => x.Id == m.ServidorId);
             if (s == null || s.Fora) { fim?.Invoke(CodigosApi.ServicoIndisponivel); return; }
             if (s.Pbe != m.ContaAtiva.Pbe) { fim?.Invoke(LancadorJogo.CodigoServidorIncompativel); return; }
             m.EstadoJogo = EstadoJogo.Jogando;
+            m.ContaAtiva.JogoAberto = true;
             m.DetalheProgresso = "";
             fim?.Invoke("");
         }

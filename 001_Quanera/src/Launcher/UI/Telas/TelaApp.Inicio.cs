@@ -32,7 +32,7 @@ namespace Quanera.Launcher.UI.Telas
             if (ass != _iniAssVitrine) { _iniAssVitrine = ass; IniVitrine(); }
 
             ass = L.Atual + "|" + m.Cartoes.Count + "|" + m.Notas.Count;
-            foreach (var c in m.Cartoes) ass += "|" + c.Titulo;
+            foreach (var c in m.Cartoes) ass += "|" + c.Titulo + c.Texto;
             foreach (var n in m.Notas) ass += "|" + n.Versao + n.Linhas.Count;
             if (ass != _iniAssConteudo) { _iniAssConteudo = ass; IniConteudo(); }
 
