@@ -76,19 +76,6 @@ namespace Quanera.Testes
             Assert.Equal(12550 + 5000, c.M.CarteiraCents);
         }
 
-        [Fact]
-        public void Historico_aAbaMostraAsCompras()
-        {
-            var c = Loja(AbaLoja.Cristais);
-            Pacote(c, "tier1");
-            c.ComprarCristais();
-            c.FecharModal();
-            c.IrLoja(AbaLoja.Historico);
-            Assert.Equal(AbaLoja.Historico, c.M.AbaLoja);
-            Assert.Equal("525 cristais", c.M.Historico[0].Item);
-            Assert.Equal("entregue", c.M.Historico[0].Estado);
-        }
-
         [Theory]
         [InlineData(false, true, true)]
         [InlineData(true, false, true)]

@@ -120,11 +120,13 @@ namespace Quanera.Testes
             c.EnviarPedido(CategoriasSuporte.Pagamento, 501, 9, "Os cristais não chegaram.");
             Assert.Equal("Compra não encontrada.", c.M.Erro);
             Assert.Equal(n, c.M.Pedidos.Count);
+            c.EscolherRecarga(10);
+            c.Recarregar();   // a compra 1 é a primeira que a página mostra: a mais nova
             c.EnviarPedido(CategoriasSuporte.Pagamento, 501, 1, "Os cristais não chegaram.");
             Assert.False(c.M.NovoPedido);
             Assert.Equal(n + 1, c.M.Pedidos.Count);
             Assert.Equal(CategoriasSuporte.EstadoAguardandoEquipe, c.M.Pedido.Estado);
-            Assert.Contains("Aurélia", c.M.Pedido.Mensagens[0].Corpo);
+            Assert.Contains("Aurélia\n— Recarga da carteira", c.M.Pedido.Mensagens[0].Corpo);
         }
 
         private static int Numero(string tela, string trecho)

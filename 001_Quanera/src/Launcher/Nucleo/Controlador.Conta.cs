@@ -63,7 +63,6 @@ namespace Quanera.Launcher.Nucleo
 
         public void DefinirLimite(int indice)
         {
-            if (indice < 0 || indice >= PreferenciasLauncher.LimitesPropostos.Length) return;
             M.Preferencias.LimiteBytesPorSegundo = PreferenciasLauncher.LimitesPropostos[indice];
             SalvarPreferencias();
         }

@@ -199,7 +199,7 @@ namespace Quanera.Launcher.Nucleo
         /// <summary>
         /// "" quando o pedido foi aberto (fica em m.Pedido); a mensagem fora de MensagemMin..MensagemMax
         /// recusa com CamposAusentes, o personagem de outra conta e a compra que não existe com seus códigos.
-        /// A compra é a posição (a partir de 1) no histórico da conta; 0 é nenhuma, como o personagem.
+        /// A compra é a posição (a partir de 1) em m.Historico, como a página a mostra; 0 é nenhuma, como o personagem.
         /// </summary>
         public void EnviarPedido(Modelo m, string categoria, long personagemId, long compraId, string mensagem, Action<string> fim)
         {
@@ -212,13 +212,13 @@ namespace Quanera.Launcher.Nucleo
             }
             var personagem = a.Personagens.Find(p => p.Id == personagemId);
             if (personagemId != 0 && personagem == null) { fim?.Invoke(CodigosApi.PersonagemDeOutraConta); return; }
-            if (compraId < 0 || compraId > a.Historico.Count) { fim?.Invoke(CodigosApi.CompraNaoEncontrada); return; }
+            if (compraId < 0 || compraId > m.Historico.Count) { fim?.Invoke(CodigosApi.CompraNaoEncontrada); return; }
             long id = 1;
             foreach (var c in _contas)
                 foreach (var p in c.Pedidos) id = Math.Max(id, p.Id + 1);
             string texto = mensagem.Trim();
             if (personagem != null) texto += "\n— " + personagem.Nome;
-            if (compraId > 0) texto += "\n— " + a.Historico[(int)compraId - 1].Item;
+            if (compraId > 0) texto += "\n— " + m.Historico[(int)compraId - 1].Item;
             a.Pedidos.Add(new PedidoAberto { Id = id, Codigo = "#" + id.ToString("D5"), Assunto = Controlador.NomeCategoriaSuporte(categoria),
                 Estado = CategoriasSuporte.EstadoAguardandoEquipe,
                 Mensagens = { new MensagemFio { Autor = NomeAutor(m), Corpo = texto, Data = DateTime.UtcNow } } });
