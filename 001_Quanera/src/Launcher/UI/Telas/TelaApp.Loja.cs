@@ -32,7 +32,7 @@ namespace Quanera.Launcher.UI.Telas
             string assinatura = string.Join("|", m.AbaLoja, m.ComprasAbertas, m.Pacotes.Count, m.PacoteEscolhido, m.PersonagemId,
                 m.Personagens.Count, m.ConsentEntrega, m.ConsentRegras, m.ConsentItemEntrega, m.ConsentItemRegras, m.UsarPontos,
                 m.PagarComCarteira, m.PontosQuanera, m.CarteiraCents, m.Moeda, m.Itens.Count, m.ItemEscolhido, m.LoteEscolhido,
-                m.Recargas.Count, m.RecargaEscolhida, m.Historico.Count, m.Erro, m.Ocupado);
+                m.Recargas.Count, m.RecargaEscolhida, string.Join(",", m.Historico.ConvertAll(t => t.Estado)), m.Erro, m.Ocupado);
             if (assinatura == _lojaAssinatura) return;
             _lojaAssinatura = assinatura;
             var corpo = _lojaCorpo;
