@@ -18,7 +18,7 @@ namespace Quanera.Testes
     [Collection("Unity")]
     public class Passo8Entrada
     {
-        private static (Controlador c, Servidor s, FonteServidor f, string pasta) Iniciar(Action<Servidor> antes = null, string pasta = null)
+        internal static (Controlador c, Servidor s, FonteServidor f, string pasta) Iniciar(Action<Servidor> antes = null, string pasta = null)
         {
             Player.Reiniciar();
             Player.TempoReal = true;
@@ -39,7 +39,7 @@ namespace Quanera.Testes
             return (c, s, f, pasta);
         }
 
-        private static void Esperar(Func<bool> cond) { Assert.True(Player.RodarAte(cond, 15)); }
+        internal static void Esperar(Func<bool> cond) { Assert.True(Player.RodarAte(cond, 15)); }
 
         private static void Entrar(Controlador c, string email, string senha)
         {
@@ -207,6 +207,10 @@ namespace Quanera.Testes
             Esperar(() => !c.M.Ocupado);
             Assert.Equal(("pbe", true), (c.M.ServidorId, c.M.ContaAtiva.Pbe));
             Assert.Equal("pbe", JetonQuanera.Ler(f.Contas.SessaoAtiva.Token).Env);
+            string troca = null;
+            f.TrocarSenha(c.M, "errada99", "novasenha1", r => troca = r);
+            Esperar(() => troca != null);
+            Assert.Equal(CodigosApi.SenhaAtualIncorreta, troca);
 
             Entrar(c, "voce@mail.example", "quanera123");
             string erro = null;

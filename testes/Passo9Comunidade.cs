@@ -2,6 +2,7 @@ using Quanera.Launcher.Nucleo;
 using Quanera.Launcher.Rede.Contratos;
 using Xunit;
 using static Quanera.Testes.Passo9Loja;
+using static Quanera.Testes.Passo8Entrada;
 
 namespace Quanera.Testes
 {

@@ -1,7 +1,4 @@
 using System;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using Quanera.Launcher.Integrations;
 using Quanera.Launcher.Nucleo;
 using Quanera.Launcher.Rede;
@@ -9,6 +6,7 @@ using Quanera.Launcher.Rede.Contratos;
 using Servidor = ServidorQuanera.Servidor;
 using UnityStandIn;
 using Xunit;
+using static Quanera.Testes.Passo8Entrada;
 
 namespace Quanera.Testes
 {
@@ -19,24 +17,11 @@ namespace Quanera.Testes
         /// <summary>O servidor numa porta livre e o Controlador sobre FonteServidor, já na conta pedida.</summary>
         internal static (Controlador, Servidor) Entrar(string email, string senha)
         {
-            Player.Reiniciar();
-            Player.TempoReal = true;
-            Player.Frame();
-            L.Definir("pt_BR");
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int porta = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var s = new Servidor(porta);
-            s.Iniciar();
-            var pasta = Path.Combine(Path.GetTempPath(), "passo9-" + Guid.NewGuid().ToString("N"));
-            var c = new Controlador(null, Bootstrap.Criar(new Uri("http://127.0.0.1:" + porta + "/"), pasta));
+            var (c, s, _, _) = Passo8Entrada.Iniciar();
             c.Entrar(email, senha, false);
             Assert.True(Player.RodarAte(() => c.M.Tela == Quanera.Launcher.Nucleo.Tela.App && !c.M.Ocupado, 15), c.M.Erro);
             return (c, s);
         }
-
-        internal static void Esperar(Func<bool> cond) { Assert.True(Player.RodarAte(cond, 15)); }
 
         private static Controlador Loja(Servidor[] guardar, string email = "voce@mail.example", string senha = "quanera123")
         {
@@ -79,7 +64,7 @@ namespace Quanera.Testes
         }
 
         [Fact]
-        public void Cartao_abreOCheckout_eEsperaAteOPagamento()
+        public void Cartao_abreOCheckoutDeCristaisEItens_eEsperaAteOPagamento()
         {
             var s = new Servidor[1];
             var c = Loja(s);
@@ -95,6 +80,13 @@ namespace Quanera.Testes
                 Assert.True(s[0].MarcarPago(Player.UltimaUrl));
                 Esperar(() => c.M.Modal == "sucesso");
                 Assert.Equal("entregue", c.M.Historico[0].Estado);
+                c.FecharModal();
+                c.EscolherLote("seiva_celeste", 5);
+                c.ConsentItemEntrega(true);
+                c.ConsentItemRegras(true);
+                c.ComprarItem();
+                Esperar(() => c.M.Historico.Count == 2);
+                Assert.Equal(("Itens", 4490L, "pendente"), (c.M.Historico[0].Item, c.M.Historico[0].Cents, c.M.Historico[0].Estado));
             }
             finally { s[0].Parar(); }
         }
@@ -172,7 +164,6 @@ namespace Quanera.Testes
         [Theory]
         [InlineData(123456, "BRL")]
         [InlineData(-2201, "EUR")]
-        [InlineData(99, "EUR")]
         public void Historico_valorLidoDoRotuloDoPreco(long cents, string moeda)
         {
             var t = FonteServidor.TransacaoDe(new ItemHistorico

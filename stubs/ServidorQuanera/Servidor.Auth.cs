@@ -106,21 +106,7 @@ namespace ServidorQuanera
             return new RespostaSimples { Ok = false, Codigo = codigo, Mensagem = mensagem ?? codigo };
         }
 
-        /// <summary>
-        /// The account of the request's "token" (body or query), for every area's routes: false, with a
-        /// 401 "auth required" refusal, when it is missing, forged, expired or of an unknown account.
-        /// </summary>
-        public bool Autenticado(Chamada c, out ContaServidor conta, out object recusa)
-        {
-            conta = ContaDoToken(c.Texto("token"), out _);
-            recusa = conta == null ? Recusar(c, 401, CodigosApi.AuthRequerida) : null;
-            return conta != null;
-        }
-
         public ContaServidor ContaDoToken(string token) => ContaDoToken(token, out _);
-
-        /// <summary>True for a valid token of the PBE session.</summary>
-        public bool TokenPbe(string token) => ContaDoToken(token, out var env) != null && env == "pbe";
 
         /// <summary>The account of a token this server signed and that has not expired, or null.</summary>
         public ContaServidor ContaDoToken(string token, out string env)

@@ -29,9 +29,9 @@ namespace ServidorQuanera
         /// <summary>The shop is Live only: a PBE token is refused with 403, unless the call also serves PBE (redeem).</summary>
         private object ComConta(Chamada c, Func<long, ContaLoja, object> tratar, bool pbe = false)
         {
-            var conta = ContaDoToken(c.Texto("token"));
+            var conta = ContaDoToken(c.Texto("token"), out var env);
             if (conta == null) return Recusar(c, 401, CodigosApi.AuthRequerida);
-            if (!pbe && TokenPbe(c.Texto("token"))) return Recusar(c, 403, CodigosApi.LojaSoLive);
+            if (!pbe && env == "pbe") return Recusar(c, 403, CodigosApi.LojaSoLive);
             return tratar(conta.Id, Loja(conta.Id));
         }
 
@@ -65,7 +65,8 @@ namespace ServidorQuanera
 
         partial void RotasConta()
         {
-            Rota("/auth/change_password.php", c =>
+            // Live and PBE sessions change the same password (ServicoAuth.TrocarSenha calls the session's base).
+            foreach (var b in new[] { "/auth/", "/auth-pbe/" }) Rota(b + "change_password.php", c =>
             {
                 var conta = ContaDoToken(c.Texto("token"));
                 if (conta == null) return Recusar(c, 401, CodigosApi.AuthRequerida);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
 using Quanera.Launcher.Nucleo;
@@ -85,8 +86,7 @@ namespace Quanera.Launcher.Integrations
             var historico = await loja.Historico();
             if (historico.Ok)
             {
-                var itens = new List<ItemHistorico>(historico.Dados.Itens);
-                itens.Sort((x, y) => DataServidor(y.Data).CompareTo(DataServidor(x.Data)));
+                var itens = historico.Dados.Itens.OrderByDescending(h => DataServidor(h.Data)).ToList();
                 m.Historico = itens.ConvertAll(TransacaoDe);
                 // O pedido de suporte escolhe a compra pela posição em m.Historico; o servidor, pelo id.
                 _idsHistorico = itens.ConvertAll(h => h.Id ?? 0);

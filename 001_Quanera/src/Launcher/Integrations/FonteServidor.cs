@@ -184,7 +184,7 @@ namespace Quanera.Launcher.Integrations
         {
             if (string.IsNullOrWhiteSpace(email) || string.IsNullOrEmpty(senha)) { fim?.Invoke(CodigosApi.CamposAusentes); return; }
             var r = await _servicos.Auth.Entrar(email, senha);
-            // Stage 1 of an unknown device: the code went by e-mail and nothing is signed in yet.
+            // Etapa 1 num computador desconhecido: o código foi por e-mail e ninguém entrou ainda.
             if (r.Ok && r.Dados != null && r.Dados.CodigoEnviado == true && string.IsNullOrEmpty(r.Dados.Token))
             {
                 if (pedirCodigo == null) fim?.Invoke(CodigosApi.DispositivoNaoVerificado);

@@ -85,6 +85,7 @@ namespace Quanera.Launcher.Nucleo
                 case CodigosApi.RefreshReutilizado: return "A sessão expirou. Entre de novo.";
                 case CodigosApi.ContaSancionada: return "Esta conta está suspensa.";
                 case CodigosApi.PbeReservado: return "O PBE é reservado a contas convidadas.";
+                case CodigosApi.LojaSoLive: return "A loja só abre no servidor live.";
                 case CodigosApi.SemConexao:
                 case CodigosApi.TempoEsgotado: return "Sem conexão com o servidor.";
                 case CodigosApi.ServicoIndisponivel:
