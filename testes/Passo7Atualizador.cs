@@ -41,7 +41,7 @@ namespace Quanera.Testes
         {
             Pedidos.Add((url, inicio));
             byte[] b = Arquivos[url];
-            return Task.FromResult(new RespostaDownload(new Cortado(b[(int)inicio..], Cortes-- > 0 ? CortarApos : int.MaxValue), inicio, b.Length));
+            return Task.FromResult(new RespostaDownload(new Cortado(b[(int)inicio..], Cortes-- > 0 ? CortarApos : int.MaxValue), inicio));
         }
 
         sealed class Cortado : MemoryStream
@@ -161,7 +161,7 @@ namespace Quanera.Testes
         [Fact]
         public async Task Publica_copias_com_debito_pausa_e_cancelamento()
         {
-            _f.Publicar("1.0", ("Quanera.exe", new string('q', 200_000)));
+            _f.Publicar("1.0", ("Quanera.exe", new string('q', 500_000)));
             var a = Novo();
             a.Limitador.BytesPorSegundo = 250_000;
             a.Portao.Pausar();
@@ -185,7 +185,7 @@ namespace Quanera.Testes
             r = await tarefa;
             Assert.Equal(AtualizadorCliente.CodigoCancelado, r.Codigo);
             Assert.Equal(FaseAtualizacao.Cancelado, a.Progresso.Fase);
-            Assert.Equal(new string('q', 200_000), Ler("Quanera.exe"));
+            Assert.Equal(new string('q', 500_000), Ler("Quanera.exe"));
         }
 
         [Fact]
@@ -219,7 +219,7 @@ namespace Quanera.Testes
             Assert.Equal("0123456789", await fonte.LerTexto("https://dl.portal.example/jogo/live.json", default));
             using (var r = await fonte.Abrir("https://dl.portal.example/jogo/a.bin", 4, default))
             {
-                Assert.Equal((4L, (long?)10), (r.Inicio, r.Total));
+                Assert.Equal(4L, r.Inicio);
                 Assert.Equal("456789", new StreamReader(r.Conteudo).ReadToEnd());
             }
             using (var r = await fonte.Abrir("https://dl.portal.example/sem-range/a.bin", 4, default))

@@ -66,8 +66,8 @@ namespace Quanera.Testes
         {
             var l = new LimitadorDebito();
             Assert.True(l.Consumir(1_000_000, default).IsCompleted);
-            l.BytesPorSegundo = 10_000;
             var relogio = Stopwatch.StartNew();
+            l.BytesPorSegundo = 10_000;
             await l.Consumir(5_000, default);
             Assert.InRange(relogio.Elapsed.TotalSeconds, 0.45, 5);
         }

@@ -103,8 +103,6 @@ namespace Quanera.Launcher.Atualizacao
 
         /// <summary>Produto exigido no manifesto; vazio não confere.</summary>
         public string Produto = "";
-        /// <summary>Prefixo obrigatório de `url_base`.</summary>
-        public string PrefixoUrl = AdressesQuanera.Telechargements;
         public readonly LimitadorDebito Limitador;
         public readonly PortaoPausa Portao;
         /// <summary>Tentativas por leitura de rede antes de a atualização falhar.</summary>
@@ -161,7 +159,7 @@ namespace Quanera.Launcher.Atualizacao
                 {
                     return Falhar(r, ValidadorManifeste.CodigoInvalido, "manifeste illisible : " + e.Message);
                 }
-                if (!ValidadorManifeste.Validar(m, Produto, PrefixoUrl, out string codigo, out string detalhe))
+                if (!ValidadorManifeste.Validar(m, Produto, AdressesQuanera.Telechargements, out string codigo, out string detalhe))
                     return Falhar(r, codigo, detalhe);
                 _p.VersaoAlvo = r.Versao = m.Versao;
 

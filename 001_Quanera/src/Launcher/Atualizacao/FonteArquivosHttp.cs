@@ -45,23 +45,17 @@ namespace Quanera.Launcher.Atualizacao
                         pedido.Headers.Range = new RangeHeaderValue(inicio, null);
                     r = await _cliente.SendAsync(pedido, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
                 }
-                long comeco, total;
+                long comeco = 0;
                 if (r.StatusCode == HttpStatusCode.PartialContent)
                 {
                     ContentRangeHeaderValue faixa = r.Content.Headers.ContentRange;
                     if (faixa?.From != inicio)
                         throw new HttpRequestException("Content-Range não começa em " + inicio + ": " + faixa);
                     comeco = inicio;
-                    total = faixa.Length ?? -1;
                 }
                 else
-                {
                     r.EnsureSuccessStatusCode();
-                    comeco = 0;
-                    total = r.Content.Headers.ContentLength ?? -1;
-                }
-                RespostaDownload resposta = new RespostaDownload(await r.Content.ReadAsStreamAsync().ConfigureAwait(false),
-                    comeco, total < 0 ? (long?)null : total, r);
+                RespostaDownload resposta = new RespostaDownload(await r.Content.ReadAsStreamAsync().ConfigureAwait(false), comeco, r);
                 r = null;
                 return resposta;
             }

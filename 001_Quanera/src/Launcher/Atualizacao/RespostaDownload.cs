@@ -11,15 +11,12 @@ namespace Quanera.Launcher.Atualizacao
     {
         public Stream Conteudo { get; }
         public long Inicio { get; }
-        /// <summary>Tamanho do recurso inteiro, quando a fonte o informa.</summary>
-        public long? Total { get; }
         private readonly IDisposable _dono;
 
-        public RespostaDownload(Stream conteudo, long inicio, long? total, IDisposable dono = null)
+        public RespostaDownload(Stream conteudo, long inicio, IDisposable dono = null)
         {
             Conteudo = conteudo ?? throw new ArgumentNullException(nameof(conteudo));
             Inicio = inicio;
-            Total = total;
             _dono = dono;
         }
 
