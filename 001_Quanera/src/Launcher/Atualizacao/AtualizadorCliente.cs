@@ -240,6 +240,14 @@ namespace Quanera.Launcher.Atualizacao
             Publicar(true);
             foreach (ArquivoManifeste f in calcular)
             {
+                // A pausa também segura a verificação, entre um arquivo e outro.
+                if (Portao.Pausado)
+                {
+                    _p.Pausado = true;
+                    Publicar(true);
+                    Portao.Aguardar(ct).GetAwaiter().GetResult();
+                    _p.Pausado = false;
+                }
                 _p.ArquivoAtual = f.Caminho;
                 Publicar(true);
                 if (!MesmoSha(CaminhosInstalacao.Resolver(_raiz, f.Caminho), f.Sha256, true, ct))
