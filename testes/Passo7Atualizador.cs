@@ -65,7 +65,7 @@ namespace Quanera.Testes
 
         public void Dispose() { try { Directory.Delete(Path.GetDirectoryName(_raiz), true); } catch (IOException) { } }
 
-        AtualizadorCliente Novo() => new AtualizadorCliente(_f, _raiz, FonteArquivosTeste.Base + "live.json") { Produto = "quanera", EsperaTentativa = TimeSpan.Zero };
+        AtualizadorCliente Novo() => new AtualizadorCliente(_f, _raiz, FonteArquivosTeste.Base + "live.json") { EsperaTentativa = TimeSpan.Zero };
         string Ler(string rel) => File.ReadAllText(Path.Combine(_raiz, rel));
 
         [Fact]

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Quanera.Launcher.Rede;
 using Quanera.Launcher.Rede.Contratos;
 
@@ -28,7 +27,6 @@ namespace ServidorQuanera
         public const int SegundosReenvio = 30;
         public readonly List<ContaServidor> Contas = new List<ContaServidor>();
         public TimeSpan DuracaoToken = TimeSpan.FromHours(1);
-        public TimeSpan DuracaoRefresh = TimeSpan.FromDays(30);
         private readonly byte[] _segredo = RandomNumberGenerator.GetBytes(32);
         private readonly Dictionary<string, Refresh> _refresh = new Dictionary<string, Refresh>();
         /// <summary>Codes by "dispositivo:email" or "esqueci:email".</summary>
@@ -89,12 +87,8 @@ namespace ServidorQuanera
             }
         }
 
-        private ContaServidor Nova(long id, string email, string senha, string papel, bool pbe, bool pedeCodigo)
-        {
-            var c = new ContaServidor { Id = id, Email = email, Senha = senha, Papel = papel, AcessoPbe = pbe, PedeCodigo = pedeCodigo };
-            Contas.Add(c);
-            return c;
-        }
+        private void Nova(long id, string email, string senha, string papel, bool pbe, bool pedeCodigo)
+            => Contas.Add(new ContaServidor { Id = id, Email = email, Senha = senha, Papel = papel, AcessoPbe = pbe, PedeCodigo = pedeCodigo });
 
         public ContaServidor Achar(string email)
             => Contas.Find(c => string.Equals(c.Email, (email ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
@@ -105,8 +99,6 @@ namespace ServidorQuanera
             c.Status = status;
             return new RespostaSimples { Ok = false, Codigo = codigo, Mensagem = mensagem ?? codigo };
         }
-
-        public ContaServidor ContaDoToken(string token) => ContaDoToken(token, out _);
 
         /// <summary>The account of a token this server signed and that has not expired, or null.</summary>
         public ContaServidor ContaDoToken(string token, out string env)
@@ -138,7 +130,7 @@ namespace ServidorQuanera
             });
             var parte = B64(Encoding.UTF8.GetBytes(carga));
             var refresh = B64(RandomNumberGenerator.GetBytes(32));
-            var r = new Refresh { Conta = conta.Id, Env = env, Expira = agora + DuracaoRefresh };
+            var r = new Refresh { Conta = conta.Id, Env = env, Expira = agora.AddDays(30) };
             _refresh[refresh] = r;
             var token = parte + "." + Assinar(parte);
             _parDoToken[token] = refresh;

@@ -2,7 +2,6 @@
 // (api.portal.example/auth/change_password.php), plus the per-account state of the shop, forum and
 // support areas (characters, wallet, points, tickets), keyed by the account id of Servidor.Auth.
 using System;
-using System.Collections.Generic;
 using Quanera.Launcher.Rede;
 using Quanera.Launcher.Rede.Contratos;
 
@@ -10,20 +9,13 @@ namespace ServidorQuanera
 {
     public sealed partial class Servidor
     {
-        /// <summary>The account of the request's token: id, role and the name it signs with; null when refused (401).</summary>
-        private (long Id, string Papel, string Nome)? Autor(Chamada c)
-        {
-            var conta = ContaDoToken(c.Texto("token"));
-            if (conta == null) return null;
-            var l = Loja(conta.Id);
-            string nome = l.Personagens.Count > 0 ? l.Personagens[0].Nome : conta.Email.Split('@')[0];
-            return (conta.Id, conta.Papel, nome);
-        }
-
+        /// <summary>Answers with the account of the request's token: id, role and the name it signs with; 401 without one.</summary>
         private object ComAutor(Chamada c, Func<long, string, string, object> tratar)
         {
-            var a = Autor(c);
-            return a == null ? Recusar(c, 401, CodigosApi.AuthRequerida) : tratar(a.Value.Id, a.Value.Papel, a.Value.Nome);
+            var conta = ContaDoToken(c.Texto("token"), out _);
+            if (conta == null) return Recusar(c, 401, CodigosApi.AuthRequerida);
+            var l = Loja(conta.Id);
+            return tratar(conta.Id, conta.Papel, l.Personagens.Count > 0 ? l.Personagens[0].Nome : conta.Email.Split('@')[0]);
         }
 
         /// <summary>The shop is Live only: a PBE token is refused with 403, unless the call also serves PBE (redeem).</summary>
@@ -45,8 +37,10 @@ namespace ServidorQuanera
                 case 1001:
                     l.CarteiraCents = 12550; l.Pontos = 2400;
                     l.Personagens.AddRange(new[] { P(501, "Aurélia", "sacerdotisa", 87), P(502, "Borin", "guerreiro", 64) });
-                    RespostaEquipe(NovoPedido(contaId, CategoriasSuporte.Pagamento, 501, 0, "Comprei cristais e eles não apareceram.",
-                        DateTime.UtcNow.AddDays(-2)), "Já localizamos a compra; a entrega sai em até 24 horas.");
+                    var p = NovoPedido(contaId, CategoriasSuporte.Pagamento, 501, 0, "Comprei cristais e eles não apareceram.", DateTime.UtcNow.AddDays(-2));
+                    p.Mensagens.Add(new MensagemSuporte
+                    { DaEquipe = true, Corpo = "Já localizamos a compra; a entrega sai em até 24 horas.", CriadoEm = p.Detalhe.AtualizadoEm });
+                    p.Detalhe.Estado = CategoriasSuporte.EstadoRespondido;
                     break;
                 case 1002:
                     l.Moeda = "EUR"; l.CarteiraCents = 2000; l.Pontos = 600;
@@ -68,7 +62,7 @@ namespace ServidorQuanera
             // Live and PBE sessions change the same password (ServicoAuth.TrocarSenha calls the session's base).
             foreach (var b in new[] { "/auth/", "/auth-pbe/" }) Rota(b + "change_password.php", c =>
             {
-                var conta = ContaDoToken(c.Texto("token"));
+                var conta = ContaDoToken(c.Texto("token"), out _);
                 if (conta == null) return Recusar(c, 401, CodigosApi.AuthRequerida);
                 string atual = c.Texto("current_password") ?? "", nova = c.Texto("new_password") ?? "";
                 if (nova.Length == 0) return Recusar(c, 400, null, CodigosApi.CamposAusentes);

@@ -18,8 +18,8 @@ namespace ServidorQuanera
         public List<EstadoServidor> Servidores = new List<EstadoServidor>();
         /// <summary>jogo_aberto; compras_abertas is ComprasAbertas (Servidor.Loja.cs).</summary>
         public bool JogoAberto = true;
-        /// <summary>The launcher version the manifest offers, and the oldest one still accepted.</summary>
-        public string VersaoLauncher = "1.0.0", VersaoMinimaLauncher = "1.0.0";
+        /// <summary>The launcher version the manifest offers.</summary>
+        public string VersaoLauncher = "1.0.0";
 
         partial void RotasSite()
         {
@@ -88,7 +88,7 @@ namespace ServidorQuanera
             var m = new ManifesteFormat1
             {
                 Formato = ManifesteFormat1.FormatoSuportado, Produto = "launcher", Canal = canal,
-                Versao = VersaoLauncher, VersaoMinima = VersaoMinimaLauncher, Executavel = "QuaneraLauncher.exe",
+                Versao = VersaoLauncher, VersaoMinima = "1.0.0", Executavel = "QuaneraLauncher.exe",
                 UrlBase = AdressesQuanera.Telechargements + "launcher/" + canal + "/" + VersaoLauncher + "/",
                 PublicadoEm = "2025-05-12T00:00:00Z", TamanhoTotal = exe.Length,
             };

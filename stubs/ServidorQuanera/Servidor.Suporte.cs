@@ -36,13 +36,6 @@ namespace ServidorQuanera
             return p;
         }
 
-        /// <summary>A staff answer (seeded tickets): the ticket becomes answered.</summary>
-        private static void RespostaEquipe(PedidoServidor p, string corpo)
-        {
-            p.Mensagens.Add(new MensagemSuporte { DaEquipe = true, Corpo = corpo, CriadoEm = p.Detalhe.AtualizadoEm });
-            p.Detalhe.Estado = CategoriasSuporte.EstadoRespondido;
-        }
-
         private static bool MensagemValida(string m)
             => m.Length >= CategoriasSuporte.MensagemMin && m.Length <= CategoriasSuporte.MensagemMax;
 

@@ -16,7 +16,6 @@ namespace ServidorQuanera
     /// <summary>One request as a route sees it, and what the route answers beside its JSON.</summary>
     public sealed class Chamada
     {
-        public HttpListenerRequest Pedido;
         public JObject Corpo = new JObject();
         public Dictionary<string, string> Query = new Dictionary<string, string>();
         public int Status = 200;
@@ -30,11 +29,9 @@ namespace ServidorQuanera
         private readonly HttpListener _http = new HttpListener();
         private readonly Dictionary<string, Func<Chamada, object>> _rotas = new Dictionary<string, Func<Chamada, object>>();
         private readonly object _trava = new object();
-        public int Porta { get; }
 
         public Servidor(int porta)
         {
-            Porta = porta;
             _http.Prefixes.Add($"http://127.0.0.1:{porta}/");
             RotasAuth();
             RotasSite();
@@ -74,7 +71,7 @@ namespace ServidorQuanera
 
         private void Responder(HttpListenerContext ctx)
         {
-            var c = new Chamada { Pedido = ctx.Request };
+            var c = new Chamada();
             object resposta;
             try
             {

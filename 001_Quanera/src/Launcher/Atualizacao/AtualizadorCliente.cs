@@ -101,8 +101,6 @@ namespace Quanera.Launcher.Atualizacao
         public const string CodigoArquivoInvalido = "arquivo_invalido";
         public const string CodigoCancelado = "cancelado";
 
-        /// <summary>Produto exigido no manifesto; vazio não confere.</summary>
-        public string Produto = "";
         public readonly LimitadorDebito Limitador;
         public readonly PortaoPausa Portao;
         /// <summary>Tentativas por leitura de rede antes de a atualização falhar.</summary>
@@ -159,7 +157,7 @@ namespace Quanera.Launcher.Atualizacao
                 {
                     return Falhar(r, ValidadorManifeste.CodigoInvalido, "manifeste illisible : " + e.Message);
                 }
-                if (!ValidadorManifeste.Validar(m, Produto, AdressesQuanera.Telechargements, out string codigo, out string detalhe))
+                if (!ValidadorManifeste.Validar(m, "", AdressesQuanera.Telechargements, out string codigo, out string detalhe))
                     return Falhar(r, codigo, detalhe);
                 _p.VersaoAlvo = r.Versao = m.Versao;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Quanera.Launcher.Nucleo;
 using Quanera.Launcher.Rede;
-using Quanera.Launcher.Rede.Contratos;
 
 namespace Quanera.Launcher.Integrations
 {

@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using Quanera.Launcher.Nucleo;
 using Quanera.Launcher.Rede;
-using Quanera.Launcher.Rede.Contratos;
-using Quanera.Shared;
 
 namespace Quanera.Launcher.Integrations
 {

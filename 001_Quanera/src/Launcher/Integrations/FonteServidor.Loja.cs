@@ -117,15 +117,20 @@ namespace Quanera.Launcher.Integrations
             return r.Ok ? null : r.Codigo;
         }
 
-        /// <summary>Uma linha do histórico: o valor vem do rótulo do preço (CorrespondenciaCompra.RotuloPrecoPhp).</summary>
+        /// <summary>
+        /// Uma linha do histórico: o valor vem do rótulo do preço (CorrespondenciaCompra.RotuloPrecoPhp):
+        /// "R$ 1.234,56" → 123456 BRL; "€ -22,01" → -2201 EUR.
+        /// </summary>
         internal static Transacao TransacaoDe(ItemHistorico h)
         {
-            LerRotuloPreco(h.RotuloPreco, out long cents, out string moeda);
+            var rotulo = (h.RotuloPreco ?? "").Trim();
+            var numero = rotulo.Replace("R$", "").Replace("€", "").Replace(" ", "").Replace(".", "").Replace(",", ".");
             return new Transacao
             {
-                Data = DataServidor(h.Data), Cents = cents, Moeda = moeda, Rotulo = h.Tipo ?? "",
+                Data = DataServidor(h.Data), Moeda = rotulo.StartsWith("R$") ? "BRL" : "EUR", Rotulo = h.Tipo ?? "",
                 Item = h.Tipo == EstadosCompra.TipoRecarga ? "Recarga da carteira"
                     : h.Tipo == EstadosCompra.TipoItens ? "Itens" : string.Format("{0} cristais", Formato.N(h.Cristais)),
+                Cents = decimal.TryParse(numero, NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? (long)Math.Round(v * 100m) : 0,
                 Metodo = h.Origem == "wallet" ? "Carteira" : h.Origem == "points" ? "Pontos Quanera" : "Cartão",
                 Estado = h.Estado == EstadosCompra.Pago ? "entregue" : h.Estado == EstadosCompra.Pendente ? "pendente"
                     : h.Estado == EstadosCompra.Falhou ? "falhou" : h.Estado == EstadosCompra.Contestado ? "contestado" : h.Estado ?? "",
@@ -137,15 +142,6 @@ namespace Quanera.Launcher.Integrations
         {
             DateTime.TryParse(texto, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var d);
             return d;
-        }
-
-        /// <summary>"R$ 1.234,56" → 123456 BRL; "€ -22,01" → -2201 EUR (o inverso de RotuloPrecoPhp).</summary>
-        internal static void LerRotuloPreco(string rotulo, out long cents, out string moeda)
-        {
-            rotulo = (rotulo ?? "").Trim();
-            moeda = rotulo.StartsWith("R$") ? "BRL" : "EUR";
-            var numero = rotulo.Replace("R$", "").Replace("€", "").Replace(" ", "").Replace(".", "").Replace(",", ".");
-            cents = decimal.TryParse(numero, NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? (long)Math.Round(v * 100m) : 0;
         }
 
         private Consentimento Consentimento(bool entrega, bool regras)

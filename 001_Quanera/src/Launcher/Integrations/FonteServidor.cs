@@ -23,7 +23,6 @@ namespace Quanera.Launcher.Integrations
     {
         /// <summary>A versão deste launcher, comparada com a do manifesto do launcher.</summary>
         public const string VersaoLauncher = "1.0.0";
-        public const string ProdutoLauncher = "launcher";
         /// <summary>Um jeton que expira antes disto é renovado antes de ser usado.</summary>
         public static readonly TimeSpan Margem = TimeSpan.FromMinutes(2);
 
@@ -160,7 +159,7 @@ namespace Quanera.Launcher.Integrations
             var r = await _servicos.Api.Get<ManifesteFormat1>(AdressesQuanera.ManifesteLauncher(_prefs.Atual.Canal), null,
                 Reessai.Completo, default);
             string codigo = r.Codigo, detalhe = r.Mensagem;
-            if (!r.Ok || !ValidadorManifeste.Validar(r.Dados, ProdutoLauncher, AdressesQuanera.Telechargements, out codigo, out detalhe))
+            if (!r.Ok || !ValidadorManifeste.Validar(r.Dados, "launcher", AdressesQuanera.Telechargements, out codigo, out detalhe))
             {
                 Debug.LogWarning("[Launcher] verificação do launcher: " + codigo + " " + detalhe);
                 fim?.Invoke(false);

@@ -119,19 +119,14 @@ namespace Quanera.Launcher.Nucleo
         // ---- servidores
 
         /// <summary>
-        /// Quem vê o servidor: os só da equipe, só a equipe (papel diferente de "player"); o PBE, só
+        /// Os servidores que a conta vê: os só da equipe, só a equipe (papel diferente de "player"); o PBE, só
         /// contas com acesso ao PBE.
         /// </summary>
-        public static bool Ve(Servidor s, ContaSalva conta)
-        {
-            if (s.SoStaff && (conta == null || string.IsNullOrEmpty(conta.Papel) || conta.Papel == "player")) return false;
-            if (s.Pbe && (conta == null || conta.AcessoPbe != true)) return false;
-            return true;
-        }
-
         public List<Servidor> ServidoresVisiveis()
         {
-            return M.ListaServidores.FindAll(s => Ve(s, M.ContaAtiva));
+            var c = M.ContaAtiva;
+            bool equipe = c != null && !string.IsNullOrEmpty(c.Papel) && c.Papel != "player", pbe = c != null && c.AcessoPbe == true;
+            return M.ListaServidores.FindAll(s => (!s.SoStaff || equipe) && (!s.Pbe || pbe));
         }
 
         /// <summary>O servidor escolhido, se a conta o vê; senão o primeiro aberto que ela vê.</summary>

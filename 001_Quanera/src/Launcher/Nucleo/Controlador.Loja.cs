@@ -6,9 +6,6 @@ namespace Quanera.Launcher.Nucleo
     /// <summary>As ações da loja: abas, escolhas, consentimentos, pontos e compras.</summary>
     public partial class Controlador
     {
-        /// <summary>Um Ponto Quanera desconta um centavo do preço, como a prévia mostra.</summary>
-        public const long CentavosPorPonto = 1;
-
         public void IrLoja(AbaLoja aba)
         {
             M.AbaLoja = aba;
@@ -46,10 +43,10 @@ namespace Quanera.Launcher.Nucleo
         public LoteItem LoteAtual() { var i = ItemAtual(); return i == null ? null : i.Lotes.Find(l => l.Quantidade == M.LoteEscolhido); }
         public Personagem PersonagemAtual() { return M.Personagens.Find(p => p.Id == M.PersonagemId); }
 
-        /// <summary>O que os pontos descontam de um preço, com a escolha e o saldo atuais.</summary>
+        /// <summary>O que os pontos descontam de um preço (um centavo por ponto), com a escolha e o saldo atuais.</summary>
         public long DescontoPontos(long precoCents)
         {
-            return M.UsarPontos ? Math.Min(M.PontosQuanera * CentavosPorPonto, precoCents) : 0;
+            return M.UsarPontos ? Math.Min(M.PontosQuanera, precoCents) : 0;
         }
 
         public void ComprarCristais()

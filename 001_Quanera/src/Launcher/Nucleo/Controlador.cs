@@ -13,7 +13,6 @@ namespace Quanera.Launcher.Nucleo
     {
         public readonly Modelo M = new Modelo();
         public readonly IFonteDados Fonte;
-        private readonly LauncherApp _app;
         private bool _iniciado;
         /// <summary>A senha digitada, guardada só enquanto o código do dispositivo é pedido.</summary>
         private string _senhaDispositivo = "";
@@ -26,7 +25,6 @@ namespace Quanera.Launcher.Nucleo
 
         public Controlador(LauncherApp app, IFonteDados fonte)
         {
-            _app = app;
             Fonte = fonte;
         }
 

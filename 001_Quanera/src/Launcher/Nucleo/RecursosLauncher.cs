@@ -26,16 +26,6 @@ namespace Quanera.Launcher.Nucleo
 
         public static void Definir(RecursosLauncher catalogo) { _atual = catalogo; }
 
-        public static string Pasta
-        {
-            get
-            {
-                var local = typeof(RecursosLauncher).Assembly.Location;
-                var pasta = string.IsNullOrEmpty(local) ? AppContext.BaseDirectory : Path.GetDirectoryName(local);
-                return Path.Combine(pasta, "Recursos");
-            }
-        }
-
         /// <summary>The resource at that path as a T, or null when absent.</summary>
         public static T Carregar<T>(string caminho) where T : UnityEngine.Object
         {
@@ -46,7 +36,9 @@ namespace Quanera.Launcher.Nucleo
                 return null;
             }
             if (typeof(T) != typeof(TextAsset)) return null;
-            var arquivo = Path.Combine(Pasta, caminho + ".txt");
+            var local = typeof(RecursosLauncher).Assembly.Location;
+            var pasta = string.IsNullOrEmpty(local) ? AppContext.BaseDirectory : Path.GetDirectoryName(local);
+            var arquivo = Path.Combine(pasta, "Recursos", caminho + ".txt");
             try { return File.Exists(arquivo) ? new TextAsset(File.ReadAllText(arquivo, Encoding.UTF8)) as T : null; }
             catch (IOException) { return null; }
         }

@@ -1,5 +1,3 @@
-using Quanera.Launcher.Rede.Contratos;
-
 namespace Quanera.Launcher.Rede
 {
     /// <summary>

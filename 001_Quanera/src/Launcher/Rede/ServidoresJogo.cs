@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Quanera.Shared;
 
 namespace Quanera.Launcher.Rede
@@ -24,12 +23,11 @@ namespace Quanera.Launcher.Rede
         public static readonly ServidorJogo Brasil = new ServidorJogo("s1", AdressesQuanera.HoteServeurBresil, AdressesQuanera.PortLive, false);
         public static readonly ServidorJogo Europe = new ServidorJogo("s2", AdressesQuanera.HoteServeurEurope, AdressesQuanera.PortLive, false);
         public static readonly ServidorJogo Pbe = new ServidorJogo("pbe", AdressesQuanera.HoteServeurPbe, AdressesQuanera.PortPbe, true);
-        public static readonly IReadOnlyList<ServidorJogo> Todos = new[] { Brasil, Europe, Pbe };
 
         /// <summary>The server with that id, ignoring case; an unknown or empty id gives Brasil.</summary>
         public static ServidorJogo PorId(string id)
         {
-            foreach (var s in Todos)
+            foreach (var s in new[] { Brasil, Europe, Pbe })
                 if (string.Equals(s.Id, id?.Trim(), StringComparison.OrdinalIgnoreCase)) return s;
             return Brasil;
         }

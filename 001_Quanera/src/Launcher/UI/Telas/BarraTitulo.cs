@@ -1,5 +1,4 @@
 using System.Text;
-using TMPro;
 using UnityEngine;
 using Quanera.Launcher.Nucleo;
 using Quanera.Launcher.UI.Kit;
@@ -63,22 +62,16 @@ namespace Quanera.Launcher.UI.Telas
             bool aberto = m.MenuConta && ativa != null;
             K.Ativo(_menu, aberto);
             if (!aberto) { _assinaturaMenu = null; return; }
-            string sigMenu = AssinaturaMenu(m);
-            if (sigMenu == _assinaturaMenu) return;
-            _assinaturaMenu = sigMenu;
+            var sb = new StringBuilder(m.ContaAtiva.Email);
+            foreach (var c in m.Contas) sb.Append('|').Append(c.Email).Append(TelaLogin.Estado(c));
+            if (sb.ToString() == _assinaturaMenu) return;
+            _assinaturaMenu = sb.ToString();
             MontarMenu(m);
         }
 
         private static string Nome(ContaSalva c)
         {
             return c.Principal != null ? c.Principal.Nome : c.Email;
-        }
-
-        private static string AssinaturaMenu(Modelo m)
-        {
-            var sb = new StringBuilder(m.ContaAtiva.Email);
-            foreach (var c in m.Contas) sb.Append('|').Append(c.Email).Append(TelaLogin.Estado(c));
-            return sb.ToString();
         }
 
         private void MontarMenu(Modelo m)

@@ -42,9 +42,7 @@ namespace Quanera.Launcher.UI.Telas
                 K.Esticar(_caixa);
             }
             ModalEntrada(nome, _caixa, montar);
-            ModalInicio(nome, _caixa, montar);
             ModalLoja(nome, _caixa, montar);
-            ModalComunidade(nome, _caixa, montar);
             ModalConta(nome, _caixa, montar);
         }
 
@@ -73,9 +71,7 @@ namespace Quanera.Launcher.UI.Telas
             }
         }
 
-        partial void ModalInicio(string nome, RectTransform caixa, bool montar);
         partial void ModalLoja(string nome, RectTransform caixa, bool montar);
-        partial void ModalComunidade(string nome, RectTransform caixa, bool montar);
         partial void ModalConta(string nome, RectTransform caixa, bool montar);
     }
 }

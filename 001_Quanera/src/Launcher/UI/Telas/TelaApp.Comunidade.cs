@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.UI;
 using Quanera.Launcher.Nucleo;
 using Quanera.Launcher.UI.Kit;
 using Quanera.UI.Forum;

@@ -36,10 +36,14 @@ namespace Quanera.Launcher.UI.Telas
         public void Atualizar()
         {
             var m = _c.M;
-            string sig = Assinatura(m);
-            if (sig != _assinatura)
+            var sb = new StringBuilder();
+            sb.Append(m.Vista).Append('|').Append(m.EtapaEsqueci).Append('|').Append(m.ContaEscolhida?.Email);
+            if (m.Vista == VistaLogin.Contas)
+                foreach (var c in m.Contas)
+                    sb.Append('|').Append(c.Email).Append(c.TemSessao).Append(c.Conectada).Append(c.JogoAberto);
+            if (sb.ToString() != _assinatura)
             {
-                _assinatura = sig;
+                _assinatura = sb.ToString();
                 Montar(m);
             }
             _erro.text = m.Ocupado ? "Aguarde…" : m.Erro;
@@ -49,16 +53,6 @@ namespace Quanera.Launcher.UI.Telas
                 _reenviar.Ativo = s == 0;
                 _reenviar.Rotulo.text = s > 0 ? L.F("Reenviar código em {0} s", s) : "Reenviar código";
             }
-        }
-
-        private static string Assinatura(Modelo m)
-        {
-            var sb = new StringBuilder();
-            sb.Append(m.Vista).Append('|').Append(m.EtapaEsqueci).Append('|').Append(m.ContaEscolhida?.Email);
-            if (m.Vista == VistaLogin.Contas)
-                foreach (var c in m.Contas)
-                    sb.Append('|').Append(c.Email).Append(c.TemSessao).Append(c.Conectada).Append(c.JogoAberto);
-            return sb.ToString();
         }
 
         /// <summary>O estado de uma conta salva, como o menu da conta também mostra.</summary>

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.UI;
 using TMPro;
 using Quanera.Launcher.Nucleo;
 using Quanera.Launcher.UI.Kit;
