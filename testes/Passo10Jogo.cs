@@ -1,12 +1,9 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Quanera.Launcher.Contas;
-using Quanera.Launcher.Integrations;
 using Quanera.Launcher.Nucleo;
 using Quanera.Launcher.Rede;
 using Servidor = ServidorQuanera.Servidor;
@@ -35,19 +32,8 @@ namespace Quanera.Testes
         /// </summary>
         private static (Controlador c, Servidor s, string inst) Iniciar(string inst = null, bool auto = false)
         {
-            Player.Reiniciar();
-            Player.TempoReal = true;
-            Player.Frame();
-            L.Definir("pt_BR");
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int porta = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
             string jogo = Temp("passo10-jogo");
             File.WriteAllText(Path.Combine(jogo, "Jogo"), "#!/bin/sh\necho \"$2\" > \"$(dirname \"$0\")/ticket.txt\"\ncat \"$2\" >> \"$(dirname \"$0\")/ticket.txt\"\nsleep 2\n");
-            var s = new Servidor(porta);
-            s.UsarJogo(jogo);
-            s.Iniciar();
             string dados = Temp("passo10-dados");
             inst = inst ?? Path.Combine(Temp("passo10"), "Jogo");
             File.WriteAllText(Path.Combine(dados, ArmazenamentoPreferencias.NomeArquivo), JsonConvert.SerializeObject(new PreferenciasLauncher
@@ -55,9 +41,7 @@ namespace Quanera.Testes
                 PastaInstalacao = inst, AtualizarAutomaticamente = auto, LimiteBytesPorSegundo = 4 * PreferenciasLauncher.MiB,
                 AcaoAoJogar = AcaoAoJogar.ContinuarAberto,
             }));
-            var c = new Controlador(null, Bootstrap.Criar(new Uri("http://127.0.0.1:" + porta + "/"), dados));
-            c.Iniciar(false);
-            Esperar(() => c.M.Tela == Tela.Login);
+            var (c, s, _, _) = Passo8Entrada.Iniciar(sv => sv.UsarJogo(jogo), dados);
             c.Entrar("voce@mail.example", "quanera123", false);
             Esperar(() => c.M.Tela == Tela.App && c.M.ListaServidores.Count > 0);
             return (c, s, inst);
