@@ -41,7 +41,7 @@ namespace Quanera.Testes
 
         internal static void Esperar(Func<bool> cond) { Assert.True(Player.RodarAte(cond, 15)); }
 
-        private static void Entrar(Controlador c, string email, string senha)
+        internal static void Entrar(Controlador c, string email, string senha)
         {
             c.Entrar(email, senha, true);
             Esperar(() => !c.M.Ocupado);

@@ -23,7 +23,7 @@ namespace Quanera.Testes
             return (c, s);
         }
 
-        private static Controlador Loja(Servidor[] guardar, string email = "voce@mail.example", string senha = "quanera123")
+        internal static Controlador Loja(Servidor[] guardar, string email = "voce@mail.example", string senha = "quanera123")
         {
             var (c, s) = Entrar(email, senha);
             guardar[0] = s;
@@ -32,7 +32,7 @@ namespace Quanera.Testes
             return c;
         }
 
-        private static void Comprar(Controlador c, string pacote, bool carteira, bool pontos = false)
+        internal static void Comprar(Controlador c, string pacote, bool carteira, bool pontos = false)
         {
             c.EscolherPacote(pacote);
             c.UsarCarteira(carteira);

@@ -25,6 +25,8 @@ namespace Quanera.Launcher.Integrations
                 // Numa sessão PBE a loja não responde (shop_live_only): a página mostra o que houver.
                 var loja = await SincronizarLoja(m);
                 falha = await PreencherPedidos(m) ?? (loja == CodigosApi.LojaSoLive ? null : loja);
+                // O servidor recusou o jeton: a conta passa a pedir renovação ou a senha.
+                if (falha == CodigosApi.AuthRequerida) { _contas.MarcarExpirada(s.Dados); Sincronizar(m); }
             }
             // A conta pode ter saído enquanto carregava: o erro não vai para outra tela.
             if (falha != null && m.ContaAtiva == conta) m.Erro = Controlador.Mensagem(falha);

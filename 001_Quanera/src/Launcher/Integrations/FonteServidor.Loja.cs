@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using Quanera.Launcher.Nucleo;
@@ -24,6 +25,8 @@ namespace Quanera.Launcher.Integrations
         private string _versaoConsentimento = "";
         /// <summary>Os ids das compras de m.Historico, na mesma ordem.</summary>
         private List<long> _idsHistorico = new List<long>();
+        /// <summary>A espera do pagamento no cartão; sair ou trocar de conta a cancela.</summary>
+        private CancellationTokenSource _espera;
 
         public async void CarregarPacotes(Modelo m, Action pronto)
         {
@@ -106,7 +109,12 @@ namespace Quanera.Launcher.Integrations
             // O primeiro personagem recebe, até o jogador escolher outro.
             if (m.Personagens.Find(p => p.Id == m.PersonagemId) == null)
                 m.PersonagemId = m.Personagens.Count > 0 ? m.Personagens[0].Id : 0;
-            if (m.ContaAtiva != null && m.Personagens.Count > 0) m.ContaAtiva.Principal = m.Personagens[0];
+            if (m.ContaAtiva != null && m.Personagens.Count > 0)
+            {
+                var p = m.ContaAtiva.Principal = m.Personagens[0];
+                // As contas salvas mostram este personagem na próxima partida.
+                _contas.AtualizarUltimoPersonagem(m.ContaAtiva.Email, false, p.Nome, p.ClasseId, p.Nivel, p.Arte);
+            }
             return null;
         }
 
@@ -204,10 +212,12 @@ namespace Quanera.Launcher.Integrations
         /// <summary>
         /// Depois do checkout: pago com pontos termina aqui; senão o checkout abriu no navegador, a compra
         /// pendente aparece no histórico, um aviso diz que o launcher espera o pagamento, e fim só vem
-        /// quando AguardarCompra vê a compra paga (ou recusada, ou o prazo acabar).
+        /// quando AguardarCompra vê a compra paga (ou recusada, ou o prazo acabar); sair ou trocar de conta
+        /// encerra a espera sem fim.
         /// </summary>
         private async Task Aguardar(Modelo m, Resultado<CompraIniciada> c, Action<string> fim)
         {
+            var espera = _espera = new CancellationTokenSource();
             if (!c.Ok) { await SincronizarLoja(m); fim?.Invoke(CodigoLoja(c.Codigo)); return; }
             if (!c.Dados.PagoComPontos)
             {
@@ -215,7 +225,8 @@ namespace Quanera.Launcher.Integrations
                 m.ToastAte = Time.unscaledTime + 8;
                 await SincronizarLoja(m);
                 m.Notificar();
-                var r = await _servicos.Loja.AguardarCompra(c.Dados);
+                var r = await _servicos.Loja.AguardarCompra(c.Dados, ct: espera.Token);
+                if (r.Codigo == CodigosApi.Cancelado) return;
                 if (!r.Ok) { await SincronizarLoja(m); fim?.Invoke(CodigoLoja(r.Codigo)); return; }
             }
             await SincronizarLoja(m);

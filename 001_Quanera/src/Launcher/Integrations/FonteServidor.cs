@@ -42,6 +42,8 @@ namespace Quanera.Launcher.Integrations
             Directory.CreateDirectory(pasta);
             _prefs = new ArmazenamentoPreferencias(pasta);
             _prefs.Carregar();
+            // A língua salva vale desde a partida, salvo --idioma na linha de comando.
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), "--idioma") < 0) L.Definir(_prefs.Atual.Idioma);
             _contas = new GerenciadorContas(pasta);
             _contas.Carregar();
             _servicos = new ServicosLauncher(new ApiQuanera(transporte), () => _contas.SessaoAtiva, () => L.Atual,
@@ -76,7 +78,9 @@ namespace Quanera.Launcher.Integrations
                 n.Id = long.TryParse(c.ContaId, out var id) ? id : 0;
                 n.Papel = string.IsNullOrEmpty(c.Papel) ? "player" : c.Papel;
                 n.AcessoPbe = c.AcessoPbe;
-                n.TemSessao = !string.IsNullOrEmpty(c.RefreshProtegido) || !string.IsNullOrEmpty(c.JetonProtegido);
+                var estado = _contas.Estado(c, _ => JogoDaConta(n));
+                n.TemSessao = estado != EstadoConta.PedeSenha;
+                n.JogoAberto = estado == EstadoConta.JogoAberto;
                 n.Conectada = Aberta(c.Email);
                 var u = c.UltimoPersonagem;
                 if (u != null && !string.IsNullOrEmpty(u.Nome) && (n.Principal == null || n.Principal.Nome != u.Nome))
@@ -113,6 +117,7 @@ namespace Quanera.Launcher.Integrations
             conta.Conectada = true;
             if (m.ContaAtiva != conta)
             {
+                _espera?.Cancel();
                 m.Personagens = new List<Personagem>();
                 m.PersonagemId = conta.Principal != null ? conta.Principal.Id : 0;
                 m.CarteiraCents = 0;
@@ -284,6 +289,7 @@ namespace Quanera.Launcher.Integrations
         public void Sair(Modelo m, ContaSalva conta)
         {
             if (conta == null) return;
+            _espera?.Cancel();
             Ignorar(_contas.Sair(conta.Email, true, _servicos.Auth));
             Ignorar(_contas.Sair(conta.Email, false, _servicos.Auth));
             conta.TemSessao = conta.Conectada = conta.JogoAberto = false;

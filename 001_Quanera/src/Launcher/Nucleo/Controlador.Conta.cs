@@ -16,6 +16,7 @@ namespace Quanera.Launcher.Nucleo
                 M.Notificar();
                 return;
             }
+            if (nova.Length < 8) { M.Erro = "A senha precisa de pelo menos 8 caracteres."; M.Notificar(); return; }
             M.Ocupado = true;
             M.Notificar();
             Fonte.TrocarSenha(M, atual, nova, erro =>

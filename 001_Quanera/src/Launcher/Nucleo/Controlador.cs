@@ -74,6 +74,7 @@ namespace Quanera.Launcher.Nucleo
                 case CodigosApi.CredenciaisInvalidas: return "E-mail ou senha incorretos.";
                 case CodigosApi.CamposAusentes: return "Preencha todos os campos.";
                 case CodigosApi.ContaJaExiste: return "Já existe uma conta com este e-mail.";
+                case "weak_password": return "A senha precisa de pelo menos 8 caracteres.";
                 case CodigosApi.CodigoInvalido: return "Código inválido.";
                 case CodigosApi.CodigoExpirado: return "Código expirado. Peça um novo.";
                 case CodigosApi.MuitasTentativas: return "Muitas tentativas. Aguarde um pouco.";

@@ -50,16 +50,7 @@ namespace Quanera.Launcher.UI.Telas
         private void ModalEntrada(string nome, RectTransform caixa, bool montar)
         {
             if (!montar) return;
-            if (nome == "termos")
-            {
-                var placa = K.Placa(caixa, "Termos").Pos(340, 150, 600, 300);
-                K.Titulo(placa, "Termos de Uso", 26).rectTransform.Pos(32, 32, 536, 34);
-                K.Texto(placa, "A conta é pessoal e intransferível. Ao criá-la, você aceita as regras do jogo e a Política de Privacidade: " +
-                    "o e-mail e os dados de compra servem só para a conta, as compras e o suporte.", 14, Paleta.Texto2)
-                    .rectTransform.Pos(32, 84, 536, 120);
-                K.Botao(placa, "Entendi", 32, 224, 200, 44).AoClicar.AddListener(_c.FecharModal);
-            }
-            else if (nome == "remover-conta" && _c.ContaARemover != null)
+            if (nome == "remover-conta" && _c.ContaARemover != null)
             {
                 var conta = _c.ContaARemover;
                 var placa = K.Placa(caixa, "RemoverConta").Pos(340, 200, 600, 260);

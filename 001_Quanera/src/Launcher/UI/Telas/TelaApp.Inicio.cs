@@ -91,7 +91,7 @@ namespace Quanera.Launcher.UI.Telas
                 K.Etiqueta(placa, c.Etiqueta, 10).rectTransform.Pos(16, 14, 224, 14);
                 IniTexto(placa, c.Titulo, 17, Paleta.Titulo, 16, 34, 224, 24);
                 IniTexto(placa, c.Texto, 13, Paleta.Texto2, 16, 62, 224, 56);
-                K.Clicavel(placa).AoClicar.AddListener(() => _c.AbrirCartao(j));
+                if (c.Destino.HasValue || c.Topico > 0) K.Clicavel(placa).AoClicar.AddListener(() => _c.AbrirCartao(j));
             }
 
             K.Limpar(_iniNotas);
@@ -141,7 +141,8 @@ namespace Quanera.Launcher.UI.Telas
             K.Limpar(_iniJogo);
             _iniProgresso = null;
             K.Etiqueta(_iniJogo, "Servidor").rectTransform.Pos(20, 18, 200, 16);
-            IniTexto(_iniJogo, s == null ? "—" : s.Fora ? L.F("{0} (indisponível)", L.T(s.Nome)) : L.F("{0} · {1} ms", L.T(s.Nome), s.Ms),
+            IniTexto(_iniJogo, s == null ? "—" : s.Fora ? L.F("{0} (indisponível)", L.T(s.Nome))
+                : s.Ms > 0 ? L.F("{0} · {1} ms", L.T(s.Nome), s.Ms) : L.T(s.Nome),
                 16, Paleta.Texto, 20, 40, 220, 22).Literal();
             K.BotaoSec(_iniJogo, "Trocar", 300, 40).AoClicar.AddListener(() => _c.AlternarServidores());
 
@@ -190,10 +191,10 @@ namespace Quanera.Launcher.UI.Telas
                 b.AoClicar.AddListener(() => _c.EscolherServidor(id));
                 string info = s.Fora
                     ? L.T(IniEstadoServidor(s)) + (string.IsNullOrEmpty(s.VoltaEm) ? "" : " · " + L.F("volta às {0}", s.VoltaEm))
-                    : L.F("{0} ms", s.Ms);
+                    : s.Ms > 0 ? L.F("{0} ms", s.Ms) : "";
                 if (s.SoStaff) info += " · " + L.T("Equipe");
                 if (s.Pbe) info += " · PBE";
-                IniTexto(_iniServidores, info, 13, s.Fora ? Paleta.Aviso : Paleta.Texto2, 170, y + 7, 194, 18).Literal();
+                IniTexto(_iniServidores, info.TrimStart(' ', '·'), 13, s.Fora ? Paleta.Aviso : Paleta.Texto2, 170, y + 7, 194, 18).Literal();
                 y += 34;
                 if (s.Fora && !string.IsNullOrEmpty(s.Mensagem))
                 {

@@ -3,6 +3,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Quanera.Launcher.Nucleo;
+using Quanera.Shared;
 using Quanera.Launcher.UI.Kit;
 
 namespace Quanera.Launcher.UI.Telas
@@ -186,7 +187,7 @@ namespace Quanera.Launcher.UI.Telas
             var confirmar = Campo("Confirme a senha", true);
             var idade = Caixa("Declaro que tenho 16 anos ou mais.", false);
             var termos = Caixa("Li e aceito os <link=termos><u>Termos de Uso</u></link> e a Política de Privacidade.", false);
-            K.AddLabelLink(termos, () => _c.AbrirModal("termos"));
+            K.AddLabelLink(termos, () => _c.Fonte.AbrirLink(AdressesQuanera.RulesPage));
             Botao("Criar conta", () => _c.CriarConta(email.text, senha.text, confirmar.text, idade.isOn, termos.isOn));
             Voltar(Inicial);
         }
