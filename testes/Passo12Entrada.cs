@@ -1,5 +1,6 @@
 using System;
 using Quanera.Launcher.Nucleo;
+using Quanera.Launcher.UI.Telas;
 using UnityStandIn;
 using Xunit;
 using Servidor = ServidorQuanera.Servidor;
@@ -33,16 +34,20 @@ namespace Quanera.Testes
         }
 
         [Fact]
-        public void JetonRecusado_deixaDeSerASessaoAtiva()
+        public void JetonRecusado_naoVoltaEAContaPedeASenha()
         {
-            var (c, s, f, _) = Iniciar();
+            var (c, s, _, _) = Iniciar();
             Entrar(c, "voce@mail.example", "quanera123");
             Entrar(c, "ana@mail.example", "aurelia2024");
             // A sessão de voce segue em memória: a conta tem sessão, como GerenciadorContas.Estado diz.
             Assert.True(c.M.Contas.Find(x => x.Email == "voce@mail.example").TemSessao);
             s.Contas.Remove(s.Achar("ana@mail.example"));
             c.IrPara(Pagina.Conta);
-            Esperar(() => f.Contas.SessaoAtiva == null);
+            Esperar(() => c.M.Erro != "");
+            // Marcado como expirado, o jeton não volta: a renovação recusada pede a senha.
+            c.IrPara(Pagina.Conta);
+            Esperar(() => c.M.Erro == "A sessão expirou. Entre de novo.");
+            Assert.Equal("Senha necessária", TelaLogin.Estado(c.M.ContaAtiva));
         }
 
         [Fact]

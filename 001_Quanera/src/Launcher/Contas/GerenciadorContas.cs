@@ -452,6 +452,7 @@ namespace Quanera.Launcher.Contas
             if (refreshVivo && !refreshProtegido)
             {
                 // Sessão em memória ainda pode renovar; só o access curto morreu.
+                antiga.ExpiraEm = _agora();
                 if (_chaveAtiva == sessao.Chave)
                     _chaveAtiva = null;
                 Notificar();
