@@ -213,7 +213,7 @@ namespace Quanera.Launcher.Integrations
         /// Depois do checkout: pago com pontos termina aqui; senão o checkout abriu no navegador, a compra
         /// pendente aparece no histórico, um aviso diz que o launcher espera o pagamento, e fim só vem
         /// quando AguardarCompra vê a compra paga (ou recusada, ou o prazo acabar); sair ou trocar de conta
-        /// encerra a espera sem fim.
+        /// encerra a espera sem chamar fim.
         /// </summary>
         private async Task Aguardar(Modelo m, Resultado<CompraIniciada> c, Action<string> fim)
         {
