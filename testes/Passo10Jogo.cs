@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
@@ -42,7 +43,7 @@ namespace Quanera.Testes
                 AcaoAoJogar = AcaoAoJogar.ContinuarAberto,
             }));
             var (c, s, _, _) = Passo8Entrada.Iniciar(sv => sv.UsarJogo(jogo), dados);
-            c.Entrar("voce@mail.example", "quanera123", false);
+            c.Entrar("ana@mail.example", "aurelia2024", false);
             Esperar(() => c.M.Tela == Tela.App && c.M.ListaServidores.Count > 0);
             return (c, s, inst);
         }
@@ -113,7 +114,6 @@ namespace Quanera.Testes
         {
             var (c, _, inst) = Iniciar();
             Instalar(c);
-            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(Path.Combine(inst, "Jogo"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             c.Jogar();
             Esperar(() => c.M.EstadoJogo == EstadoJogo.Jogando);
             Assert.True(c.M.ContaAtiva.JogoAberto);
@@ -125,8 +125,58 @@ namespace Quanera.Testes
             Assert.False(c.M.ContaAtiva.JogoAberto);
             string[] linhas = File.ReadAllLines(Path.Combine(inst, "ticket.txt"));
             var ticket = JObject.Parse(linhas[1]);
-            Assert.Equal(("1001", "s1", 9010, "pt_BR"), ((string)ticket["account_id"], (string)ticket["server_id"], (int)ticket["port"], (string)ticket["lang"]));
+            Assert.Equal(("1002", "s1", 9010, "pt_BR"), ((string)ticket["account_id"], (string)ticket["server_id"], (int)ticket["port"], (string)ticket["lang"]));
             Assert.False(File.Exists(linhas[0]));
+        }
+
+        [Fact]
+        public void Baixar_mostraAVelocidadeEOTempoQueFalta()
+        {
+            var (c, _, _) = Iniciar();
+            c.BotaoJogar();
+            Esperar(() => c.M.DetalheProgresso.Contains(" KB/s · faltam 0:00:0"));
+            Assert.DoesNotContain("tentativa", c.M.DetalheProgresso);
+            Esperar(() => c.M.EstadoJogo == EstadoJogo.Pronto);
+        }
+
+        [Fact]
+        public void TrocarDeCanal_atualizaOuOfereceAVersaoDoManifestoDoCanal()
+        {
+            var (c, _, _) = Iniciar(auto: true);
+            Instalar(c);
+            c.EscolherServidor("pbe");
+            Esperar(() => c.M.Toast == "Quanera 0.6.20 instalado.");
+            c.M.Preferencias.AtualizarAutomaticamente = false;
+            c.EscolherServidor("s1");
+            Esperar(() => c.M.EstadoJogo == EstadoJogo.Instalar);
+        }
+
+        [Fact]
+        public void Jogar_explicaOExecutavelAusenteEAFalhaAoAbrir()
+        {
+            var (c, _, inst) = Iniciar();
+            Instalar(c);
+            string exe = Path.Combine(inst, "Quanera");
+            File.Delete(exe);
+            c.Jogar();
+            Esperar(() => !c.M.Ocupado);
+            Assert.Equal("O jogo não está na pasta de instalação. Verifique os arquivos.", c.M.Erro);
+            File.WriteAllText(exe, "sem a marca de executável");
+            c.Jogar();
+            Esperar(() => !c.M.Ocupado);
+            Assert.StartsWith("Não foi possível abrir o jogo : ", c.M.Erro);
+        }
+
+        [Fact]
+        public void Desinstalar_recusaOJogoAbertoForaDoLauncher()
+        {
+            var (c, _, inst) = Iniciar();
+            Instalar(c);
+            using var jogo = Process.Start(Path.Combine(inst, "Quanera"));
+            c.DesinstalarJogo();
+            Esperar(() => !c.M.Ocupado);
+            jogo.Kill(true);
+            Assert.Equal("Feche o jogo antes de desinstalar.", c.M.Erro);
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace Quanera.Testes
             var f = Bootstrap.Criar(new Uri("http://127.0.0.1:" + porta + "/"), pasta);
             var c = new Controlador(null, f);
             c.Iniciar(false);
-            Esperar(() => c.M.Tela == Tela.Login);
+            Esperar(() => c.M.SplashProgresso >= 100);
             return (c, s, f, pasta);
         }
 
@@ -65,10 +65,18 @@ namespace Quanera.Testes
         }
 
         [Fact]
-        public void VerificarLauncher_avisaDaVersaoNovaEFalhaComManifestoInvalido()
+        public void VerificarLauncher_iniciaOInstaladorDaVersaoNovaOuAvisaEFalhaComManifestoInvalido()
         {
-            var (c, _, _, _) = Iniciar(s => s.VersaoLauncher = "1.2.0");
-            Assert.Contains("1.2.0", c.M.Toast);
+            var (c, _, _, pasta) = Iniciar(s => s.VersaoLauncher = "1.2.0");
+            Assert.Equal((true, "Reiniciando o launcher…"), (Player.Saiu, c.M.SplashTexto));
+            Assert.Contains("1.2.0", File.ReadAllText(Path.Combine(pasta, Servidor.ArquivoInstalador)));
+            // Sem como gravar o instalador (há uma pasta com o nome dele): segue com o aviso, ou fica no splash abaixo da mínima.
+            pasta += "-b";
+            Directory.CreateDirectory(Path.Combine(pasta, Servidor.ArquivoInstalador));
+            (c, _, _, _) = Iniciar(s => s.VersaoLauncher = "1.2.0", pasta);
+            Assert.Equal((Tela.Login, "A versão 1.2.0 do launcher está disponível."), (c.M.Tela, c.M.Toast));
+            (c, _, _, _) = Iniciar(s => (s.VersaoLauncher, s.VersaoMinima) = ("1.2.0", "1.1.0"), pasta);
+            Assert.Equal((Tela.Splash, "Esta versão do launcher não é mais aceita. Instale a versão 1.2.0."), (c.M.Tela, c.M.SplashTexto));
             (c, _, _, _) = Iniciar(s => s.VersaoLauncher = "versão inválida");
             Assert.Equal("Não foi possível verificar atualizações do launcher.", c.M.Toast);
         }

@@ -1,7 +1,8 @@
 // Stand-in for the game's download server (AdressesQuanera.Telechargements "jeu/"): the manifest of each
 // channel (format 1: /jeu/live.json, /jeu/pbe.json) and the files it names, with ranged reads. The game it
 // serves is a small stand-in it makes: the files of the built stubs/Jogo (`--jogo PASTA`, else
-// stubs/Jogo/bin/Debug/net10.0 found from the current folder up) and a data file generated per channel.
+// stubs/Jogo/bin/Debug/net10.0 found from the current folder up), its executable named Quanera as the game's is,
+// and a data file generated per channel.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -46,14 +47,15 @@ namespace ServidorQuanera
 
         /// <summary>
         /// Makes each channel's game from every file of <paramref name="pasta"/> plus the channel's own data file;
-        /// the executable is Jogo.exe when the folder has it, else Jogo. Routes the manifests' files.
+        /// the executable (Jogo.exe when the folder has it, else Jogo) goes as Quanera(.exe). Routes the manifests' files.
         /// </summary>
         public void UsarJogo(string pasta)
         {
             var arquivos = new SortedDictionary<string, byte[]>(StringComparer.Ordinal);
             foreach (string f in Directory.GetFiles(pasta, "*", SearchOption.AllDirectories))
                 arquivos[Path.GetRelativePath(pasta, f).Replace('\\', '/')] = File.ReadAllBytes(f);
-            string executavel = arquivos.ContainsKey("Jogo.exe") ? "Jogo.exe" : "Jogo";
+            string jogo = arquivos.ContainsKey("Jogo.exe") ? "Jogo.exe" : "Jogo", executavel = jogo.Replace("Jogo", "Quanera");
+            if (arquivos.Remove(jogo, out byte[] exe)) arquivos[executavel] = exe;
             for (int i = 0; i < CanaisJogo.Length; i++)
             {
                 string canal = CanaisJogo[i];

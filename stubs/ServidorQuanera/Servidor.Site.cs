@@ -1,11 +1,13 @@
 // Stand-in for the game's site API (AdressesQuanera.SiteApi "/site-api/": news, servers), the
 // release notes of each channel (AdressesQuanera.NotasJeu "/jeu/notas_CANAL.json"), the launcher's
-// manifest (AdressesQuanera.ManifesteLauncher "/launcher/CANAL.json"). The content is in-memory state that tests may change.
+// manifest (AdressesQuanera.ManifesteLauncher "/launcher/CANAL.json") and its installer, a script that says it ran.
+// The content is in-memory state that tests may change.
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using Quanera.Launcher.Atualizacao;
+using Quanera.Launcher.Integrations;
 using Quanera.Launcher.Rede.Contratos;
 using Quanera.Shared;
 
@@ -18,11 +20,15 @@ namespace ServidorQuanera
         public List<EstadoServidor> Servidores = new List<EstadoServidor>();
         /// <summary>jogo_aberto; compras_abertas is ComprasAbertas (Servidor.Loja.cs).</summary>
         public bool JogoAberto = true;
-        /// <summary>The launcher version the manifest offers.</summary>
-        public string VersaoLauncher = "1.0.0";
+        /// <summary>The launcher version the manifest offers and its minimum (`--launcher VERSAO [MINIMA]`; else this launcher's).</summary>
+        public string VersaoLauncher = FonteServidor.VersaoLauncher, VersaoMinima = "1.0.0";
+        public const string ArquivoInstalador = "instalar-launcher.sh";
 
         partial void RotasSite()
         {
+            var a = new List<string>(Environment.GetCommandLineArgs()) { "--" };
+            int i = a.IndexOf("--launcher");
+            if (i >= 0 && i + 2 < a.Count) (VersaoLauncher, VersaoMinima) = (a[i + 1], a[i + 2].StartsWith("--") ? VersaoMinima : a[i + 2]);
             Novidades.Add(Noticia("v101", 2, "2025-05-12", "A versão 1.0.1 chegou", "Uma nova masmorra, a pesca em grupo e muitas correções.",
                 ("en", "Version 1.0.1 is here", "A new dungeon, group fishing and many fixes."),
                 ("fr", "La version 1.0.1 est arrivée", "Un nouveau donjon, la pêche en groupe et de nombreuses corrections.")));
@@ -69,6 +75,7 @@ namespace ServidorQuanera
                 var k = canal;
                 Rota("/jeu/notas_" + k + ".json", c => Notas.TryGetValue(k, out var n) ? (object)n : Recusar(c, 404, "not_found"));
                 Rota("/launcher/" + k + ".json", c => ManifesteLauncher(k));
+                Rota("/launcher/" + k + "/" + ArquivoInstalador, c => { c.Bytes = Instalador(); return null; });
             }
         }
 
@@ -88,7 +95,7 @@ namespace ServidorQuanera
             var m = new ManifesteFormat1
             {
                 Formato = ManifesteFormat1.FormatoSuportado, Produto = "launcher", Canal = canal,
-                Versao = VersaoLauncher, VersaoMinima = "1.0.0", Executavel = "QuaneraLauncher.exe",
+                Versao = VersaoLauncher, VersaoMinima = VersaoMinima, Executavel = "QuaneraLauncher.exe",
                 UrlBase = AdressesQuanera.Telechargements + "launcher/" + canal + "/" + VersaoLauncher + "/",
                 PublicadoEm = "2025-05-12T00:00:00Z", TamanhoTotal = exe.Length,
             };
@@ -97,7 +104,15 @@ namespace ServidorQuanera
                 Caminho = "QuaneraLauncher.exe", Tamanho = exe.Length,
                 Sha256 = Convert.ToHexString(SHA256.HashData(exe)).ToLowerInvariant(),
             });
+            byte[] b = Instalador();
+            m.Instalador = new InstaladorManifeste
+            {
+                Nome = ArquivoInstalador, Url = AdressesQuanera.Telechargements + "launcher/" + canal + "/" + ArquivoInstalador,
+                Tamanho = b.Length, Sha256 = Convert.ToHexString(SHA256.HashData(b)),
+            };
             return m;
         }
+
+        private byte[] Instalador() => Encoding.UTF8.GetBytes("#!/bin/sh\necho \"[Instalador] Quanera Launcher " + VersaoLauncher + " instalado.\"\n");
     }
 }

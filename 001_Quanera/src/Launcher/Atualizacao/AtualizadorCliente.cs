@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -384,6 +385,19 @@ namespace Quanera.Launcher.Atualizacao
             string pedacos = Path.Combine(_raiz, CaminhosInstalacao.PastaEstado, "baixando");
             if (Directory.Exists(pedacos))
                 Directory.Delete(pedacos, true);
+            MarcarExecutavel(CaminhosInstalacao.Resolver(_raiz, m.Executavel));
+        }
+
+        /// <summary>Marca o arquivo como executável onde os arquivos têm essa marca; no Windows nada muda.</summary>
+        public static void MarcarExecutavel(string caminho)
+        {
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                return;
+            ProcessStartInfo chmod = new ProcessStartInfo("chmod") { UseShellExecute = false };
+            chmod.ArgumentList.Add("+x");
+            chmod.ArgumentList.Add(caminho);
+            using (Process p = Process.Start(chmod))
+                p?.WaitForExit();
         }
 
         /// <summary>O pedaço leva o SHA-256 no nome: um pedaço só continua o download do mesmo conteúdo.</summary>

@@ -31,15 +31,18 @@ namespace Quanera.Launcher.Integrations
         /// <summary>A atualização em curso (também pausada); null quando nenhuma.</summary>
         private Task _atualizacao;
         private EstadoJogo _antesDaPausa = EstadoJogo.Baixando;
-        private bool _inicioVisto;
+        /// <summary>O canal que a pasta conferiu por último e a versão do manifesto dele (null enquanto não lida).</summary>
+        private string _canal, _versaoCanal;
         /// <summary>O valor de IniciarComWindows que a entrada do Windows já segue; null enquanto não se sabe.</summary>
         private bool? _comWindows;
 
         private static string Canal(Modelo m) =>
             m.ContaAtiva != null && m.ContaAtiva.Pbe ? AdressesQuanera.CanalPbe : AdressesQuanera.CanalLive;
 
-        private static bool Instalado(Modelo m) =>
-            EstadoInstalacao.Ler(CaminhosInstalacao.RaizCompleta(m.Preferencias.PastaInstalacao)).Versao.Length > 0;
+        private static string Versao(Modelo m) =>
+            EstadoInstalacao.Ler(CaminhosInstalacao.RaizCompleta(m.Preferencias.PastaInstalacao)).Versao;
+
+        private static bool Instalado(Modelo m) => Versao(m).Length > 0;
 
         private bool JogoDaConta(ContaSalva c) =>
             c != null && (Lancador.JogoAberto(GerenciadorContas.Chave(c.Email, false)) || Lancador.JogoAberto(GerenciadorContas.Chave(c.Email, true)));
@@ -51,31 +54,50 @@ namespace Quanera.Launcher.Integrations
             if (m.ContaAtiva != null) m.ContaAtiva.JogoAberto = JogoDaConta(m.ContaAtiva);
         }
 
-        /// <summary>Sem atualização nem jogo em curso, o botão mostra o que a pasta tem: Pronto ou Instalar.</summary>
+        /// <summary>Sem atualização nem jogo em curso, o botão mostra o que a pasta tem: Pronto, ou Instalar (nada ou outra versão).</summary>
         private void EstadoDaPasta(Modelo m)
         {
             if (_atualizacao != null || m.EstadoJogo == EstadoJogo.Fechado || m.EstadoJogo == EstadoJogo.Jogando) return;
-            m.EstadoJogo = Instalado(m) ? EstadoJogo.Pronto : EstadoJogo.Instalar;
+            string v = Versao(m);
+            m.EstadoJogo = v.Length > 0 && (_versaoCanal ?? v) == v ? EstadoJogo.Pronto : EstadoJogo.Instalar;
             m.Progresso = 0;
             m.DetalheProgresso = "";
         }
 
         /// <summary>
-        /// No fim de CarregarInicio: o jogo aberto da conta, ou o que a pasta tem; na primeira vez, com a preferência
-        /// ligada, o jogo instalado se atualiza sozinho.
+        /// No fim de CarregarInicio e ao trocar de canal: o jogo aberto da conta, ou o que a pasta tem; num canal novo, com
+        /// a preferência ligada, o jogo instalado se atualiza sozinho, senão a pasta se confere com o manifesto.
         /// </summary>
         private void EstadoDoJogo(Modelo m)
         {
             MarcarJogos(m);
             if (_comWindows == null) _comWindows = m.Preferencias.IniciarComWindows;
             if (m.EstadoJogo == EstadoJogo.Fechado || _atualizacao != null) return;
-            bool primeira = !_inicioVisto;
-            _inicioVisto = true;
+            bool novo = _canal != Canal(m);
+            if (novo) _versaoCanal = null;
+            _canal = Canal(m);
             if (m.ContaAtiva != null && m.ContaAtiva.JogoAberto) m.EstadoJogo = EstadoJogo.Jogando;
             else if (m.EstadoJogo == EstadoJogo.Jogando) m.EstadoJogo = EstadoJogo.Pronto;
             if (m.EstadoJogo == EstadoJogo.Jogando || m.EstadoJogo == EstadoJogo.Erro) return;
-            if (primeira && m.Preferencias.AtualizarAutomaticamente && Instalado(m)) AtualizarJogo(m, false);
-            else EstadoDaPasta(m);
+            if (novo && m.Preferencias.AtualizarAutomaticamente && Instalado(m)) AtualizarJogo(m, false);
+            else
+            {
+                EstadoDaPasta(m);
+                if (novo && Instalado(m)) VersaoDoCanal(m);
+            }
+        }
+
+        /// <summary>A versão que o manifesto do canal pede; com outra na pasta o botão oferece a atualização.</summary>
+        private async void VersaoDoCanal(Modelo m)
+        {
+            string canal = _canal, texto;
+            try { texto = await Arquivos.LerTexto(AdressesQuanera.ManifesteJeu(canal), default); }
+            catch (Exception e) when (e is HttpRequestException || e is IOException || e is OperationCanceledException) { return; }
+            if (canal != _canal) return;
+            try { _versaoCanal = JsonConvert.DeserializeObject<ManifesteFormat1>(texto)?.Versao; }
+            catch (JsonException) { return; }
+            EstadoDaPasta(m);
+            m.Notificar();
         }
 
         /// <summary>Depois de salvar: o limite vale já para o download em curso; a entrada do Windows segue a escolha.</summary>
@@ -157,6 +179,10 @@ namespace Quanera.Launcher.Integrations
                     _antesDaPausa = EstadoJogo.Baixando;
                     m.DetalheProgresso = L.F("Baixando Quanera {0} ({1} de {2} KB)", p.VersaoAlvo,
                         Formato.N(p.BytesBaixados / 1024), Formato.N(p.BytesParaBaixar / 1024));
+                    if (p.BytesPorSegundo > 0) m.DetalheProgresso += " · " + Formato.N((long)p.BytesPorSegundo / 1024) + " KB/s";
+                    if (p.SegundosRestantes.HasValue)
+                        m.DetalheProgresso += " · " + L.F("faltam {0}", TimeSpan.FromSeconds(Math.Ceiling(p.SegundosRestantes.Value)).ToString(@"h\:mm\:ss"));
+                    if (p.TentativaRede > 0) m.DetalheProgresso += " · " + L.F("tentativa {0}", p.TentativaRede + 1);
                     break;
                 default:
                     return;
@@ -204,9 +230,18 @@ namespace Quanera.Launcher.Integrations
             catch (Exception e) when (e is HttpRequestException || e is IOException || e is OperationCanceledException) { fim?.Invoke(CodigosApi.SemConexao); return; }
             catch (JsonException) { }
             if (!ValidadorManifeste.Validar(manifeste, "", AdressesQuanera.Telechargements, out var codigo, out _)) { fim?.Invoke(codigo); return; }
+            if (manifeste.Versao != Versao(m))
+            {
+                // Outra versão na pasta (a de outro canal) não abre: o botão oferece a atualização.
+                _versaoCanal = manifeste.Versao;
+                EstadoDaPasta(m);
+                fim?.Invoke("Atualize o jogo para jogar neste servidor.");
+                return;
+            }
             string executavel = CaminhosInstalacao.Resolver(CaminhosInstalacao.RaizCompleta(m.Preferencias.PastaInstalacao), manifeste.Executavel);
             var r = Lancador.Lancar(s.Dados, ServidoresJogo.PorId(m.ServidorId), m.Idioma, executavel);
-            if (!r.Ok) { fim?.Invoke(r.Codigo); return; }
+            // A explicação do LancadorJogo, quando há, vai como frase (termina em ponto).
+            if (!r.Ok) { fim?.Invoke(string.IsNullOrEmpty(r.Mensagem) ? r.Codigo : r.Mensagem.TrimEnd('.') + "."); return; }
             m.EstadoJogo = EstadoJogo.Jogando;
             m.DetalheProgresso = "";
             MarcarJogos(m);
@@ -222,7 +257,7 @@ namespace Quanera.Launcher.Integrations
         /// <summary>fim(null): nada escolhido (fora do Windows não há diálogo); "": a pasta mudou; senão a mensagem.</summary>
         public async void EscolherPastaJogo(Modelo m, Action<string> fim)
         {
-            if (_atualizacao != null || Lancador.JanelasAbertas > 0) { fim?.Invoke("Feche o jogo e espere a atualização antes de trocar a pasta."); return; }
+            if (_atualizacao != null || Lancador.JanelasAbertas > 0 || GestaoInstalacao.JogoEmExecucao()) { fim?.Invoke("Feche o jogo e espere a atualização antes de trocar a pasta."); return; }
             string pasta = await GestaoInstalacao.EscolherPasta(m.Preferencias.PastaInstalacao);
             if (pasta == null) { fim?.Invoke(null); return; }
             string erro = GestaoInstalacao.ValidarPasta(pasta);
@@ -237,7 +272,7 @@ namespace Quanera.Launcher.Integrations
         /// <summary>Só o que o manifesto instalou sai da pasta; uma atualização em curso para antes.</summary>
         public async void DesinstalarJogo(Modelo m, Action<string> fim)
         {
-            if (Lancador.JanelasAbertas > 0) { fim?.Invoke(CodigosApi.JogoJaAberto); return; }
+            if (Lancador.JanelasAbertas > 0 || GestaoInstalacao.JogoEmExecucao()) { fim?.Invoke(CodigosApi.JogoJaAberto); return; }
             var t = _atualizacao;
             if (t != null)
             {

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using UnityEngine;
 using Quanera.Launcher.Atualizacao;
@@ -166,11 +168,51 @@ namespace Quanera.Launcher.Integrations
                 return;
             }
             var v = r.Dados;
+            bool nova = ComparadorVersao.Comparar(v.Versao, VersaoLauncher) > 0;
+            if (nova && await AtualizarLauncher(m, v)) return;
             if (!string.IsNullOrEmpty(v.VersaoMinima) && ComparadorVersao.Comparar(VersaoLauncher, v.VersaoMinima) < 0)
-                Aviso(m, L.F("Esta versão do launcher não é mais aceita. Instale a versão {0}.", v.Versao));
-            else if (ComparadorVersao.Comparar(v.Versao, VersaoLauncher) > 0)
-                Aviso(m, L.F("A versão {0} do launcher está disponível.", v.Versao));
+            {
+                // Abaixo da mínima o launcher não segue: o splash fica com o aviso.
+                m.SplashTexto = L.F("Esta versão do launcher não é mais aceita. Instale a versão {0}.", v.Versao);
+                m.SplashProgresso = 100;
+                m.Notificar();
+                return;
+            }
+            if (nova) Aviso(m, L.F("A versão {0} do launcher está disponível.", v.Versao));
             fim?.Invoke(true);
+        }
+
+        /// <summary>O instalador da versão nova, na pasta de dados e conferido (tamanho e SHA-256), abre e o launcher fecha; senão false.</summary>
+        private async Task<bool> AtualizarLauncher(Modelo m, ManifesteFormat1 v)
+        {
+            var i = v.Instalador;
+            if (i == null || string.IsNullOrEmpty(i.Url) || string.IsNullOrEmpty(i.Nome)) return false;
+            m.SplashTexto = L.F("Baixando launcher {0}…", v.Versao);
+            m.SplashProgresso = 50;
+            m.Notificar();
+            string caminho = Path.Combine(_pasta, Path.GetFileName(i.Nome));
+            try
+            {
+                var b = new MemoryStream();
+                using (var d = await Arquivos.Abrir(i.Url, 0, default)) await d.Conteudo.CopyToAsync(b);
+                using (var sha = SHA256.Create())
+                    if (b.Length != i.Tamanho || !string.Equals(BitConverter.ToString(sha.ComputeHash(b.ToArray())).Replace("-", ""), i.Sha256, StringComparison.OrdinalIgnoreCase))
+                        throw new IOException("instalador diferente do manifesto");
+                File.WriteAllBytes(caminho, b.ToArray());
+                m.SplashTexto = "Reiniciando o launcher…";
+                m.SplashProgresso = 100;
+                m.Notificar();
+                AtualizadorCliente.MarcarExecutavel(caminho);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(caminho) { UseShellExecute = false })?.Dispose();
+            }
+            catch (Exception e) when (e is HttpRequestException || e is IOException || e is OperationCanceledException
+                || e is UnauthorizedAccessException || e is System.ComponentModel.Win32Exception)
+            {
+                Debug.LogWarning("[Launcher] atualização do launcher: " + e.Message);
+                return false;
+            }
+            Application.Quit();
+            return true;
         }
 
         private static void Aviso(Modelo m, string texto)
@@ -390,6 +432,8 @@ namespace Quanera.Launcher.Integrations
             m.Preferencias = _prefs.Atual;
             if (!_prefs.Salvar()) Debug.LogWarning("[Launcher] preferências não salvas.");
             PreferenciasDoJogo(_prefs.Atual);
+            // A troca de servidor que muda o canal confere a pasta com o canal novo.
+            if (_canal != null && _canal != Canal(m)) EstadoDoJogo(m);
         }
 
         public void Marcar(string evento, string ecran = null, string rede = null) { _servicos.Marcar(evento, ecran, rede); }

@@ -200,7 +200,9 @@ namespace Quanera.Launcher.Nucleo
             {
                 case CodigosApi.JogoJaAberto: return "O jogo já está aberto nesta conta.";
                 case LancadorJogo.CodigoServidorIncompativel: return "Entre com a conta certa para este servidor.";
-                default: return Mensagem(codigo);
+                case CodigosApi.ExecutavelAusente: return "O jogo não está na pasta de instalação. Verifique os arquivos.";
+                // Uma frase (a explicação da fonte) aparece como veio; um código, pela sua mensagem.
+                default: return codigo.EndsWith(".") ? codigo : Mensagem(codigo);
             }
         }
     }
