@@ -33,47 +33,22 @@ namespace Quanera.Testes
         }
 
         [Fact]
-        public void Cristais_comprados_abremOSucessoEEntramNoHistorico()
+        public void Cartao_abreOCheckout_eCristaisERecargaFicamPendentes()
         {
             var c = Loja(AbaLoja.Cristais);
-            int n = c.M.Historico.Count;
+            Player.Reiniciar();
             Pacote(c, "tier4");
             c.ComprarCristais();
-            Assert.Equal("sucesso", c.M.Modal);
-            Assert.Equal("8.000 cristais", c.M.SucessoTitulo);
-            Assert.Contains("Aurélia", c.M.SucessoTexto);
-            Assert.Equal(n + 1, c.M.Historico.Count);
+            Assert.StartsWith(Quanera.Launcher.Rede.ServicoLoja.PrefixoCheckoutStripe, Player.UltimaUrl);
+            Assert.Equal(("", "Pagamento pendente: conclua-o no navegador."), (c.M.Modal, c.M.Erro));
             var t = c.M.Historico[0];
-            Assert.Equal(("8.000 cristais", "Aurélia", "Cartão", 19990L), (t.Item, t.Personagem, t.Metodo, t.Cents));
-            Assert.Equal(12550, c.M.CarteiraCents);
-        }
-
-        [Fact]
-        public void Item_umLoteComprado()
-        {
-            var c = Loja(AbaLoja.Itens);
-            c.EscolherLote("seiva_celeste", 5);
-            c.ConsentItemEntrega(true);
-            c.ConsentItemRegras(true);
-            c.EscolherPersonagem(c.M.Personagens[1].Id);
-            c.ComprarItem();
-            Assert.Equal("sucesso", c.M.Modal);
-            var t = c.M.Historico[0];
-            Assert.Equal(("5× Seiva Celeste", c.M.Personagens[1].Nome, 4490L), (t.Item, t.Personagem, t.Cents));
-        }
-
-        [Fact]
-        public void Recarga_aumentaACarteira()
-        {
-            var c = Loja(AbaLoja.Carteira);
+            Assert.Equal(("8.000 cristais", "Aurélia", "Cartão", 19990L, "pendente"), (t.Item, t.Personagem, t.Metodo, t.Cents, t.Estado));
             c.EscolherRecarga(50);
             c.Recarregar();
-            Assert.Equal(12550 + 5000, c.M.CarteiraCents);
-            Assert.Equal("Recarga da carteira", c.M.Historico[0].Item);
+            Assert.Equal(("Recarga da carteira", "pendente", 12550L), (c.M.Historico[0].Item, c.M.Historico[0].Estado, c.M.CarteiraCents));
             c.EscolherRecarga(33);
             c.Recarregar();
             Assert.Equal("Escolha o que quer comprar.", c.M.Erro);
-            Assert.Equal(12550 + 5000, c.M.CarteiraCents);
         }
 
         [Theory]
@@ -177,13 +152,15 @@ namespace Quanera.Testes
         }
 
         [Fact]
-        public void NaTela_semDeclaracaoRecusa_comAsDuasCompraEMostraOSucesso()
+        public void NaTela_semDeclaracaoRecusa_comAsDuasCompraComPontosEMostraOSucesso()
         {
             Player.Reiniciar();
             Player.TempoReal = false;
             new GameObject("L").AddComponent<LauncherApp>().MontarParaTeste("loja", null);
             Player.Frame();
-            Clicar("8.000 cristais");
+            Clicar("+200 pontos");
+            Assert.Contains("Impostos incluídos: R$ 0,00 (0 %, Brasil)", UnityStandIn.Tela.Texto());
+            Clicar("Usar meus Pontos");
             Clicar("renuncio ao direito");
             Clicar("Comprar");
             Assert.Contains("Marque as duas declarações para comprar.", UnityStandIn.Tela.Texto());
@@ -191,12 +168,12 @@ namespace Quanera.Testes
             Clicar("Comprar");
             string tela = UnityStandIn.Tela.Texto();
             Assert.Contains("COMPRA CONCLUÍDA", tela);
-            Assert.Contains("Os cristais e 16.000 pontos chegam a Aurélia", tela);
+            Assert.Contains("Os cristais e 200 pontos chegam a Aurélia", tela);
             Clicar("Ver histórico");
             tela = UnityStandIn.Tela.Texto();
             Assert.DoesNotContain("COMPRA CONCLUÍDA", tela);
             Assert.Contains("MÉTODO", tela);
-            Assert.Contains("8.000 cristais", tela);
+            Assert.Contains("Pontos Quanera", tela);
             Assert.Equal(0, Player.Excecoes);
         }
     }

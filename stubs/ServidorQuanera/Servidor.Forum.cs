@@ -2,6 +2,7 @@
 // reply and new thread, computed from the request and the in-memory threads; posts are kept.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Quanera.Launcher.Rede;
 using Quanera.Launcher.Rede.Contratos;
@@ -24,6 +25,8 @@ namespace ServidorQuanera
             ("guides", "Guias", false, false), ("staff", "Sala da equipe", false, true),
         };
 
+        /// <summary>The image of a seeded thread (mapa-inicial.png).</summary>
+        public const string ImagemForum = "/assets/guias/mapa-inicial.png";
         private readonly List<TopicoForum> _topicos = new List<TopicoForum>();
         private long _proximaMensagem = 100;
 
@@ -65,7 +68,8 @@ namespace ServidorQuanera
                 "[list][*]Masmorra do Recife Afogado.[*]Pesca em grupo rende mais.[/list]");
             ResponderForum(v, 0, "Bruma", "player", "Obrigada pelas correções!");
             NovoTopicoForum("guides", 0, "Lume", "staff", "Guia rápido: primeiros passos",
-                "[list][*]Escolha um servidor perto de você.[*]Complete as missões da vila inicial.[/list]", true);
+                "[list][*]Escolha um servidor perto de você.[*]Complete as missões da vila inicial.[/list]\n" +
+                "[img]https://gamesite.example" + ImagemForum + "[/img]", true);
             NovoTopicoForum("questions", 0, "Bruma", "player", "Qual classe escolher?", "Estou entre [b]arqueira[/b] e [b]mago[/b].");
             NovoTopicoForum("events", 0, "Lume", "staff", "Caça ao tesouro no sábado", "Começa às 20h no servidor Brasil.");
             NovoTopicoForum("staff", 0, "Lume", "staff", "Escala dos eventos", "Sábado: caça ao tesouro. Domingo: arena.");
@@ -79,6 +83,9 @@ namespace ServidorQuanera
         partial void RotasForum()
         {
             SemearForum();
+            var png = new MemoryStream();
+            typeof(Servidor).Assembly.GetManifestResourceStream("mapa-inicial.png").CopyTo(png);
+            Rota(ImagemForum, c => { c.Bytes = png.ToArray(); return null; });
             Rota("/forum/categories.php", c => ComAutor(c, (id, papel, nome) => new RespostaCategorias
             {
                 Ok = true,

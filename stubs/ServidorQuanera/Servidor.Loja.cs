@@ -35,7 +35,7 @@ namespace ServidorQuanera
 
         public const string VersaoConsentimento = "2025-01";
         public const string PrefixoCheckout = "https://checkout.stripe.com/c/pay/cs_quanera_";
-        /// <summary>Purchases open (status.php's compras_abertas); a test may close them.</summary>
+        /// <summary>Shop and purchases open (status.php's shop_open and compras_abertas); a test or `--fechado` closes them.</summary>
         public bool ComprasAbertas = true;
 
         private static readonly (string Code, long Cristais, long Bonus, long Brl, long Eur)[] Pacotes =
@@ -137,7 +137,7 @@ namespace ServidorQuanera
         {
             Rota("/shop/status.php", c => ComConta(c, (id, l) => new RespostaStatusLoja
             {
-                Ok = true, LojaAberta = true, VersaoConsentimento = VersaoConsentimento, ComprasAbertas = ComprasAbertas,
+                Ok = true, LojaAberta = ComprasAbertas, VersaoConsentimento = VersaoConsentimento, ComprasAbertas = ComprasAbertas,
             }));
             Rota("/shop/characters.php", c => ComConta(c, (id, l) => new RespostaPersonagens { Ok = true, Personagens = l.Personagens }));
             Rota("/shop/packs.php", c =>

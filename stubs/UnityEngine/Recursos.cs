@@ -49,6 +49,13 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
+    /// <summary>No decoder (the text screen draws no pixels): LoadImage accepts PNG or JPEG data and keeps the texture's size.</summary>
+    public static class ImageConversion
+    {
+        public static bool LoadImage(this Texture2D tex, byte[] data)
+            => data?.Length > 8 && (data[0] == 0x89 && data[1] == 'P' || data[0] == 0xFF && data[1] == 0xD8);
+    }
+
     public class Sprite : Object
     {
         internal Texture2D textura;

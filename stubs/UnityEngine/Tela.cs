@@ -139,6 +139,9 @@ namespace UnityStandIn
         /// <summary>The visible text of the TMP_Text on go, or null when there is none or it is blank or transparent.</summary>
         static string Texto(GameObject go)
         {
+            var raw = go.GetComponent<RawImage>();   // a shown image: its size and the size drawn
+            if (raw?.texture is Texture2D x && raw.color.a > 0.01f)
+                return $"[imagem {x.width}×{x.height} em {raw.rectTransform.sizeDelta.x:0}×{raw.rectTransform.sizeDelta.y:0}]";
             var t = go.GetComponent<TMP_Text>();
             if (t is null || t.color.a <= 0.01f) return null;
             var s = (t.richText ? SemTags(t.text) : t.text).Trim();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using Quanera.Launcher.Nucleo;
 using Quanera.Launcher.Rede;
@@ -62,6 +63,15 @@ namespace Quanera.Launcher.Integrations
         {
             cargo = string.IsNullOrEmpty(cargo) ? "player" : cargo;
             return new MensagemFio { Autor = autor ?? "", Cargo = cargo, Equipe = cargo != "player", Corpo = corpo ?? "", Data = DataServidor(data) };
+        }
+
+        /// <summary>Os bytes de uma imagem do fórum, pelos Arquivos (com --servidor, como a API); null na falha.</summary>
+        public async void CarregarImagem(string url, Action<byte[]> fim)
+        {
+            var copia = new MemoryStream();
+            try { using (var r = await Arquivos.Abrir(url, 0, default)) await r.Conteudo.CopyToAsync(copia); }
+            catch (Exception) { copia = null; }
+            fim?.Invoke(copia?.ToArray());
         }
 
         /// <summary>"" quando a resposta entrou (o Controlador recarrega o tópico).</summary>

@@ -44,6 +44,8 @@ namespace Quanera.Launcher.Integrations
             if (pacotes.Ok)
             {
                 m.Pacotes = new List<Pacote>();
+                m.Pais = pacotes.Dados.Pais ?? "";
+                m.TaxaIva = pacotes.Dados.TaxaIva;
                 foreach (var p in pacotes.Dados.Pacotes)
                     m.Pacotes.Add(new Pacote
                     {

@@ -116,6 +116,7 @@ namespace Quanera.Launcher.Nucleo
             {
                 case CodigosApi.ConsentimentoExigido: return "Marque as duas declarações para comprar.";
                 case CodigosApi.SaldoInsuficiente: return "Saldo insuficiente na carteira.";
+                case CodigosApi.CompraNaoEncontrada: return "Pagamento pendente: conclua-o no navegador.";
                 case CodigosApi.PersonagemDeOutraConta: return "Escolha o personagem que recebe a compra.";
                 case CodigosApi.CamposAusentes: return "Escolha o que quer comprar.";
                 case CodigosApi.ServicoIndisponivel:

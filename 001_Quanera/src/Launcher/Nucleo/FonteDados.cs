@@ -89,6 +89,8 @@ namespace Quanera.Launcher.Nucleo
 
 		/// <summary>Abre um link.</summary>
 		void AbrirLink(string url);
+		/// <summary>Os bytes de uma imagem do fórum; null quando não vêm.</summary>
+		void CarregarImagem(string url, Action<byte[]> fim);
         /// <summary>
         /// verificarTudo requests a full file check.
         /// </summary>

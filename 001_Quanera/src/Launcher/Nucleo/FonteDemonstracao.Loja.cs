@@ -7,7 +7,7 @@ namespace Quanera.Launcher.Nucleo
     /// <summary>
     /// A loja da demonstração, com as regras da loja real: consentimentos e personagem exigidos,
     /// pontos que descontam (um ponto, um centavo), carteira que só paga com saldo, compras fechadas.
-    /// O cartão conclui na hora, porque aqui são dados de demonstração.
+    /// O cartão abre o checkout e a compra fica pendente: nada a paga na demonstração.
     /// </summary>
     public partial class FonteDemonstracao
     {
@@ -44,6 +44,8 @@ namespace Quanera.Launcher.Nucleo
             m.Itens = new List<ItemLoja>();
             for (int i = 0; i < TabelaItens.Length; i++) m.Itens.Add(ItemDemo(i, moeda));
             m.Recargas = new List<int>(ValoresRecarga);
+            // Como a loja real: França (IVA de 20 %) em euros, Brasil em reais.
+            (m.Pais, m.TaxaIva) = moeda == "EUR" ? ("FR", 0.2) : ("BR", 0.0);
             if (a != null) SincronizarLoja(m, a);
             pronto?.Invoke();
         }
@@ -94,18 +96,13 @@ namespace Quanera.Launcher.Nucleo
                 : !m.ComprasAbertas ? CodigosApi.ServicoIndisponivel
                 : Array.IndexOf(ValoresRecarga, m.RecargaEscolhida) < 0 ? CodigosApi.CamposAusentes
                 : null;
+            // A recarga é paga com cartão.
             if (erro == null)
-            {
-                // A recarga é paga com cartão e entra inteira no saldo.
-                long cents = m.RecargaEscolhida * 100L;
-                a.CarteiraCents += cents;
-                a.Historico.Add(new Transacao
+                erro = Checkout(m, a, new Transacao
                 {
-                    Data = DateTime.UtcNow, Cents = cents, Item = "Recarga da carteira", Metodo = "Cartão",
+                    Data = DateTime.UtcNow, Cents = m.RecargaEscolhida * 100L, Item = "Recarga da carteira", Metodo = "Cartão",
                     Moeda = a.Moeda, Rotulo = Rede.Contratos.EstadosCompra.TipoRecarga,
                 });
-                SincronizarLoja(m, a);
-            }
             fim?.Invoke(erro ?? "");
         }
 
@@ -113,7 +110,7 @@ namespace Quanera.Launcher.Nucleo
         /// Cobra um preço: os pontos (se pedidos) descontam primeiro, o resto sai da carteira (se
         /// escolhida e com saldo) ou do cartão. A compra entra no histórico. Devolve o código da recusa ou null.
         /// </summary>
-        private static string CobrarLoja(Modelo m, ContaDemo a, long preco, bool carteira, string item, string personagem, string tipo)
+        private string CobrarLoja(Modelo m, ContaDemo a, long preco, bool carteira, string item, string personagem, string tipo)
         {
             // "max", como a loja real pede: todos os pontos que cabem no preço, um ponto por centavo.
             long desconto = m.UsarPontos ? Math.Min(a.Pontos, preco) : 0;
@@ -122,13 +119,25 @@ namespace Quanera.Launcher.Nucleo
             a.Pontos -= desconto;
             if (resto > 0 && carteira) a.CarteiraCents -= resto;
             string metodo = resto == 0 ? "Pontos Quanera" : (carteira ? "Carteira" : "Cartão") + (desconto > 0 ? " + pontos" : "");
-            a.Historico.Add(new Transacao
+            var t = new Transacao
             {
                 Data = DateTime.UtcNow, Cents = resto, Item = item, Personagem = personagem, Metodo = metodo,
                 Moeda = a.Moeda, Rotulo = tipo,
-            });
+            };
+            if (resto > 0 && !carteira) return Checkout(m, a, t);
+            a.Historico.Add(t);
             SincronizarLoja(m, a);
             return null;
+        }
+
+        /// <summary>O cartão como na loja real: abre o checkout e a compra fica pendente (nada a paga aqui).</summary>
+        private string Checkout(Modelo m, ContaDemo a, Transacao t)
+        {
+            t.Estado = "pendente";
+            a.Historico.Add(t);
+            SincronizarLoja(m, a);
+            AbrirLink(ServicoLoja.PrefixoCheckoutStripe + "c/pay/cs_demo_" + a.Historico.Count);
+            return CodigosApi.CompraNaoEncontrada;
         }
 
         /// <summary>Leva ao modelo o que a loja mostra da conta: moeda, saldo, pontos, histórico e personagens.</summary>

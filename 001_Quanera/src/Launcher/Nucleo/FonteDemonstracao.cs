@@ -47,11 +47,11 @@ namespace Quanera.Launcher.Nucleo
             voce.Personagens.Add(new Personagem { Id = 501, Nome = "Aurélia", ClasseId = "sacerdotisa", Genero = "f", Nivel = 87, Renascimento = 1, Online = false });
             voce.Personagens.Add(new Personagem { Id = 502, Nome = "Borin", ClasseId = "guerreiro", Genero = "m", Nivel = 64 });
             voce.Personagens.Add(new Personagem { Id = 503, Nome = "Lisandra", ClasseId = "arqueira", Genero = "f", Nivel = 23 });
-            voce.Historico.Add(new Transacao { Data = agora.AddDays(-3), Cents = 9990, Item = "4.000 cristais", Personagem = "Aurélia", Metodo = "Cartão", Rotulo = "Cristais" });
+            voce.Historico.Add(new Transacao { Data = agora.AddDays(-3), Cents = 9990, Item = "2.900 cristais", Personagem = "Aurélia", Metodo = "Cartão", Rotulo = "Cristais" });
             voce.Historico.Add(new Transacao { Data = agora.AddDays(-12), Cents = 5000, Item = "Recarga da carteira", Metodo = "Pix", Rotulo = "Carteira" });
-            voce.Historico.Add(new Transacao { Data = agora.AddDays(-30), Cents = 1490, Item = "Seiva celeste ×5", Personagem = "Borin", Metodo = "Carteira", Rotulo = "Itens" });
+            voce.Historico.Add(new Transacao { Data = agora.AddDays(-30), Cents = 4490, Item = "5× Seiva Celeste", Personagem = "Borin", Metodo = "Carteira", Rotulo = "Itens" });
             voce.Pedidos.Add(Pedido(18, "Cristais não chegaram", CategoriasSuporte.EstadoAguardandoEquipe, agora.AddDays(-2),
-                ("Aurélia", "", "Comprei 4.000 cristais e eles não apareceram no personagem.", false),
+                ("Aurélia", "", "Comprei 2.900 cristais e eles não apareceram no personagem.", false),
                 ("Equipe Quanera", "Suporte", "Já localizamos a compra; a entrega sai em até 24 horas.", true)));
             voce.Pedidos.Add(Pedido(11, "Troca de nome do personagem", CategoriasSuporte.EstadoFechado, agora.AddDays(-40),
                 ("Borin", "", "É possível trocar o nome do Borin?", false),
@@ -63,8 +63,8 @@ namespace Quanera.Launcher.Nucleo
             ana.Pontos = 600;
             ana.Personagens.Add(new Personagem { Id = 601, Nome = "Selene", ClasseId = "maga", Genero = "f", Nivel = 71, Online = true });
             ana.Personagens.Add(new Personagem { Id = 602, Nome = "Tarik", ClasseId = "ladino", Genero = "m", Nivel = 40 });
-            ana.Historico.Add(new Transacao { Data = agora.AddDays(-7), Cents = 1999, Moeda = "EUR", Item = "1.000 cristais", Personagem = "Selene", Metodo = "Cartão", Rotulo = "Cristais" });
-            ana.Historico.Add(new Transacao { Data = agora.AddDays(-1), Cents = 999, Moeda = "EUR", Item = "500 cristais", Personagem = "Tarik", Metodo = "Cartão", Rotulo = "Cristais", Estado = "pendente" });
+            ana.Historico.Add(new Transacao { Data = agora.AddDays(-7), Cents = 1999, Moeda = "EUR", Item = "2.900 cristais", Personagem = "Selene", Metodo = "Cartão", Rotulo = "Cristais" });
+            ana.Historico.Add(new Transacao { Data = agora.AddDays(-1), Cents = 999, Moeda = "EUR", Item = "1.100 cristais", Personagem = "Tarik", Metodo = "Cartão", Rotulo = "Cristais", Estado = "pendente" });
             ana.Pedidos.Add(Pedido(21, "Erro ao abrir o jogo", CategoriasSuporte.EstadoAguardandoEquipe, agora.AddHours(-5),
                 ("Selene", "", "O jogo fecha logo depois da tela de carregamento.", false)));
             ana.Pedidos.Add(Pedido(15, "Convite para o PBE", CategoriasSuporte.EstadoRespondido, agora.AddDays(-20),
@@ -76,7 +76,7 @@ namespace Quanera.Launcher.Nucleo
             bruno.Pontos = 150;
             bruno.Personagens.Add(new Personagem { Id = 701, Nome = "Kael", ClasseId = "guerreiro", Genero = "m", Nivel = 12 });
             bruno.Personagens.Add(new Personagem { Id = 702, Nome = "Mira", ClasseId = "sacerdotisa", Genero = "f", Nivel = 5 });
-            bruno.Historico.Add(new Transacao { Data = agora.AddDays(-60), Cents = 990, Item = "250 cristais", Personagem = "Kael", Metodo = "Pix", Rotulo = "Cristais" });
+            bruno.Historico.Add(new Transacao { Data = agora.AddDays(-60), Cents = 490, Item = "100 cristais", Personagem = "Kael", Metodo = "Pix", Rotulo = "Cristais" });
             bruno.Pedidos.Add(Pedido(9, "Personagem preso no mapa", CategoriasSuporte.EstadoFechado, agora.AddDays(-55),
                 ("Kael", "", "Meu personagem ficou preso atrás da muralha.", false),
                 ("Equipe Quanera", "Suporte", "Movemos o Kael para a cidade.", true)));
@@ -282,5 +282,8 @@ namespace Quanera.Launcher.Nucleo
         }
 
         public void AbrirLink(string url) { Application.OpenURL(url); }
+
+        /// <summary>Sem os arquivos do site, a imagem fica pendente.</summary>
+        public void CarregarImagem(string url, Action<byte[]> fim) { fim?.Invoke(null); }
     }
 }

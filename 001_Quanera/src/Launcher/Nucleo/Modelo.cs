@@ -62,6 +62,9 @@ namespace Quanera.Launcher.Nucleo
         public string ItemEscolhido = "";
         public int LoteEscolhido;
         public string Moeda = "BRL";
+        /// <summary>País dos preços e taxa do IVA neles (null: a loja não a dá).</summary>
+        public string Pais = "";
+        public double? TaxaIva;
         public long CarteiraCents;
         public List<int> Recargas = new List<int>();
         public int RecargaEscolhida;

@@ -142,7 +142,7 @@ namespace Quanera.Launcher.UI.Telas
 
         /// <summary>
         /// O corpo de uma mensagem do fórum: o BBCode passa por ForumMarkup.Parse e cada bloco se monta no
-        /// estilo LauncherForumStyle.Body: texto rico, régua, e imagem como lugar vazio do tamanho pendente.
+        /// estilo LauncherForumStyle.Body: texto rico, régua, e imagem (pendente até carregar).
         /// </summary>
         private void CorpoForum(Transform pai, string bbcode, float largura)
         {
@@ -178,6 +178,19 @@ namespace Quanera.Launcher.UI.Telas
                         float x = b.Align == ForumAlign.Center ? (largura - w) / 2 : b.Align == ForumAlign.Right ? largura - w : 0;
                         var lugar = K.Imagem(linha, "Pendente", st.FlatSprite, st.PendingColor);
                         ((RectTransform)lugar.transform).Pos(x, 0, w, st.ImagePendingHeight);
+                        // Sem bytes, tamanho ou decodificação, o lugar pendente fica.
+                        _c.Fonte.CarregarImagem(b.ImageUrl, dados =>
+                        {
+                            if (!linha || !ForumImageHeader.TryReadSize(dados, out int iw, out int ih)) return;
+                            var tex = new Texture2D(iw, ih, TextureFormat.RGBA32, false);
+                            if (!tex.LoadImage(dados)) return;
+                            float e = Mathf.Min(1f, Mathf.Min(largura / iw, st.ImageMaxHeight / ih)), fw = iw * e, fh = ih * e;
+                            lugar.gameObject.SetActive(false);
+                            linha.Tamanho(altura: fh + st.BlockGap);
+                            var foto = K.Rect(linha, "Foto").gameObject.AddComponent<UnityEngine.UI.RawImage>();
+                            foto.texture = tex;
+                            foto.rectTransform.Pos(b.Align == ForumAlign.Center ? (largura - fw) / 2 : b.Align == ForumAlign.Right ? largura - fw : 0, 0, fw, fh);
+                        });
                         break;
                     }
                 }

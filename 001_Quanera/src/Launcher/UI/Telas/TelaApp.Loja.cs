@@ -75,7 +75,7 @@ namespace Quanera.Launcher.UI.Telas
                 K.Clicavel(placa).AoClicar.AddListener(() => _c.EscolherPacote(code));
             }
             var pacote = _c.PacoteAtual();
-            FormularioCompra(corpo, y + 166, pacote == null ? -1 : pacote.AmountCents, "Escolha um pacote.",
+            FormularioCompra(corpo, y + 166, pacote == null ? -1 : pacote.AmountCents, pacote?.TaxCents ?? 0, m.TaxaIva, "Escolha um pacote.",
                 m.ConsentEntrega, m.ConsentRegras, _c.ConsentEntrega, _c.ConsentRegras, true, _c.ComprarCristais);
         }
 
@@ -103,12 +103,12 @@ namespace Quanera.Launcher.UI.Telas
             var loteAtual = _c.LoteAtual();
             if (escolhido != null && loteAtual != null)
                 K.Texto(corpo, L.F("Escolhido: {0}× {1}", loteAtual.Quantidade, escolhido.Nome), 14, Paleta.AmetistaBrilho).rectTransform.Pos(0, y, 600, 20);
-            FormularioCompra(corpo, y + 28, loteAtual == null ? -1 : loteAtual.TotalCents, "Escolha um lote.",
+            FormularioCompra(corpo, y + 28, loteAtual == null ? -1 : loteAtual.TotalCents, loteAtual?.TaxCents ?? 0, null, "Escolha um lote.",
                 m.ConsentItemEntrega, m.ConsentItemRegras, _c.ConsentItemEntrega, _c.ConsentItemRegras, false, _c.ComprarItem);
         }
 
         /// <summary>Personagem, forma de pagamento, pontos, as duas declarações, o resumo e o botão de compra.</summary>
-        private void FormularioCompra(RectTransform corpo, float y, long preco, string semEscolha, bool entrega, bool regras,
+        private void FormularioCompra(RectTransform corpo, float y, long preco, long imposto, double? taxa, string semEscolha, bool entrega, bool regras,
             Action<bool> aoEntrega, Action<bool> aoRegras, bool comCarteira, Action comprar)
         {
             var m = _c.M;
@@ -139,6 +139,9 @@ namespace Quanera.Launcher.UI.Telas
                 if (desconto > 0) linha += "   ·   " + L.F("Pontos Quanera: −{0}", Formato.Moeda(desconto, m.Moeda));
                 linha += "   ·   " + L.F("A pagar: {0} ({1})", Formato.Moeda(preco - desconto, m.Moeda), L.T(forma));
                 K.Texto(corpo, linha, 15, Paleta.Texto).rectTransform.Pos(0, y, 900, 20);
+                string pais = Formato.NomePais(m.Pais);   // a taxa só onde a loja a dá (pacotes)
+                K.Texto(corpo, L.F("Impostos incluídos: {0} ({1})", Formato.Moeda(imposto, m.Moeda), taxa == null ? pais
+                    : Formato.Taxa((float)taxa) + ", " + pais), 13, Paleta.Texto2).rectTransform.Pos(0, y += 22, 900, 18);
             }
             y += 26;
             y = ErroLoja(corpo, y);
@@ -163,7 +166,7 @@ namespace Quanera.Launcher.UI.Telas
             y += 116;
             if (m.RecargaEscolhida > 0)
                 K.Texto(corpo, L.F("Recarga escolhida: {0}", Formato.Moeda(m.RecargaEscolhida * 100L, m.Moeda)), 15, Paleta.AmetistaBrilho).rectTransform.Pos(0, y, 500, 20);
-            K.Texto(corpo, "O pagamento é feito com cartão e o valor entra no saldo na hora.", 13, Paleta.Texto2).rectTransform.Pos(0, y + 24, 700, 18);
+            K.Texto(corpo, "O saldo sobe quando o pagamento com cartão é confirmado.", 13, Paleta.Texto2).rectTransform.Pos(0, y + 24, 700, 18);
             y = ErroLoja(corpo, y + 50);
             if (m.ComprasAbertas)
                 K.Botao(corpo, m.Ocupado ? "Aguarde…" : "Recarregar", 0, y, 220, 44).AoClicar.AddListener(() => _c.Recarregar());
