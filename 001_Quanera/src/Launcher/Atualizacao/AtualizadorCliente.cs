@@ -193,7 +193,7 @@ namespace Quanera.Launcher.Atualizacao
                 r.Ok = true;
                 r.Mensagem = _p.Mensagem = mesma && faltam.Count == 0 && r.ArquivosRemovidos == 0
                     ? "Quanera está atualizado."
-                    : (mesma ? "Quanera " + m.Versao + " reparado." : "Quanera " + m.Versao + " instalado.");
+                    : string.Format(mesma ? "Quanera {0} reparado." : "Quanera {0} instalado.", m.Versao);
                 Mudar(FaseAtualizacao.Concluido);
                 return r;
             }
@@ -203,7 +203,7 @@ namespace Quanera.Launcher.Atualizacao
             }
             catch (FalhaRede e)
             {
-                return Falhar(r, CodigoRede, "Falha de rede: " + e.InnerException?.Message);
+                return Falhar(r, CodigoRede, string.Format("Falha de rede: {0}", e.InnerException?.Message));
             }
             catch (InvalidDataException e)
             {
@@ -211,7 +211,7 @@ namespace Quanera.Launcher.Atualizacao
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
-                return Falhar(r, CodigoDisco, "Erro no disco: " + e.Message);
+                return Falhar(r, CodigoDisco, string.Format("Erro no disco: {0}", e.Message));
             }
         }
 

@@ -120,7 +120,7 @@ namespace Quanera.Launcher.Integrations
             }
             catch (Exception e) when (e is ArgumentException || e is IOException || e is NotSupportedException)
             {
-                r = new ResultadoAtualizacao { Codigo = AtualizadorCliente.CodigoDisco, Mensagem = "Erro no disco: " + e.Message };
+                r = new ResultadoAtualizacao { Codigo = AtualizadorCliente.CodigoDisco, Mensagem = L.F("Erro no disco: {0}", e.Message) };
             }
             finally
             {

@@ -406,7 +406,7 @@ namespace Quanera.Launcher.UI.Kit
             img.type = Image.Type.Sliced;
 
             var legenda = Texto(raiz, "", tamanho, Paleta.Texto, Peso.SemiBold,
-                                TextAlignmentOptions.Left, false);
+                                TextAlignmentOptions.Left, false).Literal();
             Esticar(legenda.rectTransform, 12, 0, 30, 0);
 
             // Gilded arrow, drawn and not typed

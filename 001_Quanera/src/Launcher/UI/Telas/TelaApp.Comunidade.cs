@@ -51,6 +51,7 @@ namespace Quanera.Launcher.UI.Telas
             {
                 string id = c.Id;
                 var b = K.BotaoSec(_comCategorias, L.F("{0} ({1})", L.T(c.Nome), c.Topicos), 0, y, 15);
+                b.Rotulo.Literal();
                 if (id == m.CategoriaId && m.Topico == null && !m.NovoTopico) b.CorTexto(Paleta.AmetistaBrilho);
                 b.AoClicar.AddListener(() => _c.EscolherCategoria(id));
                 y += 34;
@@ -67,7 +68,7 @@ namespace Quanera.Launcher.UI.Telas
             var m = _c.M;
             var cat = m.Categorias.Find(c => c.Id == m.CategoriaId);
             var topo = K.Linha(_comConteudo, 44);
-            K.Titulo(topo, cat != null ? cat.Nome : "", 20, false).rectTransform.Pos(0, 6, 600, 30);
+            K.Titulo(topo, cat != null ? cat.Nome : "", 20, false).Literal().rectTransform.Pos(0, 6, 600, 30);
             K.Botao(topo, "Novo tópico", LarguraFio - 180, 0, 180, 38, 16).AoClicar.AddListener(_c.NovoTopico);
             if (m.Topicos.Count == 0) K.Texto(K.Linha(_comConteudo, 30), "Nenhum tópico nesta categoria.", 14, Paleta.Texto2);
             foreach (var t in m.Topicos)
@@ -83,7 +84,8 @@ namespace Quanera.Launcher.UI.Telas
                     x += 96;
                 }
                 K.Texto(linha, t.Titulo, 16, Paleta.Texto, Peso.SemiBold, quebrar: false).Literal().rectTransform.Pos(x, 8, 560, 22);
-                K.Texto(linha, string.IsNullOrEmpty(t.Cargo) || t.Cargo == "player" ? t.Autor : t.Autor + " · " + L.T(t.Cargo), 13, Paleta.Texto3)
+                string cargo = NomeCargo(false, t.Cargo);
+                K.Texto(linha, cargo.Length == 0 ? t.Autor : t.Autor + " · " + cargo, 13, Paleta.Texto3)
                     .Literal().rectTransform.Pos(x, 32, 500, 18);
                 K.Texto(linha, t.Respostas == 1 ? L.T("1 resposta") : L.F("{0} respostas", t.Respostas), 13, Paleta.Texto2).rectTransform.Pos(LarguraFio - 240, 18, 120, 18);
                 K.Texto(linha, t.Quando, 13, Paleta.Texto3).Literal().rectTransform.Pos(LarguraFio - 110, 18, 100, 18);
@@ -101,7 +103,7 @@ namespace Quanera.Launcher.UI.Telas
                 var cabeca = K.Linha(_comConteudo, 24, "Autor");
                 var autor = K.Texto(cabeca, msg.Autor, 15, msg.Equipe ? Paleta.AmetistaBrilho : Paleta.Titulo, Peso.Bold, quebrar: false).Literal();
                 autor.rectTransform.Pos(0, 2, 300, 20);
-                string papel = (msg.Equipe ? L.T("Equipe") : "") + (string.IsNullOrEmpty(msg.Cargo) || msg.Cargo == "player" ? "" : " · " + L.T(msg.Cargo));
+                string papel = NomeCargo(msg.Equipe, msg.Cargo);
                 K.Texto(cabeca, papel, 13, Paleta.AmetistaLuz, quebrar: false).Literal().rectTransform.Pos(310, 4, 300, 18);
                 K.Texto(cabeca, Formato.Quando(msg.Data), 13, Paleta.Texto3, quebrar: false).Literal().rectTransform.Pos(LarguraFio - 110, 4, 110, 18);
                 CorpoForum(_comConteudo, msg.Corpo, LarguraFio);

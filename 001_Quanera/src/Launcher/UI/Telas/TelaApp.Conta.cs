@@ -82,5 +82,13 @@ namespace Quanera.Launcher.UI.Telas
                 default: return "Equipe";
             }
         }
+
+        /// <summary>"Equipe" e o cargo ao lado do autor: um papel com a palavra da linha "Função"; nada para um jogador.</summary>
+        private static string NomeCargo(bool equipe, string cargo)
+        {
+            string c = string.IsNullOrEmpty(cargo) || cargo == "player" ? "" : L.T(cargo == "staff" || cargo == "admin" ? NomePapel(cargo) : cargo);
+            string e = equipe ? L.T("Equipe") : "";
+            return e.Length == 0 || c == e ? c : c.Length == 0 ? e : e + " · " + c;
+        }
     }
 }

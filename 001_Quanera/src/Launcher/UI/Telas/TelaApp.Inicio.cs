@@ -65,10 +65,14 @@ namespace Quanera.Launcher.UI.Telas
             if (m.Destaques.Count == 0) return;
             var d = m.Destaques[m.DestaqueAtual % m.Destaques.Count];
             K.Etiqueta(_iniVitrine, d.Etiqueta).rectTransform.Pos(24, 20, 400, 16);
-            K.Titulo(_iniVitrine, d.Titulo, 30).rectTransform.Pos(24, 42, 752, 40);
-            IniTexto(_iniVitrine, d.Texto, 15, Paleta.Texto2, 24, 92, 560, 56);
+            K.Titulo(_iniVitrine, d.Titulo, 30).Literal().rectTransform.Pos(24, 42, 752, 40);
+            IniTexto(_iniVitrine, d.Texto, 15, Paleta.Texto2, 24, 92, 560, 56).Literal();
             if (d.Destino.HasValue || d.Topico > 0)
-                K.Botao(_iniVitrine, string.IsNullOrEmpty(d.Acao) ? "Abrir" : d.Acao, 24, 158, 220, 42).AoClicar.AddListener(() => _c.AbrirDestaque());
+            {
+                var acao = K.Botao(_iniVitrine, string.IsNullOrEmpty(d.Acao) ? "Abrir" : d.Acao, 24, 158, 220, 42);
+                acao.Rotulo.Literal();
+                acao.AoClicar.AddListener(() => _c.AbrirDestaque());
+            }
             for (int i = 0; i < m.Destaques.Count; i++)
             {
                 int j = i;
@@ -89,8 +93,8 @@ namespace Quanera.Launcher.UI.Telas
                 var c = m.Cartoes[i];
                 var placa = K.Placa(_iniCartoes, "Cartao").Pos(i * 272, 0, 256, 130);
                 K.Etiqueta(placa, c.Etiqueta, 10).rectTransform.Pos(16, 14, 224, 14);
-                IniTexto(placa, c.Titulo, 17, Paleta.Titulo, 16, 34, 224, 24);
-                IniTexto(placa, c.Texto, 13, Paleta.Texto2, 16, 62, 224, 56);
+                IniTexto(placa, c.Titulo, 17, Paleta.Titulo, 16, 34, 224, 24).Literal();
+                IniTexto(placa, c.Texto, 13, Paleta.Texto2, 16, 62, 224, 56).Literal();
                 K.Clicavel(placa).AoClicar.AddListener(() => _c.AbrirCartao(j));
             }
 
@@ -103,7 +107,7 @@ namespace Quanera.Launcher.UI.Telas
                 {
                     var linha = K.Linha(_iniNotas, 20);
                     IniTexto(linha, IniTipoNota(tipo), 13, tipo == "novo" ? Paleta.Positivo : tipo == "correcao" ? Paleta.Aviso : Paleta.OuroClaro, 8, 0, 100, 20);
-                    IniTexto(linha, texto, 14, Paleta.Texto, 112, 0, 668, 20);
+                    IniTexto(linha, texto, 14, Paleta.Texto, 112, 0, 668, 20).Literal();
                 }
             }
         }
@@ -185,6 +189,7 @@ namespace Quanera.Launcher.UI.Telas
             {
                 string id = s.Id;
                 var b = K.BotaoFantasma(_iniServidores, s.Nome, 20, y, 30);
+                b.Rotulo.Literal();
                 b.Ativo = !s.Fora && !m.Ocupado;
                 if (s.Id == m.ServidorId) b.CorTexto(Paleta.OuroClaro);
                 b.AoClicar.AddListener(() => _c.EscolherServidor(id));
@@ -197,7 +202,7 @@ namespace Quanera.Launcher.UI.Telas
                 y += 34;
                 if (s.Fora && !string.IsNullOrEmpty(s.Mensagem))
                 {
-                    IniTexto(_iniServidores, s.Mensagem, 12, Paleta.Texto3, 28, y, 336, 18);
+                    IniTexto(_iniServidores, s.Mensagem, 12, Paleta.Texto3, 28, y, 336, 18).Literal();
                     y += 20;
                 }
             }
@@ -212,6 +217,7 @@ namespace Quanera.Launcher.UI.Telas
             {
                 string id = r.Id;
                 var b = K.BotaoFantasma(_iniRedes, r.Nome, x, 24, 34);
+                b.Rotulo.Literal();
                 b.AoClicar.AddListener(() => _c.AbrirRede(id));
                 x += ((RectTransform)b.transform).sizeDelta.x + 10;
             }

@@ -84,13 +84,14 @@ namespace Quanera.Launcher.UI.Telas
             var m = _c.M;
             foreach (var item in m.Itens)
             {
-                K.Texto(corpo, item.Nome, 17, Paleta.Titulo, Peso.Bold).rectTransform.Pos(0, y, 250, 22);
+                K.Texto(corpo, item.Nome, 17, Paleta.Titulo, Peso.Bold).Literal().rectTransform.Pos(0, y, 250, 22);
                 K.Texto(corpo, RaridadeLoja(item.Raridade), 12, CorRaridadeLoja(item.Raridade), Peso.Bold).rectTransform.Pos(260, y + 4, 120, 18);
-                K.Texto(corpo, item.Uso, 13, Paleta.Texto2).rectTransform.Pos(0, y + 26, 560, 20);
+                K.Texto(corpo, item.Uso, 13, Paleta.Texto2).Literal().rectTransform.Pos(0, y + 26, 560, 20);
                 float x = 600;
                 foreach (var lote in item.Lotes)
                 {
                     var b = K.BotaoFantasma(corpo, L.F("{0}× · {1}", lote.Quantidade, Formato.Moeda(lote.TotalCents, m.Moeda)), x, y + 6);
+                    b.Rotulo.Literal();
                     if (item.ItemId == m.ItemEscolhido && lote.Quantidade == m.LoteEscolhido) b.CorTexto(Paleta.AmetistaBrilho);
                     string id = item.ItemId;
                     int qtd = lote.Quantidade;
@@ -138,7 +139,7 @@ namespace Quanera.Launcher.UI.Telas
                 string linha = L.F("Preço: {0}", Formato.Moeda(preco, m.Moeda));
                 if (desconto > 0) linha += "   ·   " + L.F("Pontos Quanera: −{0}", Formato.Moeda(desconto, m.Moeda));
                 linha += "   ·   " + L.F("A pagar: {0} ({1})", Formato.Moeda(preco - desconto, m.Moeda), L.T(forma));
-                K.Texto(corpo, linha, 15, Paleta.Texto).rectTransform.Pos(0, y, 900, 20);
+                K.Texto(corpo, linha, 15, Paleta.Texto).Literal().rectTransform.Pos(0, y, 900, 20);
             }
             y += 26;
             y = ErroLoja(corpo, y);
@@ -155,6 +156,7 @@ namespace Quanera.Launcher.UI.Telas
             foreach (int v in m.Recargas)
             {
                 var b = K.BotaoFantasma(corpo, Formato.Moeda(v * 100L, m.Moeda), x, y + 68);
+                b.Rotulo.Literal();
                 if (v == m.RecargaEscolhida) b.CorTexto(Paleta.AmetistaBrilho);
                 int valor = v;
                 b.AoClicar.AddListener(() => _c.EscolherRecarga(valor));
@@ -189,7 +191,7 @@ namespace Quanera.Launcher.UI.Telas
                 for (int i = 0; i < colunas.Length; i++)
                 {
                     var tx = K.Texto(l, valores[i], 14, i == 1 ? Paleta.Texto : Paleta.Texto2);
-                    if (i == 0 || i == 2 || i == 4) tx.Literal();
+                    if (i != 5) tx.Literal();
                     tx.rectTransform.Pos(colunas[i], 3, i == 1 ? 260 : 170, 20);
                 }
             }

@@ -57,7 +57,7 @@ namespace Quanera.Launcher.UI.Telas
                 K.Aplat(linha, "Fundo", Paleta.FundoLinha).rectTransform.Esticar();
                 K.Clicavel(linha).AoClicar.AddListener(() => _c.AbrirPedido(id));
                 K.Texto(linha, p.Codigo, 14, Paleta.OuroClaro, Peso.SemiBold, quebrar: false).Literal().rectTransform.Pos(12, 12, 90, 20);
-                K.Texto(linha, p.Assunto, 15, Paleta.Texto, quebrar: false).rectTransform.Pos(110, 11, 460, 22);
+                K.Texto(linha, p.Assunto, 15, Paleta.Texto, quebrar: false).Literal().rectTransform.Pos(110, 11, 460, 22);
                 K.Texto(linha, Controlador.NomeEstadoPedido(p.Estado), 13, Controlador.PedidoEncerrado(p.Estado) ? Paleta.Texto3 : Paleta.Aviso,
                     quebrar: false).rectTransform.Pos(590, 13, 180, 18);
                 K.Texto(linha, Formato.Data(p.Data), 13, Paleta.Texto3, quebrar: false).Literal().rectTransform.Pos(LarguraFio - 140, 13, 140, 18);
@@ -75,7 +75,7 @@ namespace Quanera.Launcher.UI.Telas
                 var cabeca = K.Linha(_supConteudo, 24, "Autor");
                 K.Texto(cabeca, msg.Autor, 15, msg.Equipe ? Paleta.AmetistaBrilho : Paleta.Titulo, Peso.Bold, quebrar: false).Literal()
                     .rectTransform.Pos(0, 2, 300, 20);
-                string papel = (msg.Equipe ? L.T("Equipe") : "") + (string.IsNullOrEmpty(msg.Cargo) ? "" : " · " + L.T(msg.Cargo));
+                string papel = NomeCargo(msg.Equipe, msg.Cargo);
                 K.Texto(cabeca, papel, 13, Paleta.AmetistaLuz, quebrar: false).Literal().rectTransform.Pos(310, 4, 300, 18);
                 K.Texto(cabeca, Formato.Data(msg.Data), 13, Paleta.Texto3, quebrar: false).Literal().rectTransform.Pos(LarguraFio - 140, 4, 140, 18);
                 // As mensagens do suporte são texto simples: nada do que foi escrito vira marcação.
