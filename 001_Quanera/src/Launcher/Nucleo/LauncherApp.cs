@@ -61,7 +61,7 @@ namespace Quanera.Launcher.Nucleo
             _c = new Controlador(this, fonte);
             // Demo data takes the language already chosen from the command line, so the model and
             // the interface match.
-            if (demo) _c.M.Idioma = L.Atual;
+            if (fonte is FonteDemonstracao) _c.M.Idioma = L.Atual;
             _c.IdiomaMudou += Reconstruir;
             ConstruirCanvas(null);
             _c.M.Mudou += Atualizar;

@@ -608,8 +608,9 @@ namespace Quanera.Launcher.UI.Kit
 
         public static T Literal<T>(this T t) where T : TMP_Text
         {
-            // Only translated text has a switch; any other TMP_Text is returned unchanged.
-            if (t is TextoTraduzido tt) tt.Traduzir = false;
+            // Only translated text has a switch; any other TMP_Text is returned unchanged. Text
+            // already set shows again as it was given, untranslated.
+            if (t is TextoTraduzido tt && tt.Traduzir) { tt.Traduzir = false; tt.text = tt.Origem ?? tt.text; }
             return t;
         }
 

@@ -9,6 +9,8 @@ namespace Quanera.Launcher.UI.Kit
     {
         // Si es falso, el texto se asigna tal cual.
         public bool Traduzir = true;
+        // El texto tal como se asignó, antes de L.T.
+        internal string Origem;
 
         public override string text
         {
@@ -16,7 +18,7 @@ namespace Quanera.Launcher.UI.Kit
             // Only assignments through this property are translated; the getter returns the
             // translated string, so reading it and assigning it back passes the text through L.T
             // again.
-            set => base.text = Traduzir ? L.T(value) : value;
+            set => base.text = Traduzir ? L.T(Origem = value) : value;
         }
     }
 }

@@ -69,7 +69,7 @@ namespace Quanera.Launcher.UI.Telas
             IniTexto(_iniVitrine, d.Texto, 15, Paleta.Texto2, 24, 92, 560, 56).Literal();
             if (d.Destino.HasValue || d.Topico > 0)
             {
-                var acao = K.Botao(_iniVitrine, string.IsNullOrEmpty(d.Acao) ? "Abrir" : d.Acao, 24, 158, 220, 42);
+                var acao = K.Botao(_iniVitrine, L.T(string.IsNullOrEmpty(d.Acao) ? "Abrir" : d.Acao), 24, 158, 220, 42);
                 acao.Rotulo.Literal();
                 acao.AoClicar.AddListener(() => _c.AbrirDestaque());
             }

@@ -187,7 +187,7 @@ namespace Quanera.Launcher.UI.Telas
             foreach (var t in m.Historico)
             {
                 var l = K.Linha(linhas, 26);
-                string[] valores = { Formato.Data(t.Data), t.Item, t.Personagem, t.Metodo, Formato.Moeda(t.Cents, t.Moeda), t.Estado };
+                string[] valores = { Formato.Data(t.Data), L.T(t.Item), t.Personagem, L.T(t.Metodo), Formato.Moeda(t.Cents, t.Moeda), t.Estado };
                 for (int i = 0; i < colunas.Length; i++)
                 {
                     var tx = K.Texto(l, valores[i], 14, i == 1 ? Paleta.Texto : Paleta.Texto2);

@@ -57,7 +57,7 @@ namespace Quanera.Launcher.UI.Telas
                 K.Aplat(linha, "Fundo", Paleta.FundoLinha).rectTransform.Esticar();
                 K.Clicavel(linha).AoClicar.AddListener(() => _c.AbrirPedido(id));
                 K.Texto(linha, p.Codigo, 14, Paleta.OuroClaro, Peso.SemiBold, quebrar: false).Literal().rectTransform.Pos(12, 12, 90, 20);
-                K.Texto(linha, p.Assunto, 15, Paleta.Texto, quebrar: false).Literal().rectTransform.Pos(110, 11, 460, 22);
+                K.Texto(linha, L.T(p.Assunto), 15, Paleta.Texto, quebrar: false).Literal().rectTransform.Pos(110, 11, 460, 22);
                 K.Texto(linha, Controlador.NomeEstadoPedido(p.Estado), 13, Controlador.PedidoEncerrado(p.Estado) ? Paleta.Texto3 : Paleta.Aviso,
                     quebrar: false).rectTransform.Pos(590, 13, 180, 18);
                 K.Texto(linha, Formato.Data(p.Data), 13, Paleta.Texto3, quebrar: false).Literal().rectTransform.Pos(LarguraFio - 140, 13, 140, 18);
@@ -115,7 +115,7 @@ namespace Quanera.Launcher.UI.Telas
 
             // A compra é a posição no histórico da conta (a partir de 1); 0 é nenhuma.
             var compras = new List<string> { L.T("Nenhuma compra") };
-            foreach (var h in m.Historico) compras.Add(h.Item + " — " + Formato.Data(h.Data));
+            foreach (var h in m.Historico) compras.Add(L.T(h.Item) + " — " + Formato.Data(h.Data));
             K.Texto(K.Linha(_supConteudo, 22), "Compra (opcional)", 13, Paleta.Texto2);
             _supCompra = K.Selecao(K.Linha(_supConteudo, 44), 0, 0, 480, 38, compras);
 
