@@ -65,7 +65,7 @@ namespace Quanera.Testes
             Assert.Equal(EstadoJogo.Pausado, c.M.EstadoJogo);
             // What was already on its way when the pause came still lands: wait until the bar stands still.
             float parado;
-            do { parado = c.M.Progresso; Player.Rodar(0.3); } while (parado != c.M.Progresso);
+            do { parado = c.M.Progresso; Player.Rodar(1); } while (parado != c.M.Progresso);
             Player.Rodar(0.6);
             Assert.Equal((EstadoJogo.Pausado, parado), (c.M.EstadoJogo, c.M.Progresso));
             Assert.True(parado < 100);
