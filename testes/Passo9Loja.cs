@@ -111,6 +111,24 @@ namespace Quanera.Testes
         }
 
         [Fact]
+        public void OutraConta_recomecaALojaNaSuaMoedaSemAsEscolhasDaAnterior()
+        {
+            var s = new Servidor[1];
+            var c = Loja(s, "ana@mail.example", "aurelia2024");
+            try
+            {
+                c.EscolherPacote("tier1");
+                c.UsarCarteira(true);
+                c.ConsentEntrega(true);
+                Passo8Entrada.Entrar(c, "voce@mail.example", "quanera123");
+                c.IrLoja(AbaLoja.Cristais);
+                Esperar(() => c.M.Pacotes.Count > 0);
+                Assert.Equal(("BRL", 490L, "", false, false), (c.M.Moeda, c.M.Pacotes[0].AmountCents, c.M.PacoteEscolhido, c.M.PagarComCarteira, c.M.ConsentEntrega));
+            }
+            finally { s[0].Parar(); }
+        }
+
+        [Fact]
         public void Pontos_pagamTudo_semCheckout()
         {
             var s = new Servidor[1];

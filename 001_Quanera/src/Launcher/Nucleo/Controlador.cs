@@ -16,6 +16,8 @@ namespace Quanera.Launcher.Nucleo
         private bool _iniciado;
         /// <summary>A senha digitada, guardada só enquanto o código do dispositivo é pedido.</summary>
         private string _senhaDispositivo = "";
+        /// <summary>A conta das escolhas que a loja guarda.</summary>
+        private ContaSalva _contaLoja;
 
         /// <summary>A conta que o modal "remover-conta" pede para confirmar.</summary>
         public ContaSalva ContaARemover;
@@ -309,6 +311,16 @@ namespace Quanera.Launcher.Nucleo
             M.Ocupado = false;
             M.Erro = "";
             M.MenuConta = false;
+            // Outra conta recomeça a loja como a primeira entrada: nada escolhido, pacotes e itens de novo na moeda dela.
+            if (M.ContaAtiva != _contaLoja)
+            {
+                _contaLoja = M.ContaAtiva;
+                M.Pacotes.Clear();
+                M.Itens.Clear();
+                M.PacoteEscolhido = M.ItemEscolhido = "";
+                M.LoteEscolhido = M.RecargaEscolhida = 0;
+                M.ConsentEntrega = M.ConsentRegras = M.ConsentItemEntrega = M.ConsentItemRegras = M.UsarPontos = M.PagarComCarteira = false;
+            }
             M.Vista = VistaLogin.Contas;
             M.Tela = Tela.App;
             IrPara(Pagina.Inicio);
