@@ -88,7 +88,7 @@ namespace Quanera.Launcher.Integrations
             foreach (var x in r.Dados.Mensagens)
                 aberto.Mensagens.Add(new MensagemFio
                 {
-                    Autor = x.DaEquipe ? "Equipe Quanera" : autor, Cargo = x.DaEquipe ? "Suporte" : conta?.Papel ?? "player",
+                    Autor = x.DaEquipe ? L.T("Equipe Quanera") : autor, Cargo = x.DaEquipe ? "Suporte" : conta?.Papel ?? "player",
                     Equipe = x.DaEquipe, Corpo = x.Corpo ?? "", Data = DataServidor(x.CriadoEm),
                 });
             await PreencherPedidos(m);

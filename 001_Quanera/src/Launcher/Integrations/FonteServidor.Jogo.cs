@@ -179,7 +179,7 @@ namespace Quanera.Launcher.Integrations
                     _antesDaPausa = EstadoJogo.Baixando;
                     m.DetalheProgresso = L.F("Baixando Quanera {0} ({1} de {2} KB)", p.VersaoAlvo,
                         Formato.N(p.BytesBaixados / 1024), Formato.N(p.BytesParaBaixar / 1024));
-                    if (p.BytesPorSegundo > 0) m.DetalheProgresso += " · " + Formato.N((long)p.BytesPorSegundo / 1024) + " KB/s";
+                    if (p.BytesPorSegundo > 0) m.DetalheProgresso += " · " + L.F("{0} KB/s", Formato.N((long)p.BytesPorSegundo / 1024));
                     if (p.SegundosRestantes.HasValue)
                         m.DetalheProgresso += " · " + L.F("faltam {0}", TimeSpan.FromSeconds(Math.Ceiling(p.SegundosRestantes.Value)).ToString(@"h\:mm\:ss"));
                     if (p.TentativaRede > 0) m.DetalheProgresso += " · " + L.F("tentativa {0}", p.TentativaRede + 1);
