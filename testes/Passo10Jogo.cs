@@ -133,8 +133,9 @@ namespace Quanera.Testes
         public void Baixar_mostraAVelocidadeEOTempoQueFalta()
         {
             var (c, _, _) = Iniciar();
+            c.DefinirLimite(3);   // 1 MB/s, as in Configurações: the download lasts long enough to be measured
             c.BotaoJogar();
-            Esperar(() => c.M.DetalheProgresso.Contains(" KB/s · faltam 0:00:0"));
+            Esperar(() => c.M.DetalheProgresso.Contains(" KB/s · faltam 0:0"));
             Assert.DoesNotContain("tentativa", c.M.DetalheProgresso);
             Esperar(() => c.M.EstadoJogo == EstadoJogo.Pronto);
         }

@@ -45,7 +45,7 @@ namespace Quanera.Launcher.Integrations
             _prefs = new ArmazenamentoPreferencias(pasta);
             _prefs.Carregar();
             // A língua salva vale desde a partida, salvo --idioma na linha de comando.
-            if (Array.IndexOf(Environment.GetCommandLineArgs(), "--idioma") < 0) L.Definir(_prefs.Atual.Idioma);
+            if (!LauncherApp.TemArgumento("--idioma")) L.Definir(_prefs.Atual.Idioma);
             _contas = new GerenciadorContas(pasta);
             _contas.Carregar();
             _servicos = new ServicosLauncher(new ApiQuanera(transporte), () => _contas.SessaoAtiva, () => L.Atual,

@@ -148,7 +148,7 @@ namespace Quanera.Launcher.Nucleo
             }
         }
 
-        private static bool TemArgumento(string a)
+        internal static bool TemArgumento(string a)
         {
             return Array.IndexOf(Environment.GetCommandLineArgs(), a) >= 0;
         }
