@@ -41,11 +41,11 @@ namespace Quanera.Testes
     {
         public static readonly DateTimeOffset T0 = new DateTimeOffset(2030, 1, 1, 12, 0, 0, TimeSpan.Zero);
 
-        // JetonQuanera reads the base64url JSON before the first dot.
+        // A JWT (header.payload.signature): JetonQuanera reads the base64url JSON payload.
         public static string Jeton(string env, DateTimeOffset exp)
         {
             var json = JsonConvert.SerializeObject(new { exp = exp.ToUnixTimeSeconds(), env, account_id = "7" });
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".sig";
+            return "eyJhbGciOiJIUzI1NiJ9." + Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".sig";
         }
 
         public static ServicosLauncher Servicos(ITransporteHttp t, Func<SessaoAberta> sessao, Func<DateTimeOffset> agora,

@@ -75,7 +75,7 @@ namespace Quanera.Testes
             Assert.Equal(("7", "pbe", exp), (carga.AccountId, carga.Env, carga.Expira));
             Assert.True(JetonQuanera.Valido(jeton, Apoio.T0, TimeSpan.FromMinutes(9)));
             Assert.False(JetonQuanera.Valido(jeton, Apoio.T0, TimeSpan.FromMinutes(10)));
-            foreach (var ruim in new[] { "semponto", ".x", "%%%.x", "WzFd.x", "e30.x" }) // "[1]", "{}"
+            foreach (var ruim in new[] { "semponto", "e30.x", "h..x", "h.%%%.x", "h.WzFd.x", "h.e30.x" }) // "[1]", "{}"
                 Assert.False(JetonQuanera.Valido(ruim, Apoio.T0, TimeSpan.Zero));
         }
 

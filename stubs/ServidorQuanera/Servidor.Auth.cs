@@ -1,5 +1,5 @@
 // Stand-in for the game's account service (AdressesQuanera.AuthLive "/auth/" and AuthPbe "/auth-pbe/"):
-// accounts in memory, passwords and e-mailed codes checked, signed access tokens whose payload
+// accounts in memory, passwords and e-mailed codes checked, signed access tokens (JWT) whose payload
 // JetonQuanera reads (account_id, env, exp), refresh tokens that rotate and can be revoked. The
 // "e-mail" is the console (and UltimoCodigo for tests).
 using System;
@@ -105,7 +105,7 @@ namespace ServidorQuanera
         {
             env = null;
             var partes = (token ?? "").Split('.');
-            if (partes.Length != 2 || partes[1] != Assinar(partes[0])) return null;
+            if (partes.Length != 3 || partes[2] != Assinar(partes[0] + "." + partes[1])) return null;
             var carga = JetonQuanera.Ler(token);
             if (carga == null || carga.Expira <= DateTimeOffset.UtcNow) return null;
             env = carga.Env;
@@ -128,7 +128,7 @@ namespace ServidorQuanera
                 account_id = conta.Id.ToString(), env, role = conta.Papel, exp = (agora + DuracaoToken).ToUnixTimeSeconds(),
                 jti = B64(RandomNumberGenerator.GetBytes(9)),
             });
-            var parte = B64(Encoding.UTF8.GetBytes(carga));
+            var parte = B64(Encoding.ASCII.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}")) + "." + B64(Encoding.UTF8.GetBytes(carga));
             var refresh = B64(RandomNumberGenerator.GetBytes(32));
             var r = new Refresh { Conta = conta.Id, Env = env, Expira = agora.AddDays(30) };
             _refresh[refresh] = r;

@@ -62,15 +62,16 @@ namespace Quanera.Launcher.Rede.Contratos
             // is stored without checking it first.
             if (string.IsNullOrEmpty(token)) return null;
             var ponto = token.IndexOf('.');
-            // No dot at all (-1) or a dot in first position (0) leaves no segment to read, so the
-            // token is rejected as unreadable.
-            if (ponto <= 0) return null;
+            var fim = ponto < 0 ? -1 : token.IndexOf('.', ponto + 1);
+            // Without two dots (header.payload.signature), or with nothing between them, there is
+            // no payload to read, so the token is rejected as unreadable.
+            if (fim <= ponto + 1) return null;
             try
             {
-                // Only the text before the first dot is decoded. It arrives in the URL-safe Base64
-                // alphabet, so '-' and '_' are mapped back to '+' and '/' before
+                // Only the payload, between the first and second dots, is decoded. It arrives in
+                // the URL-safe Base64 alphabet, so '-' and '_' are mapped back to '+' and '/' before
                 // Convert.FromBase64String can accept it.
-                var parte = token.Substring(0, ponto).Replace('-', '+').Replace('_', '/');
+                var parte = token.Substring(ponto + 1, fim - ponto - 1).Replace('-', '+').Replace('_', '/');
                 while (parte.Length % 4 != 0) parte += "=";
                 // Malformed Base64 throws FormatException, which the catch below turns into null.
                 var json = Encoding.UTF8.GetString(Convert.FromBase64String(parte));
