@@ -65,6 +65,12 @@ namespace Quanera.Testes
             var expirada = new TransporteTeste(p => TransporteTeste.Json(401, new { ok = false, code = "auth required" }));
             r = await Servicos(expirada).Loja.AguardarCompra(compra);
             Assert.Equal(("auth required", 1), (r.Codigo, expirada.Pedidos.Count));
+
+            // An older paid purchase of the same pack, with its own id, is not this one.
+            var antiga = new TransporteTeste(p => TransporteTeste.Json(200, new { ok = true, items = new[] {
+                new { id = 41, status = "paid", kind = "recarga", source = "stripe", price_label = "€ 4,99" } } }));
+            r = await Servicos(antiga).Loja.AguardarCompra(new CompraIniciada { CompraId = 42, Tipo = "recarga", Moeda = "EUR", TotalCentavos = 499 }, TimeSpan.Zero);
+            Assert.Equal("compra_nao_encontrada", r.Codigo);
         }
 
         [Fact]

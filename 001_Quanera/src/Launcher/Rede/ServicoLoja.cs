@@ -242,7 +242,7 @@ namespace Quanera.Launcher.Rede
             return simb + (centavos < 0 ? "-" : "") + v;
         }
 
-        /// <summary>Encontra a compra no histórico: pelo id e, à falta dele, por fingerprint
+        /// <summary>Encontra a compra no histórico: pelo id e, nos itens sem id, por fingerprint
         /// tipo + origem stripe + rótulo do preço. A chave de data é fixada na PRIMEIRA correspondência
         /// e depois só corresponde um item com a mesma data.</summary>
         public static ItemHistorico Encontrar(RespostaHistorico historico, CompraIniciada compra, ref string chaveData)
@@ -253,7 +253,8 @@ namespace Quanera.Launcher.Rede
             var rotulo = RotuloPrecoPhp(compra.TotalCentavos, compra.Moeda);
             foreach (var it in historico.Itens)
             {
-                if (it.Tipo != compra.Tipo || it.Origem != "stripe" || it.RotuloPreco != rotulo) continue;
+                // An item with another id is another purchase, however alike.
+                if (it.Id.HasValue || it.Tipo != compra.Tipo || it.Origem != "stripe" || it.RotuloPreco != rotulo) continue;
                 // The first fingerprint match pins its date, so later polls cannot jump to another
                 // purchase with the same type and price.
                 if (chaveData == null) { chaveData = it.Data; return it; }
