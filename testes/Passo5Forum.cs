@@ -15,7 +15,7 @@ namespace Quanera.Testes
         [InlineData("[size=5]a[/size][size=250%]b[/size]", "<size=135%>a</size><size=200%>b</size>")]
         [InlineData("[b]aberto", "<b>aberto</b>")]
         [InlineData("[foo]a[/foo] [b=1]x[/b] [/i]", "[foo]a[/foo] [b=1]x[/b] [/i]")]
-        [InlineData("[color=rgba(1)]a[/color]", "[color=rgba(1)]a[/color]")]
+        [InlineData("[color=rgba(1)]a[/color][color= ]b[/color]", "[color=rgba(1)]a[/color][color= ]b[/color]")]
         public void Tags_viramRichText_eAsDesconhecidasFicamComoTexto(string bb, string rich)
         {
             Assert.Equal(rich, Texto(ForumMarkup.Parse(bb)));

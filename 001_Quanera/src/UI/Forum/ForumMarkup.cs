@@ -220,7 +220,7 @@ public static class ForumMarkup
         p = p.Trim();
         if (NamedColors.TryGetValue(p, out hex)) return true;
         // Only #RGB or #RRGGBB are accepted. Alpha forms and bare hex without '#' are refused.
-        if (p[0] != '#' || (p.Length != 4 && p.Length != 7)) return false;
+        if (p.Length == 0 || p[0] != '#' || (p.Length != 4 && p.Length != 7)) return false;
         for (int i = 1; i < p.Length; i++) if (!Uri.IsHexDigit(p[i])) return false;
         hex = p.Length == 7
             ? p.ToUpperInvariant()

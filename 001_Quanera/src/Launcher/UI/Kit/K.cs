@@ -59,7 +59,8 @@ namespace Quanera.Launcher.UI.Kit
         {
             // Reuses an existing LayoutElement so repeated calls adjust the same hints instead of
             // stacking components.
-            var le = rt.GetComponent<LayoutElement>() ?? rt.gameObject.AddComponent<LayoutElement>();
+            var le = rt.GetComponent<LayoutElement>();
+            if (le == null) le = rt.gameObject.AddComponent<LayoutElement>();
             // Min is set with preferred so a layout group never shrinks the element below the
             // requested size.
             if (largura >= 0) { le.preferredWidth = largura; le.minWidth = largura; }
@@ -289,7 +290,8 @@ namespace Quanera.Launcher.UI.Kit
             }
             g.raycastTarget = true;
             // A second call returns the same Clicavel rather than adding another.
-            return alvo.gameObject.GetComponent<Clicavel>() ?? alvo.gameObject.AddComponent<Clicavel>();
+            var c = alvo.gameObject.GetComponent<Clicavel>();
+            return c != null ? c : alvo.gameObject.AddComponent<Clicavel>();
         }
 
         // ============================================================
