@@ -62,7 +62,7 @@ namespace Quanera.Launcher.Rede.Contratos
             // is stored without checking it first.
             if (string.IsNullOrEmpty(token)) return null;
             var ponto = token.IndexOf('.');
-            var fim = ponto < 0 ? -1 : token.IndexOf('.', ponto + 1);
+            var fim = token.IndexOf('.', ponto + 1);
             // Without two dots (header.payload.signature), or with nothing between them, there is
             // no payload to read, so the token is rejected as unreadable.
             if (fim <= ponto + 1) return null;
